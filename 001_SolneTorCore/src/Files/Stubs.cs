@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Exceptions;
+using SolneTor.Core.Envelope;
+using SolneTor.Core.Files;
+
+namespace SolneTor.Core.Files
+{
+    public static class FileSignature
+    {
+        // The leading magic bytes of the two container families this Core reads. A Word/Excel workbook
+        // (.docx/.xlsx/.docm/.xlsm and their templates) is an OPC package, i.e. a ZIP archive, so all of
+        // these start with the same four bytes. An empty archive (only an end-of-central-directory record)
+        // cannot take any entry, but it is still a structurally valid container and must not be rejected
+        // at the gate.
+        private static readonly byte[] Pdf = new byte[] { 0x25, 0x50, 0x44, 0x46, 0x2D }; // %PDF-
+        private static readonly byte[] Zip = new byte[] { 0x50, 0x4B, 0x03, 0x04 };       // PK\x03\x04
+        private static readonly byte[] EmptyZip = new byte[] { 0x50, 0x4B, 0x05, 0x06 }; // PK\x05\x06
+
+        // The CFB/OLE magic. Named here so the rejection message can explain what a BIFF (.xls), .doc or .ppt
+        // file actually is: an OLE compound binding, not a ZIP package.
+        private static readonly byte[] LegacyOle = new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }; // D0 CF 11 E0
+
+        /// <summary>
+        /// Requires <paramref name="content"/> to be a PDF: its bytes must begin with the <c>%PDF-</c>
+        /// signature. Throws <see cref="SolneTorException"/> (transaction code <c>FILE_WRONG_FORMAT</c>)
+        /// naming the supplied <paramref name="fileName"/> and the actual format otherwise. An empty or
+        /// null buffer reports as "empty (no bytes)" rather than blaming an unreadable format.
+        /// </summary>
+        public static void RequirePdf(byte[] content, string fileName)
+        {
+            if (StartsWith(content, Pdf))
+            {
+                return;
+            }
+
+            throw new SolneTorException(
+                SolneTorErrorCodes.FileWrongFormat,
+                Describe(fileName) + " must be a PDF, but its contents are " + Identify(content));
+        }
+
+        /// <summary>
+        /// Requires <paramref name="content"/> to be an OOXML package: a ZIP archive (<c>PK\x03\x04</c>, or
+        /// the empty-archive <c>PK\x05\x06</c>). <paramref name="expected"/> is the human-readable
+        /// extension + purpose (e.g. "<c>.xlsx</c> workbook") quoted into the message. Throws
+        /// <see cref="SolneTorException"/> (<c>FILE_WRONG_FORMAT</c>) naming the supplied file otherwise.
+        /// </summary>
+        public static void RequireOoxml(byte[] content, string fileName, string expected)
+        {
+            if (StartsWith(content, Zip) || StartsWith(content, EmptyZip))
+            {
+                return;
+            }
+
+            // A genuine OLE compound binding (the unmistakable magic of a legacy .xls/.doc/.ppt) gets an
+            // additional why-this-fails explanation.
+            string legacyHint = StartsWith(content, LegacyOle)
+                ? " (this is the legacy binary BIFF/OLE format, which is not a zip-based OOXML package and cannot be read by this API)"
+                : string.Empty;
+
+            throw new SolneTorException(
+                SolneTorErrorCodes.FileWrongFormat,
+                Describe(fileName) + " must be an OOXML " + expected + " (a zip-based " + expected + " package), but its contents are " + Identify(content) + legacyHint);
+        }
+
+        /// <summary>Describes what a (possibly empty) byte buffer actually is, by its leading magic.</summary>
+        private static string Identify(byte[] content)
+        {
+            if (content == null || content.Length == 0)
+            {
+                return "empty (no bytes)";
+            }
+
+            if (StartsWith(content, Pdf))
+            {
+                return "a PDF (it begins with the PDF signature)";
+            }
+
+            if (StartsWith(content, Zip) || StartsWith(content, EmptyZip))
+            {
+                return "zip/OOXML-family content that is not "
+                    + "this specific OOXML kind (a workbook vs a document vs presentation vs macro-enabled "
+                    + "variant - e.g. an .xlsx handed to a word endpoint, or a .docx handed to a workbook "
+                    + "endpoint, or an .xlsx handed to a presentation endpoint)";
+            }
+
+            if (StartsWith(content, LegacyOle))
+            {
+                return "the legacy binary (.xls/.doc/.ppt) format, but it is not a zip-based OOXML package, so it cannot be read by this API";
+            }
+
+            return string.Format("not a recognised PDF or OOXML project format ({0} byte(s) of unrecognised content)", content.Length);
+        }
+
+        /// <summary>Quotes the supplied file name for the message, or states it was not supplied.</summary>
+        private static string Describe(string fileName)
+        {
+            return string.IsNullOrWhiteSpace(fileName) ? "<unnamed>" : "'" + fileName + "'";
+        }
+
+        /// <summary>True when <paramref name="signature"/> is a prefix of <paramref name="content"/>.</summary>
+        private static bool StartsWith(byte[] content, byte[] signature)
+        {
+            if (content == null || content.Length < signature.Length)
+            {
+                return false;
+            }
+
+            for (int i = 0; i < signature.Length; i++)
+            {
+                if (content[i] != signature[i])
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+    }
+}
+namespace SolneTor.Core.Extract
+{
+    public static class ExtractTextOperation
+    {
+        /// <summary>
+        /// Extracts text from every page of a PDF. <paramref name="pdfContent"/> is the document bytes;
+        /// <paramref name="password"/> reads a protected PDF (null/empty => an
+        /// unprotected read). An empty byte array, a non-PDF, or an encrypted
+        /// document that cannot be read all surface as a <see cref="SolneTorException"/>.
+        /// </summary>
+        public static ExtractTextResult Execute(byte[] pdfContent, string password = null)
+        {
+            if (pdfContent == null || pdfContent.Length == 0)
+            {
+                throw new SolneTorException(
+                    SolneTorErrorCodes.ValidationFailed,
+                    ExtractTextMessages.PdfRequired);
+            }
+
+            // A non-PDF (a jpeg / docx / zip) is a wrong format, distinct from a PDF PdfPig then fails to parse.
+            FileSignature.RequirePdf(pdfContent, fileName: null);
+
+            try
+            {
+                ParsingOptions options = string.IsNullOrEmpty(password)
+                    ? null
+                    : new ParsingOptions { Password = password };
+
+                using (PdfDocument document = options == null
+                    ? PdfDocument.Open(pdfContent)
+                    : PdfDocument.Open(pdfContent, options))
+                {
+                    // Page.Text is PdfPig's per-page string; a null text becomes an empty slot, so a caller
+                    // never has to defend against a null element.
+                    List<string> pages = new List<string>();
+                    foreach (Page page in document.GetPages())
+                    {
+                        pages.Add(page.Text ?? string.Empty);
+                    }
+
+                    return new ExtractTextResult(
+                        pages,
+                        string.Join(ExtractTextMessages.PageSeparator, pages));
+                }
+            }
+            catch (PdfDocumentEncryptedException encryptedException)
+            {
+                // The parser's own "this document is encrypted / password-protected" signal.
+                throw new SolneTorException(
+                    SolneTorErrorCodes.ExtractionFailed,
+                    ExtractTextMessages.PdfReadFailed, encryptedException);
+            }
+        }
+    }
+}
+namespace SolneTor.Core.Envelope
+{
+    /// <summary>
+    /// An engine error that carries the mandatory project error taxonomy.
+    /// Use <see cref="SolneTorErrorCodes"/> for the code constants.
+    /// </summary>
+    public sealed class SolneTorException : Exception
+    {
+        /// <summary>Taxonomy code, e.g. <see cref="SolneTorErrorCodes.TemplateTokenUnresolved"/>.</summary>
+        public string Code { get; }
+
+        public SolneTorException(string code, string message) : base(message)
+        {
+            Code = code ?? throw new ArgumentNullException(nameof(code));
+        }
+
+        public SolneTorException(string code, string message, Exception innerException)
+            : base(message, innerException)
+        {
+            Code = code ?? throw new ArgumentNullException(nameof(code));
+        }
+    }
+}
+namespace SolneTor.Core.EmailMarkup
+{
+    /// <summary>
+    /// Renders an <c>.eml</c> <see cref="FileInput"/> through the email parse
+    /// engine (<see cref="EmlParseOperation"/>) and produces a small self-contained HTML document.
+    /// </summary>
+    /// <remarks>
+    ///<para><b>Why <c>text/plain</c> is wrapped in <c>&lt;pre&gt;</c>.</b> A plain-text alternative has no markup to
+    ///render, and the only safe way to display it inside an HTML document is to encode every embedded
+    ///<c>&lt;</c> / <c>&amp;</c> and let the element preserve the whitespace. An HTML body is passed through
+    ///unchanged.</para>
+    /// </remarks>
+    public static class EmailToHtmlOperation
+    {
+        public static EmailToHtmlResult Execute(FileInput input)
+        {
+            EmlParseResult parsed = EmlParseOperation.Execute(input);
+
+            StringBuilder sb = new StringBuilder();
+
+            sb.Append(mf.pj.js());
+            sb.Append(mf.pj.jT());
+            AppendHeaderRow(sb, mf.pj.jt(), parsed.From);
+            AppendHeaderRow(sb, mf.pj.jU(), string.Join(mf.pj.cm(), parsed.To));
+            if (parsed.Cc.Count > 0)
+            {
+                AppendHeaderRow(sb, mf.pj.ju(), string.Join(mf.pj.cm(), parsed.Cc));
+            }
+            AppendHeaderRow(sb, mf.pj.jV(), parsed.Subject);
+            AppendHeaderRow(sb, mf.pj.jv(), parsed.Date == default ? string.Empty : parsed.Date.ToString(mf.pj.jW()));
+            sb.Append(mf.pj.jw());
+
+            if (!string.IsNullOrEmpty(parsed.BodyHtml))
+            {
+                sb.Append(parsed.BodyHtml);
+            }
+            else
+            {
+                sb.Append(mf.pj.jX());
+                sb.Append(WebUtility.HtmlEncode(parsed.BodyText));
+                sb.Append(mf.pj.jx());
+            }
+
+            sb.Append(mf.pj.jY());
+
+            return new EmailToHtmlResult(sb.ToString());
+        }
+
+        /// <summary>Appends one header row as a label/value <c>&lt;tr&gt;</c> with HTML-escaped cells.</summary>
+        private static void AppendHeaderRow(StringBuilder sb, string label, string value)
+        {
+            sb.Append(mf.pj.jy()); sb.Append(WebUtility.HtmlEncode(label)); sb.Append(mf.pj.jZ()); sb.Append(WebUtility.HtmlEncode(value)); sb.Append(mf.pj.jz());
+        }
+    }
+}

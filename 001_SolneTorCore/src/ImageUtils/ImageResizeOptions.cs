@@ -1,0 +1,6 @@
+namespace SolneTor.Core.ImageUtils;
+
+/// <summary>
+/// Either dimension may be null; Mode is any string, defaulting to "fit".
+/// </summary>
+public sealed record ImageResizeOptions(int? Width, int? Height, string Mode = "fit");
