@@ -17,7 +17,7 @@ internal static class ParameterHelpers
     /// </summary>
     public static string GetRequiredString(IPluginExecutionContext context, string parameterName)
         => GetOptionalString(context, parameterName)
-           ?? throw new SolneTorException(ErrorCodes.Unexpected, $"'{parameterName}' is a required input parameter.");
+           ?? throw new SolneTorException(ErrorCodes.InvalidInput, $"'{parameterName}' is a required input parameter.");
 
     /// <summary>
     /// Fetches the context's input parameter named <paramref name="parameterName"/>
@@ -63,7 +63,7 @@ internal static class ParameterHelpers
         }
         catch (FormatException ex)
         {
-            throw new SolneTorException(ErrorCodes.Unexpected, $"'{parameterName}' is not valid base64.", ex);
+            throw new SolneTorException(ErrorCodes.InvalidInput, $"'{parameterName}' is not valid base64.", ex);
         }
     }
 
@@ -77,7 +77,7 @@ internal static class ParameterHelpers
         // The null-coalescing throw cannot fire for a value from GetRequiredString, which is never
         // empty, but keeps the non-null contract explicit.
         var bytes = DecodeBase64(GetRequiredString(context, "fileContentBase64"), "fileContentBase64")
-            ?? throw new SolneTorException(ErrorCodes.Unexpected, "Parameter 'fileContentBase64' is empty.");
+            ?? throw new SolneTorException(ErrorCodes.InvalidInput, "Parameter 'fileContentBase64' is empty.");
         return new FileInput(fileName, bytes);
     }
 
@@ -99,13 +99,13 @@ internal static class ParameterHelpers
         }
         catch (JsonException ex)
         {
-            throw new SolneTorException(ErrorCodes.Unexpected, "Parameter 'files' is not valid JSON.", ex);
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Parameter 'files' is not valid JSON.", ex);
         }
 
         // An empty array is rejected just like null, so every caller gets at least one file.
         if (entries is null || entries.Count == 0)
         {
-            throw new SolneTorException(ErrorCodes.Unexpected, "Parameter 'files' must contain at least one entry.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Parameter 'files' must contain at least one entry.");
         }
 
         // The index is carried into each error message, so "files[2].name" points the operator at
@@ -114,13 +114,13 @@ internal static class ParameterHelpers
         {
             if (string.IsNullOrWhiteSpace(entry.Name))
             {
-                throw new SolneTorException(ErrorCodes.Unexpected, $"'files[{index}].name' is required.");
+                throw new SolneTorException(ErrorCodes.InvalidInput, $"'files[{index}].name' is required.");
             }
 
             // A null or empty content string yields null from DecodeBase64 and is turned into a
             // per-entry "is empty" error.
             var bytes = DecodeBase64(entry.Content, $"files[{index}].content")
-                ?? throw new SolneTorException(ErrorCodes.Unexpected, $"'files[{index}].content' is empty.");
+                ?? throw new SolneTorException(ErrorCodes.InvalidInput, $"'files[{index}].content' is empty.");
             return new FileInput(entry.Name, bytes);
         }).ToList();
     }
@@ -147,7 +147,7 @@ internal static class ParameterHelpers
             // here as not an object.
             if (parsed is null)
             {
-                throw new SolneTorException(ErrorCodes.Unexpected, "Parameter 'options' is not a valid JSON object.");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "Parameter 'options' is not a valid JSON object.");
             }
 
             // Runs only after a successful typed parse, so the JSON is known to be well formed
@@ -158,7 +158,7 @@ internal static class ParameterHelpers
         }
         catch (JsonException ex)
         {
-            throw new SolneTorException(ErrorCodes.Unexpected, "Parameter 'options' is not valid JSON for the target type.", ex);
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Parameter 'options' is not valid JSON for the target type.", ex);
         }
     }
 
@@ -221,7 +221,7 @@ internal static class ParameterHelpers
             validKeys.OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                      .Select(n => char.ToLowerInvariant(n[0]) + n.Substring(1)));
 
-        throw new SolneTorException(ErrorCodes.Unexpected,
+        throw new SolneTorException(ErrorCodes.InvalidInput,
             $"Parameter 'options' contains unknown key{(unknown.Count == 1 ? "" : "s")}: "
             + string.Join(", ", unknown.Select(u => $"'{u}'"))
             + $". Valid keys are: {validList}.");
@@ -243,7 +243,7 @@ internal static class ParameterHelpers
         }
         catch (JsonException ex)
         {
-            throw new SolneTorException(ErrorCodes.Unexpected, "Parameter 'dataJson' is not valid JSON.", ex);
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Parameter 'dataJson' is not valid JSON.", ex);
         }
     }
 

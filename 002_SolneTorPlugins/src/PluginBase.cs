@@ -75,7 +75,7 @@ public abstract class PluginBase : IPlugin
             // The original exception message is deliberately not included; callers only ever see
             // the fixed text and code.
             throw new InvalidPluginExecutionException(
-                BuildErrorEnvelope(ErrorCodes.Unexpected, "SolneTor plugin produced an unexpected failure."));
+                BuildErrorEnvelope(ErrorCodes.InternalError, "SolneTor plugin produced an unexpected failure."));
         }
     }
 
@@ -131,7 +131,7 @@ public abstract class PluginBase : IPlugin
     {
         UsageLogger.WriteRow(
             service: service,
-            operation: apiName,
+            apiName: apiName,
             durationMs: durationMs,
             inputBytes: inputBytes,
             outputBytes: outputBytes,

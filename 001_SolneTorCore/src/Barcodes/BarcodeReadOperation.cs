@@ -37,7 +37,9 @@ namespace SolneTor.Core.Barcodes
             using (image)
             {
                 var reader = new BarcodeReaderGeneric();
-                var result = reader.Decode(image);
+                var pixels = new byte[image.Width * image.Height * 4];
+                image.CopyPixelDataTo(pixels);
+                var result = reader.Decode(pixels, image.Width, image.Height, RGBLuminanceSource.BitmapFormat.RGBA32);
                 // A null result means no code was found.
                 if (result is null)
                 {

@@ -9,5 +9,6 @@ namespace SolneTor.Core.Conversion
         PdfA1B = 1,
         PdfA2B = 2,
         PdfA3B = 3,
+        PdfX1A = 4,
     }
 }

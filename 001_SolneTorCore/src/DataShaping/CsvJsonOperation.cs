@@ -73,14 +73,14 @@ namespace SolneTor.Core.DataShaping
             {
                 // Parse failures are rethrown as a TransformationError that wraps the original
                 // exception, so callers get one error type.
-                throw new SolneTorException(SolneTorErrorCode.TransformationError, "Input is not valid JSON: " + ex.Message, ex);
+                throw new SolneTorException(ErrorCodes.DataJsonInvalid, "Input is not valid JSON: " + ex.Message, ex);
             }
 
             using (document)
             {
                 var root = document.RootElement;
                 if (root.ValueKind != JsonValueKind.Array)
-                    throw new SolneTorException(SolneTorErrorCode.TransformationError, "Input JSON must be an array of row objects.");
+                    throw new SolneTorException(ErrorCodes.DataJsonInvalid, "Input JSON must be an array of row objects.");
 
                 // An empty array gives empty CSV with no header line.
                 if (root.GetArrayLength() == 0)
@@ -102,7 +102,7 @@ namespace SolneTor.Core.DataShaping
                         // This check runs during the header pass, so a mismatched row fails before
                         // any cells are built.
                         if (row.ValueKind != JsonValueKind.Object)
-                            throw new SolneTorException(SolneTorErrorCode.TransformationError, "All rows must be objects when the first row is an object.");
+                            throw new SolneTorException(ErrorCodes.DataJsonInvalid, "All rows must be objects when the first row is an object.");
                         foreach (var prop in row.EnumerateObject())
                         {
                             if (seen.Add(prop.Name))
@@ -129,7 +129,7 @@ namespace SolneTor.Core.DataShaping
                     foreach (var row in root.EnumerateArray())
                     {
                         if (row.ValueKind != JsonValueKind.Array)
-                            throw new SolneTorException(SolneTorErrorCode.TransformationError, "All rows must be arrays when the first row is an array.");
+                            throw new SolneTorException(ErrorCodes.DataJsonInvalid, "All rows must be arrays when the first row is an array.");
                         var cells = new List<string>();
                         foreach (var cell in row.EnumerateArray())
                             cells.Add(ScalarToString(cell));
@@ -138,7 +138,7 @@ namespace SolneTor.Core.DataShaping
                 }
                 else
                 {
-                    throw new SolneTorException(SolneTorErrorCode.TransformationError, "Input JSON must be an array of row objects or an array of row arrays.");
+                    throw new SolneTorException(ErrorCodes.DataJsonInvalid, "Input JSON must be an array of row objects or an array of row arrays.");
                 }
 
                 return new JsonToCsvResult(CsvCore.Write(rows, options.Delimiter, options.Quote));

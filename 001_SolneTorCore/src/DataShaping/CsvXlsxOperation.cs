@@ -50,7 +50,7 @@ namespace SolneTor.Core.DataShaping
         public static XlsxToCsvResult XlsxToCsv(FileInput input, CsvOptions csvOptions, CsvXlsxOptions xlsxOptions = null)
         {
             if (input == null)
-                throw new SolneTorException(DomainErrorCode.OperationFailed, "FileInput is required for XLSX extraction.");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "FileInput is required for XLSX extraction.");
             if (csvOptions == null)
                 csvOptions = new CsvOptions(',', '"', true);
             if (xlsxOptions == null)
@@ -69,7 +69,7 @@ namespace SolneTor.Core.DataShaping
                 }
                 else if (!workbook.Worksheets.TryGetWorksheet(sheetName, out worksheet))
                 {
-                    throw new SolneTorException(DomainErrorCode.MissingResource, "Worksheet \"" + sheetName + "\" does not exist in the workbook.");
+                    throw new SolneTorException(ErrorCodes.DataXlsxSheetNotFound, "Worksheet \"" + sheetName + "\" does not exist in the workbook.");
                 }
 
                 // RangeUsed is null for a sheet with no used cells, which yields an empty CSV

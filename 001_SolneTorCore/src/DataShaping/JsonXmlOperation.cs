@@ -25,7 +25,7 @@ namespace SolneTor.Core.DataShaping
             }
             catch (JsonException ex)
             {
-                throw new SolneTorException(DomainErrorCode.ParseFailed, "The JSON payload could not be parsed. " + ex.Message, ex);
+                throw new SolneTorException(ErrorCodes.DataJsonInvalid, "The JSON payload could not be parsed. " + ex.Message, ex);
             }
 
             using (document)
@@ -40,18 +40,18 @@ namespace SolneTor.Core.DataShaping
                 {
                     root = new XElement(rootName);
                     foreach (var item in document.RootElement.EnumerateArray())
-                        root.Add(BuildElement(arrayItemName, item));
+                        root.Add(BuildElement(arrayItemName, item, arrayItemName));
                 }
                 else
                 {
-                    root = BuildElement(rootName, document.RootElement);
+                    root = BuildElement(rootName, document.RootElement, arrayItemName);
                 }
 
                 var xmlDocument = new XDocument(
                     new XDeclaration("1.0", "utf-8", null),
                     root);
 
-                using (var writer = new StringWriter())
+                using (var writer = new Utf8StringWriter())
                 {
                     xmlDocument.Save(writer);
                     return new JsonToXmlResult(writer.ToString());
@@ -70,17 +70,17 @@ namespace SolneTor.Core.DataShaping
             }
             catch (XmlException ex)
             {
-                throw new SolneTorException(DomainErrorCode.ParseFailed, "The XML payload could not be parsed. " + ex.Message, ex);
+                throw new SolneTorException(ErrorCodes.DataXmlInvalid, "The XML payload could not be parsed. " + ex.Message, ex);
             }
 
             if (document.Root == null)
-                throw new SolneTorException(DomainErrorCode.ParseFailed, "The XML payload has no root element.");
+                throw new SolneTorException(ErrorCodes.DataXmlInvalid, "The XML payload has no root element.");
 
             var json = ElementToJson(document.Root);
             return new XmlToJsonResult(json.ToJsonString());
         }
 
-        private static XElement BuildElement(string name, JsonElement value)
+        private static XElement BuildElement(string name, JsonElement value, string arrayItemName)
         {
             switch (value.ValueKind)
             {
@@ -105,11 +105,11 @@ namespace SolneTor.Core.DataShaping
                                 // the property name, so {"a":[1,2]} becomes <a>1</a><a>2</a>; an
                                 // empty array produces no element at all.
                                 foreach (var item in property.Value.EnumerateArray())
-                                    element.Add(BuildElement(property.Name, item));
+                                    element.Add(BuildElement(property.Name, item, arrayItemName));
                             }
                             else
                             {
-                                element.Add(BuildElement(property.Name, property.Value));
+                                element.Add(BuildElement(property.Name, property.Value, arrayItemName));
                             }
                         }
 
@@ -119,12 +119,21 @@ namespace SolneTor.Core.DataShaping
                     {
                         var element = new XElement(name);
                         foreach (var item in value.EnumerateArray())
-                            element.Add(BuildElement("item", item));
+                            element.Add(BuildElement(arrayItemName, item, arrayItemName));
                         return element;
                     }
                 default:
                     return new XElement(name, ScalarToString(value));
             }
+        }
+
+        /// <summary>
+        /// A StringWriter reports UTF-16, which Save would write into the declaration; this one
+        /// keeps the declared utf-8.
+        /// </summary>
+        private sealed class Utf8StringWriter : StringWriter
+        {
+            public override System.Text.Encoding Encoding => new System.Text.UTF8Encoding(false);
         }
 
         private static string ScalarToString(JsonElement element)

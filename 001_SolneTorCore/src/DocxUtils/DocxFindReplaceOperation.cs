@@ -23,7 +23,7 @@ namespace SolneTor.Core.DocxUtils
             // An empty Find is rejected, which also keeps the literal scan below from looping on a
             // zero-length match.
             if (options == null || string.IsNullOrEmpty(options.Find))
-                throw new SolneTorException(ErrorCodes.InvalidParameter, ErrorMessages.FindRequired);
+                throw new SolneTorException(ErrorCodes.InvalidInput, ErrorMessages.FindRequired);
 
             Func<string, System.Collections.Generic.IReadOnlyList<DocxRunReplacer.MatchSpan>> finder;
             if (options.UseRegex)
@@ -42,7 +42,7 @@ namespace SolneTor.Core.DocxUtils
                     }
                     catch (RegexMatchTimeoutException ex)
                     {
-                        throw new SolneTorException(ErrorCodes.RegexTimeout,
+                        throw new SolneTorException(ErrorCodes.TextRegexTimeout,
                             string.Format(ErrorMessages.RegexTimedOutTemplate, options.TimeoutMs), ex);
                     }
                 };

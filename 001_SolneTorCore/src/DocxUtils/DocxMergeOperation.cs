@@ -31,11 +31,11 @@ namespace SolneTor.Core.DocxUtils
         {
             if (documents == null || documents.Count < 2)
             {
-                throw new SolneTorException(SolneTorError.InvalidArgument,
+                throw new SolneTorException(ErrorCodes.DocxMergeTooFewDocuments,
                     "merge requires at least 2 documents.");
             }
             // With no options given, a page break is added before each later document.
-            options ??= new DocxMergeOptions(pageBreakBetween: true);
+            options ??= new DocxMergeOptions(PageBreakBetween: true);
 
             using var ms = new MemoryStream();
 
@@ -124,7 +124,7 @@ namespace SolneTor.Core.DocxUtils
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorError.DocumentCorrupted,
+                    ErrorCodes.DocxInvalidDocument,
                     $"failed to open '{fileName}': {ex.Message}",
                     ex);
             }
@@ -134,7 +134,7 @@ namespace SolneTor.Core.DocxUtils
             if (doc.MainDocumentPart?.Document?.Body == null)
             {
                 throw new SolneTorException(
-                    SolneTorError.DocumentCorrupted,
+                    ErrorCodes.DocxInvalidDocument,
                     $"'{fileName}' has no body element.");
             }
             return doc;

@@ -16,8 +16,8 @@ namespace SolneTor.Core.DocxUtils
     {
         public static DocxRedactPatternResult Execute(FileInput input, DocxRedactPatternOptions options)
         {
-            if (input == null) throw new SolneTorException(SolneTorErrorCodes.InvalidArguments, Messages.DocxRedactPatternInputRequired);
-            if (options == null) throw new SolneTorException(SolneTorErrorCodes.InvalidArguments, Messages.DocxRedactPatternOptionsRequired);
+            if (input == null) throw new SolneTorException(ErrorCodes.InvalidInput, Messages.DocxRedactPatternInputRequired);
+            if (options == null) throw new SolneTorException(ErrorCodes.InvalidInput, Messages.DocxRedactPatternOptionsRequired);
 
             var regex = DocxRegexHelper.Build(options.Pattern, options.IgnoreCase, options.TimeoutMs);
             char redactChar = options.RedactChar;
@@ -37,7 +37,7 @@ namespace SolneTor.Core.DocxUtils
                 {
                     // A timeout stops the whole operation, so no partly redacted document is
                     // returned.
-                    throw new SolneTorException(SolneTorErrorCodes.Timeout, string.Format(Messages.DocxRegexTimeout, options.TimeoutMs), rex);
+                    throw new SolneTorException(ErrorCodes.TextRegexTimeout, string.Format(Messages.DocxRegexTimeout, options.TimeoutMs), rex);
                 }
             };
 

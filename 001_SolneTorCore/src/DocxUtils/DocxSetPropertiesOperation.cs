@@ -11,8 +11,8 @@ namespace SolneTor.Core.DocxUtils
     {
         public static DocxSetPropertiesResult Execute(FileInput input, DocxSetPropertiesOptions options)
         {
-            if (input == null) throw new SolneTorException(SolneTorErrorCodes.InvalidArguments, Messages.DocxSetPropertiesInputRequired);
-            if (options == null) throw new SolneTorException(SolneTorErrorCodes.InvalidArguments, Messages.DocxSetPropertiesOptionsRequired);
+            if (input == null) throw new SolneTorException(ErrorCodes.InvalidInput, Messages.DocxSetPropertiesInputRequired);
+            if (options == null) throw new SolneTorException(ErrorCodes.InvalidInput, Messages.DocxSetPropertiesOptionsRequired);
 
             using (var stream = new MemoryStream())
             {

@@ -23,13 +23,13 @@ namespace SolneTor.Core.DocxUtils
         {
             if (input is null)
             {
-                throw new SolneTorException(ErrorCode.InvalidInput, "Input file is null.");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "Input file is null.");
             }
 
             if (options is null || string.IsNullOrEmpty(options.Text))
             {
                 throw new SolneTorException(
-                    ErrorCode.DocxWatermarkTextEmpty,
+                    ErrorCodes.DocxWatermarkInvalidOptions,
                     "Watermark text must not be empty.");
             }
 
@@ -43,9 +43,9 @@ namespace SolneTor.Core.DocxUtils
             using (var doc = WordprocessingDocument.Open(stream, isEditable: true))
             {
                 MainDocumentPart mainPart = doc.MainDocumentPart
-                    ?? throw new SolneTorException(ErrorCode.DocxReadFailed, "Missing MainDocumentPart.");
+                    ?? throw new SolneTorException(ErrorCodes.DocxInvalidDocument, "Missing MainDocumentPart.");
                 Body? body = mainPart.Document?.Body
-                    ?? throw new SolneTorException(ErrorCode.DocxReadFailed, "Missing document body.");
+                    ?? throw new SolneTorException(ErrorCodes.DocxInvalidDocument, "Missing document body.");
 
                 List<HeaderPart> targetHeaders = FindDefaultHeaderParts(mainPart, body);
                 if (targetHeaders.Count > 0)
@@ -164,7 +164,7 @@ namespace SolneTor.Core.DocxUtils
             var shapeType = new Shapetype
             {
                 Id = "_x0000_t172",
-                CoordinateSize = "1600,21600",
+                CoordinateSize = "21600,21600",
                 OptionalNumber = 136,
                 Adjustment = "10800",
                 EdgePath = "m@7,0l@8,0m@5,21600l@6,21600e"

@@ -19,7 +19,7 @@ public static class EmlParseOperation
         // Null or empty bytes are rejected before MimeKit sees them.
         if (input == null || input.Content == null || input.Content.Length == 0)
         {
-            throw new SolneTorException(ErrorCodes.E_INVALID_JSON, "EML bytes are required.");
+            throw new SolneTorException(ErrorCodes.EmailInvalidEml, "EML bytes are required.");
         }
 
         MimeMessage message;
@@ -32,7 +32,7 @@ public static class EmlParseOperation
         {
             // Any MimeKit load failure is rethrown as one library error, keeping the original as
             // inner exception.
-            throw new SolneTorException(ErrorCodes.E_DECRYPT_FAIL, "MIME parsing failed: " + ex.Message, ex);
+            throw new SolneTorException(ErrorCodes.EmailInvalidEml, "MIME parsing failed: " + ex.Message, ex);
         }
 
         // Disposing the message releases its part streams, so attachment bytes are copied out

@@ -47,7 +47,7 @@ public static class HtmlSanitizeOperation
     {
         if (html == null)
         {
-            throw new SolneTorException(ErrorCodes.E_INVALID_JSON, "HTML is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "HTML is required.");
         }
 
         // Defaults allow links but not data: image sources.

@@ -33,10 +33,12 @@ namespace SolneTor.Core.Envelope
         public const string NoAcroForm = "NO_ACROFORM";
         public const string InvalidPageRange = "INVALID_PAGE_RANGE";
         public const string WrongPassword = "WRONG_PASSWORD";
+        public const string EncryptedPdfUnsupported = "ENCRYPTED_PDF_UNSUPPORTED";
         /// <summary>
         /// Reported when a conversion is requested but nothing is configured to perform it.
         /// </summary>
         public const string ConversionNotConfigured = "CONVERSION_NOT_CONFIGURED";
+        public const string ConversionError = "CONVERSION_ERROR";
         public const string UnsupportedFeature = "UNSUPPORTED_FEATURE";
         public const string HtmlToDocxConversionFailed = "HTML_TO_DOCX_CONVERSION_FAILED";
         public const string XlsxRowsRangeMissing = "XLSX_ROWS_RANGE_MISSING";
@@ -57,6 +59,7 @@ namespace SolneTor.Core.Envelope
         public const string TemplateNotFound = "TEMPLATE_NOT_FOUND";
         public const string TemplateInactive = "TEMPLATE_INACTIVE";
         public const string RowNotFound = "ROW_NOT_FOUND";
+        public const string MetadataUnavailable = "METADATA_UNAVAILABLE";
         /// <summary>
         /// The FetchXML code drops the underscore between FETCH and XML, unlike its constant name;
         /// match the string as written.
@@ -66,6 +69,7 @@ namespace SolneTor.Core.Envelope
         public const string TemplateBatchTooLarge = "TEMPLATE_BATCH_TOO_LARGE";
         public const string TemplateBatchAborted = "TEMPLATE_BATCH_ABORTED";
         public const string AnnotationCreateFailed = "ANNOTATION_CREATE_FAILED";
+        public const string FileDownloadFailed = "FILE_DOWNLOAD_FAILED";
         public const string TextRegexInvalidPattern = "TEXT_REGEX_INVALID_PATTERN";
         /// <summary>
         /// A regex timeout has its own code, separate from an invalid pattern.

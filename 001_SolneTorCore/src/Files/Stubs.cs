@@ -27,7 +27,7 @@ namespace SolneTor.Core.Files
 
         /// <summary>
         /// Requires <paramref name="content"/> to be a PDF: its bytes must begin with the <c>%PDF-</c>
-        /// signature. Throws <see cref="SolneTorException"/> (transaction code <c>FILE_WRONG_FORMAT</c>)
+        /// signature. Throws <see cref="SolneTorException"/> (transaction code <c>UNSUPPORTED_FILE_TYPE</c>)
         /// naming the supplied <paramref name="fileName"/> and the actual format otherwise. An empty or
         /// null buffer reports as "empty (no bytes)" rather than blaming an unreadable format.
         /// </summary>
@@ -39,7 +39,7 @@ namespace SolneTor.Core.Files
             }
 
             throw new SolneTorException(
-                SolneTorErrorCodes.FileWrongFormat,
+                ErrorCodes.UnsupportedFileType,
                 Describe(fileName) + " must be a PDF, but its contents are " + Identify(content));
         }
 
@@ -47,7 +47,7 @@ namespace SolneTor.Core.Files
         /// Requires <paramref name="content"/> to be an OOXML package: a ZIP archive (<c>PK\x03\x04</c>, or
         /// the empty-archive <c>PK\x05\x06</c>). <paramref name="expected"/> is the human-readable
         /// extension + purpose (e.g. "<c>.xlsx</c> workbook") quoted into the message. Throws
-        /// <see cref="SolneTorException"/> (<c>FILE_WRONG_FORMAT</c>) naming the supplied file otherwise.
+        /// <see cref="SolneTorException"/> (<c>UNSUPPORTED_FILE_TYPE</c>) naming the supplied file otherwise.
         /// </summary>
         public static void RequireOoxml(byte[] content, string fileName, string expected)
         {
@@ -63,7 +63,7 @@ namespace SolneTor.Core.Files
                 : string.Empty;
 
             throw new SolneTorException(
-                SolneTorErrorCodes.FileWrongFormat,
+                ErrorCodes.UnsupportedFileType,
                 Describe(fileName) + " must be an OOXML " + expected + " (a zip-based " + expected + " package), but its contents are " + Identify(content) + legacyHint);
         }
 
@@ -137,7 +137,7 @@ namespace SolneTor.Core.Extract
             if (pdfContent == null || pdfContent.Length == 0)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.ValidationFailed,
+                    ErrorCodes.InvalidInput,
                     ExtractTextMessages.PdfRequired);
             }
 
@@ -171,7 +171,7 @@ namespace SolneTor.Core.Extract
             {
                 // The parser's own "this document is encrypted / password-protected" signal.
                 throw new SolneTorException(
-                    SolneTorErrorCodes.ExtractionFailed,
+                    ErrorCodes.WrongPassword,
                     ExtractTextMessages.PdfReadFailed, encryptedException);
             }
         }
@@ -181,11 +181,11 @@ namespace SolneTor.Core.Envelope
 {
     /// <summary>
     /// An engine error that carries the mandatory project error taxonomy.
-    /// Use <see cref="SolneTorErrorCodes"/> for the code constants.
+    /// Use <see cref="ErrorCodes"/> for the code constants.
     /// </summary>
     public sealed class SolneTorException : Exception
     {
-        /// <summary>Taxonomy code, e.g. <see cref="SolneTorErrorCodes.TemplateTokenUnresolved"/>.</summary>
+        /// <summary>Taxonomy code, e.g. <see cref="ErrorCodes.TemplateFieldMissing"/>.</summary>
         public string Code { get; }
 
         public SolneTorException(string code, string message) : base(message)

@@ -44,7 +44,7 @@ namespace SolneTor.Core.GenerateAndAttach
             JsonElement? resolved;
             try
             {
-                resolved = PathExpression.Resolve(dataContext, rawPath, tolerant: true);
+                resolved = PathExpression.Resolve(dataContext, rawPath, onMissingBlank: true);
             }
             catch (SolneTorException)
             {

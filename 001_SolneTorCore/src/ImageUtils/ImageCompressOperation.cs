@@ -14,7 +14,7 @@ namespace SolneTor.Core.ImageUtils
         {
             if (input == null)
             {
-                throw new SolneTorException(error_codes.INVALID_INPUT, "input is required");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "input is required");
             }
 
             // Without options, quality is 75 and no size limit applies.

@@ -16,12 +16,12 @@ namespace SolneTor.Core.ImageUtils
         {
             if (input == null)
             {
-                throw new SolneTorException(error_codes.INVALID_INPUT, "input is required");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "input is required");
             }
 
             if (options == null || string.IsNullOrEmpty(options.Format))
             {
-                throw new SolneTorException(error_codes.INVALID_INPUT, "options.Format is required");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "options.Format is required");
             }
 
             SixLabors.ImageSharp.Formats.IImageFormat sourceFormat;

@@ -30,13 +30,13 @@ namespace SolneTor.Core.ImageUtils
                 switch (normalizedMode)
                 {
                     case "pad":
-                        resizeMode = ResizeMode.Max;
+                        resizeMode = ResizeMode.Pad;
                         break;
                     case "max":
-                        resizeMode = ResizeMode.Stretch;
+                        resizeMode = ResizeMode.Max;
                         break;
                     case "stretch":
-                        resizeMode = ResizeMode.Crop;
+                        resizeMode = ResizeMode.Stretch;
                         break;
                     default:
                         throw new SolneTorException(InvalidInputCode, SolneTor.Core.MessageB64.S("577l5pWI5Lit55qE5Zu+54mH57yp5pS+5Y+C5pWwIA==") + options.Mode + SolneTor.Core.MessageB64.S("44CCaS5p2pIHBhZCAvbWF4IC9zdHJldGNoIA=="));

@@ -15,7 +15,7 @@ namespace SolneTor.Core.ImageUtils
         {
             if (input is null)
             {
-                throw new SolneTorException(ErrorCodes.BadRequest, "IMAGE_ROTATEFLIP_REQUIRES_INPUT");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "IMAGE_ROTATEFLIP_REQUIRES_INPUT");
             }
 
             if (options is null)
@@ -31,7 +31,7 @@ namespace SolneTor.Core.ImageUtils
                 90 => RotateMode.Rotate90,
                 180 => RotateMode.Rotate180,
                 270 => RotateMode.Rotate270,
-                _ => throw new SolneTorException(ErrorCodes.BadRequest, $"IMAGE_ROTATEFLIP_ROTATE_INVALID::{options.RotateDegrees}")
+                _ => throw new SolneTorException(ErrorCodes.InvalidInput, $"IMAGE_ROTATEFLIP_ROTATE_INVALID::{options.RotateDegrees}")
             };
 
             using var image = ImageDecodeHelper.Load(input.Content, out var format);

@@ -15,12 +15,12 @@ namespace SolneTor.Core.ImageUtils
         {
             if (baseImage is null)
             {
-                throw new SolneTorException(ErrorCodes.BadRequest, "IMAGE_WATERMARK_REQUIRES_BASE");
+                throw new SolneTorException(ErrorCodes.ImageInvalidWatermark, "IMAGE_WATERMARK_REQUIRES_BASE");
             }
 
             if (overlayImage is null)
             {
-                throw new SolneTorException(ErrorCodes.BadRequest, "IMAGE_WATERMARK_REQUIRES_OVERLAY");
+                throw new SolneTorException(ErrorCodes.ImageInvalidWatermark, "IMAGE_WATERMARK_REQUIRES_OVERLAY");
             }
 
             if (options is null)
@@ -33,7 +33,7 @@ namespace SolneTor.Core.ImageUtils
             // through.
             if (options.Opacity < 0F || options.Opacity > 1F)
             {
-                throw new SolneTorException(ErrorCodes.BadRequest, $"IMAGE_WATERMARK_OPACITY_INVALID::{options.Opacity}");
+                throw new SolneTorException(ErrorCodes.ImageInvalidWatermark, $"IMAGE_WATERMARK_OPACITY_INVALID::{options.Opacity}");
             }
 
             using var baseImage2 = ImageDecodeHelper.Load(baseImage.Content, out var format);
@@ -47,7 +47,7 @@ namespace SolneTor.Core.ImageUtils
             }
             catch (Exception ex)
             {
-                throw new SolneTorException(ErrorCodes.Corrupted, $"IMAGE_WATERMARK_OVERLAY_DECODE_ERROR::{ex.Message}", ex);
+                throw new SolneTorException(ErrorCodes.ImageDecodeFailed, $"IMAGE_WATERMARK_OVERLAY_DECODE_ERROR::{ex.Message}", ex);
             }
 
             using (overlay)
@@ -86,7 +86,7 @@ namespace SolneTor.Core.ImageUtils
                 "bottomleft" => new Point(margin, baseHeight - overlayHeight - margin),
                 "bottomright" => new Point(baseWidth - overlayWidth - margin, baseHeight - overlayHeight - margin),
                 "center" => new Point((baseWidth - overlayWidth) / 2, (baseHeight - overlayHeight) / 2),
-                _ => throw new SolneTorException(ErrorCodes.BadRequest, "IMAGE_WATERMARK_POSITION_INVALID::" + position + "!")
+                _ => throw new SolneTorException(ErrorCodes.ImageInvalidWatermark, "IMAGE_WATERMARK_POSITION_INVALID::" + position + "!")
             };
         }
     }

@@ -7,5 +7,6 @@ namespace SolneTor.Core.Licensing
     {
         Standard = 0,
         Pro = 1,
+        TrialPreview = 2,
     }
 }

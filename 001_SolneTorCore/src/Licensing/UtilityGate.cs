@@ -10,7 +10,7 @@ public static class UtilityGate
         var validated = LicenseValidator.Validate(licenseKey, context, publicKeyOverride);
         if (!IsAllowed(validated))
         {
-            throw new Envelope.SolneTorException("Upgrade required", "license");
+            throw new Envelope.SolneTorException(Envelope.ErrorCodes.UtilityLicenseRequired, "Upgrade required");
         }
     }
 

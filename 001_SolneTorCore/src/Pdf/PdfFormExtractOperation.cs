@@ -11,7 +11,7 @@ namespace SolneTor.Core.Pdf
         {
             if (input is null)
             {
-                throw new SolneTorException(SolneTorErrorCodes.CoreInternalError, "A file input is required.");
+                throw new SolneTorException(ErrorCodes.InternalError, "A file input is required.");
             }
 
             var document = PdfOpenHelper.OpenForImport(input.Content);

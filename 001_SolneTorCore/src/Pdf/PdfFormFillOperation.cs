@@ -17,14 +17,14 @@ public static class PdfFormFillOperation
     public static PdfFormFillResult Execute(FileInput input, PdfFormFillOptions options)
     {
         if (input == null)
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.General.MissingInput);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.General.MissingInput);
 
         IReadOnlyDictionary<string, string> textFields = options?.TextFields ?? new Dictionary<string, string>();
         IReadOnlyDictionary<string, bool> cbFields = options?.CheckboxFields ?? new Dictionary<string, bool>();
         // Null options and empty dictionaries are treated alike, so a call that would change
         // nothing is rejected.
         if (textFields.Count == 0 && cbFields.Count == 0)
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.FormFill.NoFieldsSpecified);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.FormFill.NoFieldsSpecified);
 
         var document = PdfOpenHelper.OpenForModify(input.Content, null);
         PdfAcroForm acroForm = PdfFormHelper.GetSupportedAcroFormOrThrow(document);
@@ -37,7 +37,7 @@ public static class PdfFormFillOperation
             // wrong kind of field.
             var tf = FindField(acroForm, kvp.Key) as PdfTextField;
             if (tf == null)
-                throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.FormFill.FieldPrefix + kvp.Key + Strings.FormFill.NotTextField);
+                throw new SolneTorException(ErrorCodes.InvalidInput, Strings.FormFill.FieldPrefix + kvp.Key + Strings.FormFill.NotTextField);
             tf.Text = kvp.Value;
         }
 
@@ -45,12 +45,12 @@ public static class PdfFormFillOperation
         {
             var cb = FindField(acroForm, kvp.Key) as PdfCheckBoxField;
             if (cb == null)
-                throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.FormFill.FieldPrefix + kvp.Key + Strings.FormFill.NotCheckboxField);
+                throw new SolneTorException(ErrorCodes.InvalidInput, Strings.FormFill.FieldPrefix + kvp.Key + Strings.FormFill.NotCheckboxField);
             cb.Checked = kvp.Value;
         }
 
         // Required for form field values to render in viewers
-        acroForm.Elements.SetBoolean(Strings.FormFill.NeedAppearances, true);
+        acroForm.Elements.SetBoolean(PdfAcroForm.Keys.NeedAppearances, true);
 
         using var ms = new MemoryStream();
         document.Save(ms, false);
@@ -62,7 +62,7 @@ public static class PdfFormFillOperation
         // The name check runs first so a missing field gets its own "was not found" message
         // instead of the indexer's result.
         if (!System.Linq.Enumerable.Contains(acroForm.Fields.Names, name))
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.FormFill.FieldPrefix + name + Strings.FormFill.WasNotFound);
-        return acroForm.Fields[name] ?? throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.FormFill.FieldPrefix + name + Strings.FormFill.WasNotFound);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.FormFill.FieldPrefix + name + Strings.FormFill.WasNotFound);
+        return acroForm.Fields[name] ?? throw new SolneTorException(ErrorCodes.InvalidInput, Strings.FormFill.FieldPrefix + name + Strings.FormFill.WasNotFound);
     }
 }

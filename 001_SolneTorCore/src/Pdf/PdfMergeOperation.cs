@@ -14,7 +14,7 @@ public static class PdfMergeOperation
     public static PdfMergeResult Execute(IReadOnlyList<FileInput> files)
     {
         if (files == null || files.Count == 0)
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.General.PdfMergeRequiresInput);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.General.PdfMergeRequiresInput);
 
         var pdfSharpDest = new PdfSharp.Pdf.PdfDocument();
 

@@ -17,20 +17,20 @@ public static class PdfMetadataOperation
     public static PdfMetadataGetResult Get(FileInput input)
     {
         if (input == null)
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.PdfMetadata.GetRequiresInput);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.PdfMetadata.GetRequiresInput);
 
         var doc = PdfOpenHelper.OpenForImport(input.Content, null);
         PdfDocumentInformation info = doc.Info;
 
         return new PdfMetadataGetResult(
-            title:            info.Title    ?? string.Empty,
-            author:           info.Author   ?? string.Empty,
-            subject:          info.Subject  ?? string.Empty,
-            keywords:         info.Keywords ?? string.Empty,
-            producer:         info.Creator  ?? string.Empty,
-            creationDate:     info.CreationDate,
-            modificationDate: info.ModificationDate,
-            pageCount:        doc.PageCount
+            Title:            info.Title    ?? string.Empty,
+            Author:           info.Author   ?? string.Empty,
+            Subject:          info.Subject  ?? string.Empty,
+            Keywords:         info.Keywords ?? string.Empty,
+            Creator:          info.Creator  ?? string.Empty,
+            CreationDate:     info.CreationDate,
+            ModificationDate: info.ModificationDate,
+            PageCount:        doc.PageCount
         );
     }
 
@@ -41,9 +41,9 @@ public static class PdfMetadataOperation
     public static PdfMetadataSetResult Set(FileInput input, PdfMetadataSetOptions options)
     {
         if (input == null)
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.PdfMetadata.SetRequiresInput);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.PdfMetadata.SetRequiresInput);
         if (options == null)
-            throw new SolneTorException(ErrorCodes.InvalidArgument, Strings.PdfSecurity.OptionsRequired);
+            throw new SolneTorException(ErrorCodes.InvalidInput, Strings.PdfSecurity.OptionsRequired);
 
         // Opened for import because its pages are copied into a new document rather than saved in
         // place.
@@ -59,6 +59,10 @@ public static class PdfMetadataOperation
         dest.Info.Author   = doc.Info.Author;
         dest.Info.Subject  = doc.Info.Subject;
         dest.Info.Keywords = doc.Info.Keywords;
+        dest.Info.Creator  = doc.Info.Creator;
+        // A source without a creation date keeps the new document's own rather than DateTime.MinValue.
+        if (doc.Info.Elements.ContainsKey("/CreationDate"))
+            dest.Info.CreationDate = doc.Info.CreationDate;
 
         if (options.Title    != null) dest.Info.Title    = options.Title;
         if (options.Author   != null) dest.Info.Author   = options.Author;

@@ -22,14 +22,14 @@ public static class PdfPagesOperation
     {
         if (input is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An input PDF is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An input PDF is required.");
         }
 
         // Negative multiples such as -90 pass this check and are folded into 0..359 by
         // NormalizeRotation.
         if (degrees % 90 != 0)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "Rotation must be a multiple of 90 degrees.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Rotation must be a multiple of 90 degrees.");
         }
 
         var source = PdfOpenHelper.OpenForImport(input.Content);
@@ -61,7 +61,7 @@ public static class PdfPagesOperation
     {
         if (input is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An input PDF is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An input PDF is required.");
         }
 
         var source = PdfOpenHelper.OpenForImport(input.Content);
@@ -71,7 +71,7 @@ public static class PdfPagesOperation
         // selected.
         if (remove.Count == pageCount)
         {
-            throw new SolneTorException(SolneTorErrorCode.Conversion, "Deleting every page would leave an empty PDF.");
+            throw new SolneTorException(ErrorCodes.ConversionError, "Deleting every page would leave an empty PDF.");
         }
 
         var output = new PdfDocument();
@@ -93,7 +93,7 @@ public static class PdfPagesOperation
     {
         if (input is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An input PDF is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An input PDF is required.");
         }
 
         var source = PdfOpenHelper.OpenForImport(input.Content);
@@ -112,7 +112,7 @@ public static class PdfPagesOperation
     {
         if (input is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An input PDF is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An input PDF is required.");
         }
 
         var source = PdfOpenHelper.OpenForImport(input.Content);

@@ -17,14 +17,14 @@ public static class PdfSecureOperation
     {
         if (input is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An input PDF is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An input PDF is required.");
         }
 
         // An empty owner password is rejected here; an empty user password just leaves the user
         // password unset.
         if (options is null || string.IsNullOrEmpty(options.OwnerPassword))
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An owner password is required to secure a PDF.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An owner password is required to secure a PDF.");
         }
 
         // Load the input and clone its pages into a fresh writable document.

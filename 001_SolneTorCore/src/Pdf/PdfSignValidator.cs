@@ -18,12 +18,12 @@ public static class PdfSignValidator
     {
         if (options is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "Sign options are required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Sign options are required.");
         }
 
         if (certificate is null || certificate.Length == 0)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "A signing certificate is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "A signing certificate is required.");
         }
     }
 

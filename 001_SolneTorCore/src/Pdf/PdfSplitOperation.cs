@@ -17,19 +17,19 @@ public static class PdfSplitOperation
     {
         if (input is null)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "An input PDF is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "An input PDF is required.");
         }
 
         // Exactly one of Ranges or EveryN must be given; a whitespace-only Ranges counts as
         // absent.
         if (options is null || (string.IsNullOrWhiteSpace(options.Ranges) && !options.EveryN.HasValue))
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "Either a page range series or a page chunk size (N) is required.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Either a page range series or a page chunk size (N) is required.");
         }
 
         if (!string.IsNullOrWhiteSpace(options.Ranges) && options.EveryN.HasValue)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "Provide a page range series or a page chunk size, not both.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "Provide a page range series or a page chunk size, not both.");
         }
 
         var source = PdfOpenHelper.OpenForImport(input.Content);
@@ -62,7 +62,7 @@ public static class PdfSplitOperation
             // have been copied.
             using var stream = new MemoryStream();
             output.Save(stream, closeStream: false);
-            outputs.Add(new FileOutput($"{baseName}-{index}.pdf", stream.ToArray(), SolneTorMediaType.Pdf));
+            outputs.Add(new FileOutput($"{baseName}-{index}.pdf", stream.ToArray(), SolneTorFormats.PdfMediaType));
             index++;
         }
 
@@ -82,7 +82,7 @@ public static class PdfSplitOperation
             {
                 // An empty token such as in "1-3,,5" is reported as a conversion error here, while
                 // Parse reports the same case as a validation error.
-                throw new SolneTorException(SolneTorErrorCode.Conversion, $"Invalid page range '{ranges}'.");
+                throw new SolneTorException(ErrorCodes.ConversionError, $"Invalid page range '{ranges}'.");
             }
 
             groups.Add(PageRangeParser.Parse(token, pageCount));
@@ -96,13 +96,13 @@ public static class PdfSplitOperation
     {
         if (everyN < 1)
         {
-            throw new SolneTorException(SolneTorErrorCode.Validation, "The page chunk size (N) must be at least 1.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "The page chunk size (N) must be at least 1.");
         }
 
         var groups = new List<IReadOnlyList<int>>();
         // With 10 pages and N=4 this gives groups 1-4, 5-8 and 9-10; an N larger than the page
         // count gives a single group.
-        for (var start = 1; start <= pageCount; start += everyN)
+        for (var start = 1; start <= pageCount; start += Math.Min(everyN, pageCount))
         {
             var end = Math.Min(start + everyN - 1, pageCount);
             var group = new List<int>(end - start + 1);

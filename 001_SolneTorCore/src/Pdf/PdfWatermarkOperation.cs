@@ -12,9 +12,9 @@ namespace SolneTor.Core.Pdf
     /// <summary>
     /// Sprint 7 <c>pdf.watermark</c> (P-MARK, text or image): draws one repeated watermark —
     /// either a text string (with <c>{page}</c>/<c>{pageCount}</c>/<c>{date}</c> tokens expanded
-    /// per page) or a pre-scaled, opacity-applied image — onto every page of the PDF. Every
-    /// existing page is imported unchanged and the watermark is drawn on top of its original
-    /// content. Text opacity is carried by the brush colour's alpha; image opacity is applied
+    /// per page) or a pre-scaled, opacity-applied image — onto every page of the PDF. The document
+    /// is stamped in place, keeping its information and form, and the watermark is drawn on top of
+    /// each page's original content. Text opacity is carried by the brush colour's alpha; image opacity is applied
     /// to the pixels before the image is handed to <c>XImage</c>.
     /// </summary>
     public static class PdfWatermarkOperation
@@ -41,21 +41,27 @@ namespace SolneTor.Core.Pdf
             }
 
             // Runs before any XFont is built, since the text path creates fonts by
-            // SolneTorFontResolver.FontFamilyName.
+            // SolneTorFontResolver.FamilyName.
             SolneTorFontResolver.EnsureRegistered();
 
-            // Opened without a password, so an encrypted PDF fails here and has to be unlocked
-            // first.
-            var source = PdfOpenHelper.OpenForImport(input.Content, password: null);
-            int pageCount = source.PageCount;
-
-            // Copy the imported pages into a fresh document; stamping mutates this clone's
-            // pages only.
-            var clone = new PdfDocument();
-            for (int i = 0; i < pageCount; i++)
+            // Stamped in place, so /Info and /AcroForm survive. Opened without a password: an
+            // encrypted PDF, which PdfSharp will not modify that way, is rebuilt from its imported
+            // pages instead, and one with a user password fails here and has to be unlocked first.
+            PdfDocument clone;
+            try
             {
-                clone.AddPage(source.Pages[i]);
+                clone = PdfOpenHelper.OpenForModify(input.Content, password: null);
             }
+            catch (SolneTorException ex) when (ex.Code == ErrorCodes.EncryptedPdfUnsupported)
+            {
+                var source = PdfOpenHelper.OpenForImport(input.Content, password: null);
+                clone = new PdfDocument();
+                foreach (PdfPage page in source.Pages)
+                {
+                    clone.AddPage(page);
+                }
+            }
+            int pageCount = clone.PageCount;
 
             // Decoded and re-encoded once for the whole document, not once per page.
             byte[]? preparedImage = hasImage
@@ -89,7 +95,7 @@ namespace SolneTor.Core.Pdf
             XGraphics gfx, PdfPage page, PdfWatermarkOptions options, int pageNumber, int pageCount)
         {
             string text = ExpandTokens(options.Text!, pageNumber, pageCount, options.Now);
-            var font = new XFont(SolneTorFontResolver.FontFamilyName, options.FontSize);
+            var font = new XFont(SolneTorFontResolver.FamilyName, options.FontSize);
             // Opacity is folded into the brush alpha; opacity 0.5 gives alpha round(127.5) = 128.
             var brush = new XSolidBrush(ColorFromHex(options.ColorHex, options.Opacity));
 

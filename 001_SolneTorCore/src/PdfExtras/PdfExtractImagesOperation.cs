@@ -58,17 +58,17 @@ namespace SolneTor.Core.PdfExtras
                             // For example, the second image on page 3 becomes
                             // "page-3-image-2.png".
                             outputs.Add(new FileOutput(
-                                fileName: $"page-{page.Number}-image-{imageIndex}.png",
-                                content: pngBytes!,
-                                contentType: "image/png"));
+                                FileName: $"page-{page.Number}-image-{imageIndex}.png",
+                                Content: pngBytes!,
+                                ContentType: "image/png"));
                         }
                         else if (img.TryGetBytesAsMemory(out var rawBytes))
                         {
                             // The raw bytes are copied into a new array for the output.
                             outputs.Add(new FileOutput(
-                                fileName: $"page-{page.Number}-image-{imageIndex}.bin",
-                                content: rawBytes.ToArray(),
-                                contentType: "application/octet-stream"));
+                                FileName: $"page-{page.Number}-image-{imageIndex}.bin",
+                                Content: rawBytes.ToArray(),
+                                ContentType: "application/octet-stream"));
                         }
                     }
                 }

@@ -28,9 +28,9 @@ namespace SolneTor.Core.Pptx
             TemplatePptxOptions? options = null)
         {
             if (input == null)
-                throw new SolneTorException(SolneTorResult.FileRequired, "input (template file) is required");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "input (template file) is required");
             if (data.ValueKind != JsonValueKind.Object)
-                throw new SolneTorException(SolneTorResult.FileRequired, "data must be a JSON object");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "data must be a JSON object");
 
             // Checks the bytes are an OOXML pptx before any parsing.
             FileSignature.RequireOoxml(input.Content, input.FileName, SolneTorOoxmlTypes.PptxTemplateType);
@@ -39,8 +39,8 @@ namespace SolneTor.Core.Pptx
 
             // Reuse TemplateContext so locale and missing-value handling match template_docx semantics.
             var context = new TemplateContext(new TemplateDocxOptions(
-                culture: options.Culture,
-                onMissing: options.OnMissing), null);
+                Culture: options.Culture,
+                OnMissing: options.OnMissing), null);
 
             // Copied so the caller's template bytes stay untouched while the package is edited in
             // place.
@@ -53,9 +53,9 @@ namespace SolneTor.Core.Pptx
             {
                 var presentationPart = doc.PresentationPart;
                 if (presentationPart == null)
-                    throw new SolneTorException(SolneTorResult.UnsupportedType, "Presentation missing");
+                    throw new SolneTorException(ErrorCodes.UnsupportedFileType, "Presentation missing");
                 if (!presentationPart.SlideParts.Any())
-                    throw new SolneTorException(SolneTorResult.TemplateInvalid, "Presentation has no slides");
+                    throw new SolneTorException(ErrorCodes.PptxNoSlides, "Presentation has no slides");
 
                 PptxDeckRepeater.ExpandAndRender(presentationPart, data, context);
             }
@@ -74,7 +74,7 @@ namespace SolneTor.Core.Pptx
                 // Repetition over an empty data array can remove every slide; an empty deck is
                 // rejected rather than returned.
                 if (slideCount == 0)
-                    throw new SolneTorException(SolneTorResult.TemplateInvalid, "template_pptx produced an empty deck");
+                    throw new SolneTorException(ErrorCodes.PptxNoSlides, "template_pptx produced an empty deck");
                 return new TemplatePptxResult(resultBytes, slideCount);
             }
         }

@@ -26,8 +26,8 @@ namespace SolneTor.Core.Provenance
         /// </summary>
         public static byte[] Stamp(byte[] content, string templateType, ProvenanceInfo info)
         {
-            if (content == null) throw new SolneTorException(SolneTorResult.FileRequired, nameof(content) + " must not be null");
-            if (info == null) throw new SolneTorException(SolneTorResult.FileRequired, nameof(info) + " must not be null");
+            if (content == null) throw new SolneTorException(ErrorCodes.InvalidInput, nameof(content) + " must not be null");
+            if (info == null) throw new SolneTorException(ErrorCodes.InvalidInput, nameof(info) + " must not be null");
 
             // Copied into an expandable stream because the package must grow when core or custom
             // property parts are added.
@@ -62,7 +62,7 @@ namespace SolneTor.Core.Provenance
                     break;
                 }
                 default:
-                    throw new SolneTorException(SolneTorResult.UnsupportedType, $"Unsupported template type: {templateType}");
+                    throw new SolneTorException(ErrorCodes.UnsupportedFileType, $"Unsupported template type: {templateType}");
             }
 
             // Runs after the using block has closed the package, so the bytes include every

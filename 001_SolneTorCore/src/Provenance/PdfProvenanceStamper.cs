@@ -14,14 +14,14 @@ namespace SolneTor.Core.Provenance
     {
         public static byte[] Stamp(byte[] pdfBytes, ProvenanceInfo info)
         {
-            if (pdfBytes == null) throw new SolneTorException(SolneTorResult.FileRequired, nameof(pdfBytes) + " must not be null");
-            if (info == null) throw new SolneTorException(SolneTorResult.FileRequired, nameof(info) + " must not be null");
+            if (pdfBytes == null) throw new SolneTorException(ErrorCodes.InvalidInput, nameof(pdfBytes) + " must not be null");
+            if (info == null) throw new SolneTorException(ErrorCodes.InvalidInput, nameof(info) + " must not be null");
 
             try
             {
-                // Owner password is null; an encrypted file surfaces as EncryptedUnsupported and
+                // Owner password is null; an encrypted file surfaces as EncryptedPdfUnsupported and
                 // takes the rebuild path.
-                var doc = PdfOpenHelper.OpenForModify(pdfBytes, owner: null);
+                var doc = PdfOpenHelper.OpenForModify(pdfBytes, password: null);
                 ApplyProvenanceKeys(doc.Info, info);
 
                 using var output = new MemoryStream();
@@ -29,7 +29,7 @@ namespace SolneTor.Core.Provenance
                 doc.Save(output, false);
                 return output.ToArray();
             }
-            catch (SolneTorException ex) when (ex.Code == SolneTorResult.EncryptedUnsupported)
+            catch (SolneTorException ex) when (ex.Code == ErrorCodes.EncryptedPdfUnsupported)
             {
                 // PdfSharp does not support Encrypt on save — rebuild via Import.
                 var staging = PdfOpenHelper.OpenForImport(pdfBytes);

@@ -11,6 +11,6 @@ public sealed record ProvenanceInfo(
     string TemplateName,
     string TemplateVersion,
     string GeneratedByUserId,
-    string GeneratedByUserName,
+    string? GeneratedByUserName,
     DateTime GeneratedUtc,
     string SolneTorVersion);

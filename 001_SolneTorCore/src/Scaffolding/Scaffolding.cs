@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using SolneTor.Core.Tokens;
 
 namespace SolneTor.Core.Scaffolding;
 

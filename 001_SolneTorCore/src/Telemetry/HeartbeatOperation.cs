@@ -41,7 +41,7 @@ public static class HeartbeatOperation
             Edition: edition ?? string.Empty,
             LicenseReason: licenseReason ?? string.Empty,
             IsLicensed: isLicensed,
-            SentAtUtc: nowUtc);
+            TimestampUtc: nowUtc);
     }
 
     /// <summary>True when <paramref name="lastSentUtcIso"/> parses to a timestamp within <see cref="Interval"/> (exclusive) of <paramref name="nowUtc"/> and not in the future.</summary>

@@ -80,7 +80,7 @@ public static class TemplateBatchOrchestrator
         {
             BatchOutputModes.MergedPdf => BuildPdf(named, templateName, stampMergedPdf),
             BatchOutputModes.Zip => BuildZip(named, templateName),
-            _ => throw new SolneTorException("VALIDATION_ERROR", "Unsupported batch output '" + requested + "'; valid values are: zip, mergedPdf."),
+            _ => throw new SolneTorException("VALIDATION_ERROR", "Unsupported batch output '" + requested + "'; valid values are: zip, pdf."),
         };
     }
 
@@ -93,7 +93,7 @@ public static class TemplateBatchOrchestrator
         // A ZIP has no page count, so it is null here.
         return new TemplateBatchResult(
             zip.Content,
-            ZipConstants.ZipContentType,
+            SolneTorFormats.ZipMediaType,
             TemplateBatchFileNaming.Sanitize(templateName) + ".zip",
             documents.Count,
             documents.Select(d => d.FileName).ToList(),
@@ -115,7 +115,7 @@ public static class TemplateBatchOrchestrator
         content ??= merge.Content;
         return new TemplateBatchResult(
             content,
-            SolneTor.Core.TemplateFromRow.ContentTypes.Pdf,
+            SolneTorFormats.PdfMediaType,
             TemplateBatchFileNaming.Sanitize(templateName) + ".pdf",
             documents.Count,
             documents.Select(d => d.FileName).ToList(),

@@ -7,18 +7,6 @@ using System.Text.Json.Nodes;
 namespace SolneTor.Core.Templating;
 
 /// <summary>
-/// Context the batch runner hands to <see cref="BuiltInTokens.Merge"/> for each per-document iteration.
-/// Kept as a tiny DTO so the Core library does not reference <c>BatchDocumentRunContext</c> which lives
-/// in SolneTor.Web.Api.
-/// </summary>
-public sealed class BuiltInTokenContext
-{
-    public DateTime AsOfLocal { get; set; }
-    public string? UserName { get; set; }
-    public string? UserEmail { get; set; }
-}
-
-/// <summary>
 /// Built-in template tokens for P2-05: <c>{{_date}}</c>, <c>{{_today}}</c>, <c>{{_now}}</c>,
 /// <c>{{_user.name}}</c>, <c>{{_user.email}}</c>. Resolved per sub-document at JSON-merge
 /// time rather than threading through every format's renderer.

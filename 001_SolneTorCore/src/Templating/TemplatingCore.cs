@@ -4,6 +4,11 @@ using System.IO.Compression;
 
 namespace SolneTor.Core.Templating;
 
+/// <summary>
+/// Context the batch runner hands to <see cref="BuiltInTokens.Merge"/> for each per-document iteration.
+/// Kept as a tiny DTO so the Core library does not reference <c>BatchDocumentRunContext</c> which lives
+/// in SolneTor.Web.Api.
+/// </summary>
 public sealed record BuiltInTokenContext(
     DateTime AsOfLocal,
     string? UserName = null,

@@ -16,7 +16,7 @@ public static class Base64Operation
         // Null is rejected here rather than decoded as empty; Encode, by contrast, treats null as
         // an empty string.
         if (input is null)
-            throw new SolneTorException(ErrorCodes.CliInvalidInput, "'input' (base64) is required to decode.");
+            throw new SolneTorException(ErrorCodes.InvalidInput, "'input' (base64) is required to decode.");
 
         byte[] bytes;
         try
@@ -27,7 +27,7 @@ public static class Base64Operation
         }
         catch (FormatException ex)
         {
-            throw new SolneTorException(ErrorCodes.OperationInvalidInput, "Input is not valid base64: " + ex.Message, ex);
+            throw new SolneTorException(ErrorCodes.TextInvalidBase64, "Input is not valid base64: " + ex.Message, ex);
         }
 
         try
@@ -37,7 +37,7 @@ public static class Base64Operation
         }
         catch (DecoderFallbackException ex)
         {
-            throw new SolneTorException(ErrorCodes.OperationInvalidInput, "Decoded bytes are not valid UTF-8: " + ex.Message, ex);
+            throw new SolneTorException(ErrorCodes.TextInvalidBase64, "Decoded bytes are not valid UTF-8: " + ex.Message, ex);
         }
     }
 }

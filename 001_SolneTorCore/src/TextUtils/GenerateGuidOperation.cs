@@ -23,7 +23,7 @@ public static class GenerateGuidOperation
         // The set compares without regard to case, so an upper-case letter is accepted wherever
         // its lower-case form is listed.
         if (!ValidFormats.Contains(format))
-            throw new SolneTorException(ErrorCodes.CliInvalidOption, $"GUID format '{options.Format}' not supported (valid: d, D, n, N, x, X).");
+            throw new SolneTorException(ErrorCodes.TextInvalidGuidFormat, $"GUID format '{options.Format}' not supported (valid: d, D, n, N, x, X).");
 
         // A zero or negative count yields exactly one GUID and never an empty list.
         var count = options.Count > 0 ? options.Count : 1;

@@ -35,7 +35,7 @@ public static class RegexOperations
         }
         catch (RegexMatchTimeoutException ex)
         {
-            throw new SolneTorException(ErrorCodes.RegexMatchFailed,
+            throw new SolneTorException(ErrorCodes.TextRegexTimeout,
                 string.Format(ErrorMessages.RegexTimeoutMessage, options.TimeoutMs), ex);
         }
 
@@ -59,7 +59,7 @@ public static class RegexOperations
         }
         catch (RegexMatchTimeoutException ex)
         {
-            throw new SolneTorException(ErrorCodes.RegexMatchFailed,
+            throw new SolneTorException(ErrorCodes.TextRegexTimeout,
                 string.Format(ErrorMessages.RegexReplaceTimeoutMessage, options.TimeoutMs), ex);
         }
     }
@@ -84,7 +84,7 @@ public static class RegexOperations
         }
         catch (RegexMatchTimeoutException ex)
         {
-            throw new SolneTorException(ErrorCodes.RegexMatchFailed,
+            throw new SolneTorException(ErrorCodes.TextRegexTimeout,
                 string.Format(ErrorMessages.RegexExtractTimeoutMessage, options.TimeoutMs), ex);
         }
 
@@ -131,7 +131,7 @@ public static class RegexOperations
         }
         catch (ArgumentException ex)
         {
-            throw new SolneTorException(ErrorCodes.RegexPatternInvalid,
+            throw new SolneTorException(ErrorCodes.TextRegexInvalidPattern,
                 ErrorMessages.RegexInvalidPattern + ex.Message, ex);
         }
     }

@@ -20,7 +20,7 @@ public static class SplitJoinOperation
         if (options == null || string.IsNullOrEmpty(options.Delimiter))
         {
             throw new SolneTorException(
-                SolneTorErrorCode.InvalidOptions,
+                ErrorCodes.InvalidInput,
                 "Split delimiter is required and cannot be empty.");
         }
 
@@ -45,7 +45,7 @@ public static class SplitJoinOperation
         if (options == null)
         {
             throw new SolneTorException(
-                SolneTorErrorCode.InvalidOptions,
+                ErrorCodes.InvalidInput,
                 "Join options are required.");
         }
 

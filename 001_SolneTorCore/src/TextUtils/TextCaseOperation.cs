@@ -22,7 +22,7 @@ public static class TextCaseOperation
         if (options == null || string.IsNullOrEmpty(options.Mode))
         {
             throw new SolneTorException(
-                SolneTorErrorCode.InvalidOptions,
+                ErrorCodes.InvalidInput,
                 "Case mode is required.");
         }
 
@@ -39,7 +39,7 @@ public static class TextCaseOperation
             "snake" => string.Join("_", Words(source)).ToLowerInvariant(),
             "kebab" => string.Join("-", Words(source)).ToLowerInvariant(),
             _ => throw new SolneTorException(
-                SolneTorErrorCode.UnsupportedFormat,
+                ErrorCodes.TextUnsupportedCaseMode,
                 "Unknown case mode '" + options.Mode + "'. Use upper, lower, title, sentence, camel, pascal, snake, or kebab."),
         };
         return new TextCaseResult(output);

@@ -23,7 +23,7 @@ public static class TrimOperation
             "start" => chars == null ? source.TrimStart() : source.TrimStart(chars),
             "end" => chars == null ? source.TrimEnd() : source.TrimEnd(chars),
             _ => throw new SolneTorException(
-                SolneTorErrorCode.InvalidOptions,
+                ErrorCodes.InvalidInput,
                 "Unknown trim mode '" + options?.Mode + "'. Use both, start, or end."),
         };
         return new TrimResult(result);

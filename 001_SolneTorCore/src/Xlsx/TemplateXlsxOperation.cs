@@ -41,19 +41,19 @@ namespace SolneTor.Core.Xlsx
         {
             if (input == null)
             {
-                throw new SolneTorException(SolneTorErrorType.InvalidRequest, SolneTorMessages.TemplateInputRequired);
+                throw new SolneTorException(ErrorCodes.InvalidInput, SolneTorMessages.TemplateInputRequired);
             }
 
             if (data.ValueKind != JsonValueKind.Object)
             {
-                throw new SolneTorException(SolneTorErrorType.InvalidRequest, SolneTorMessages.TemplateXlsxDataNotObject);
+                throw new SolneTorException(ErrorCodes.InvalidInput, SolneTorMessages.TemplateXlsxDataNotObject);
             }
 
-            FileSignature.RequireOoxml(input.Content, input.FileName, SolneTorFormats.XlsxFormat);
+            FileSignature.RequireOoxml(input.Content, input.FileName, SolneTorOoxmlTypes.XlsxTemplateType);
 
             if (options == null)
             {
-                options = new TemplateXlsxOptions(null, SolneTorMissingValue.Blank, null, null);
+                options = new TemplateXlsxOptions(null, OnMissingPolicy.Blank, null, null);
             }
 
             TemplateContext context = new TemplateContext(new TemplateDocxOptions(options.Culture, options.OnMissing, null, null, null), null);
@@ -75,7 +75,7 @@ namespace SolneTor.Core.Xlsx
         /// <summary>
         /// Renders every non-formula cell that <see cref="XlsxRowsRenderer" /> did not already own,
         /// across every worksheet - reusing the same <c>{{path}}</c>/<c>{{path:format}}</c>
-        /// grammar and <see cref="SolneTorMissingValue" /> policy as DOCX.
+        /// grammar and <see cref="OnMissingPolicy" /> policy as DOCX.
         /// </summary>
         private static void RenderPlainCells(
             XLWorkbook workbook,

@@ -25,7 +25,7 @@ namespace SolneTor.Core.ZipUtil
         {
             if (files == null || files.Count == 0)
             {
-                throw new SolneTorException(SolneTorErrorType.InvalidRequest, SolneTorMessages.ZipCreateFilesRequired);
+                throw new SolneTorException(ErrorCodes.InvalidInput, SolneTorMessages.ZipCreateFilesRequired);
             }
 
             using (MemoryStream buffer = new MemoryStream())
@@ -36,7 +36,7 @@ namespace SolneTor.Core.ZipUtil
                     {
                         if (file == null || string.IsNullOrWhiteSpace(file.FileName))
                         {
-                            throw new SolneTorException(SolneTorErrorType.InvalidRequest, SolneTorMessages.ZipCreateFileNameRequired);
+                            throw new SolneTorException(ErrorCodes.InvalidInput, SolneTorMessages.ZipCreateFileNameRequired);
                         }
 
                         ZipArchiveEntry entry = archive.CreateEntry(file.FileName, CompressionLevel.Optimal);

@@ -43,7 +43,7 @@ namespace SolneTor.Core.ZipUtil
         {
             if (input == null)
             {
-                throw new SolneTorException(SolneTorErrorType.InvalidRequest, SolneTorMessages.ZipExtractInputRequired);
+                throw new SolneTorException(ErrorCodes.InvalidInput, SolneTorMessages.ZipExtractInputRequired);
             }
 
             using (MemoryStream stream = new MemoryStream(input.Content))
@@ -55,7 +55,7 @@ namespace SolneTor.Core.ZipUtil
                 }
                 catch (Exception ex)
                 {
-                    throw new SolneTorException(SolneTorErrorType.InvalidInput, SolneTorMessages.ZipInvalid, ex);
+                    throw new SolneTorException(ErrorCodes.ZipInvalidArchive, SolneTorMessages.ZipInvalid, ex);
                 }
 
                 List<FileOutput> outputs = new List<FileOutput>();
@@ -80,7 +80,7 @@ namespace SolneTor.Core.ZipUtil
 
                 if (outputs.Count == 0)
                 {
-                    throw new SolneTorException(SolneTorErrorType.InvalidInput, SolneTorMessages.ZipNoFiles);
+                    throw new SolneTorException(ErrorCodes.ZipInvalidArchive, SolneTorMessages.ZipNoFiles);
                 }
 
                 return outputs;

@@ -27,7 +27,7 @@ namespace SolneTor.Plugins.Conversion
             if (htmlBytes == null || htmlBytes.Length == 0)
             {
                 throw new SolneTorException(
-                    ErrorCodes.InvalidArgument,
+                    ErrorCodes.InvalidInput,
                     "HTML bytes must be non-empty to convert.");
             }
 
@@ -39,7 +39,7 @@ namespace SolneTor.Plugins.Conversion
                 StringComparison.OrdinalIgnoreCase))
             {
                 throw new SolneTorException(
-                    ErrorCodes.SyncfusionConversionFailed,
+                    ErrorCodes.HtmlToDocxConversionFailed,
                     "Syncfusion HTML→DOCX disabled by vd_syncfusion_force_failure; ladder dispatch path.");
             }
 
@@ -63,7 +63,7 @@ namespace SolneTor.Plugins.Conversion
                         if (bytes.Length == 0)
                         {
                             throw new SolneTorException(
-                                ErrorCodes.SyncfusionConversionFailed,
+                                ErrorCodes.HtmlToDocxConversionFailed,
                                 "Syncfusion produced an empty DOCX for the supplied HTML.");
                         }
                         return bytes;
@@ -81,7 +81,7 @@ namespace SolneTor.Plugins.Conversion
                 // Any other exception becomes SyncfusionConversionFailed, with only the original
                 // message kept.
                 throw new SolneTorException(
-                    ErrorCodes.SyncfusionConversionFailed,
+                    ErrorCodes.HtmlToDocxConversionFailed,
                     "Syncfusion HTML→DOCX conversion failed: " + ex.Message);
             }
         }

@@ -13,7 +13,7 @@ namespace SolneTor.Plugins.Conversion
         public const string Name = "SolneTorRender";
 
         public static ConversionRung Build()
-            => new ConversionRung(Name, forceFailureEnabled: true, TryConvert);
+            => new ConversionRung(Name, enabled: true, TryConvert);
 
         /// <summary>
         /// Never throws: every exception and empty result becomes a Failed outcome, so the ladder

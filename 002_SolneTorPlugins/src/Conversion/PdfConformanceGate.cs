@@ -28,7 +28,7 @@ namespace SolneTor.Plugins.Conversion
             if (validated.Entitlements.WatermarkRequired)
             {
                 throw new SolneTorException(
-                    ErrorCodes.ConversionConformanceUnavailable,
+                    ErrorCodes.EditionRequired,
                     PdfConformanceParser.ToWireName(parsed) +
                     " is not enabled for the current pricing level.");
             }

@@ -23,7 +23,7 @@ namespace SolneTor.Plugins.Conversion
         public static ConversionRung Build(IOrganizationService service)
             => new ConversionRung(
                 Name,
-                forceFailureEnabled: true,
+                enabled: true,
                 sourceBytes => TryConvert(service, sourceBytes));
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace SolneTor.Plugins.Conversion
         public static ConversionRung Build(IOrganizationService service, PdfConformance conformance)
             => new ConversionRung(
                 Name,
-                forceFailureEnabled: true,
+                enabled: true,
                 sourceBytes => TryConvert(service, sourceBytes, conformance));
 
         /// <summary>
@@ -39,9 +39,10 @@ namespace SolneTor.Plugins.Conversion
         {
             switch (conformance)
             {
-                case PdfConformance.PdfA1b: return PdfConformanceLevel.Pdf_A1B;
-                case PdfConformance.PdfA2b: return PdfConformanceLevel.Pdf_A1A;
-                case PdfConformance.PdfXa1a: return PdfConformanceLevel.Pdf_A2A;
+                case PdfConformance.PdfA1B: return PdfConformanceLevel.Pdf_A1B;
+                case PdfConformance.PdfA2B: return PdfConformanceLevel.Pdf_A2B;
+                case PdfConformance.PdfA3B: return PdfConformanceLevel.Pdf_A3B;
+                case PdfConformance.PdfX1A: return PdfConformanceLevel.Pdf_X1A2001;
                 default: return PdfConformanceLevel.None;
             }
         }

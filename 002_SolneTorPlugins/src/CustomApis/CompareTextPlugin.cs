@@ -40,12 +40,12 @@ public sealed class CompareTextPlugin : PluginBase
         // the caller sees.
         var diff = cmp.Diff.Select(d => new
         {
-            status = d.Status,
+            status = d.Op,
             text = d.Text
         });
         var json = JsonSerializer.Serialize(new
         {
-            areEqual = cmp.AreEqual,
+            areEqual = cmp.Identical,
             diff
         });
         context.OutputParameters["Result"] = json;

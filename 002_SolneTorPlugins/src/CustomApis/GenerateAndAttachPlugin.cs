@@ -119,8 +119,7 @@ namespace SolneTor.Plugins.CustomApis
                 context.InitiatingUserId,
                 nowUtc,
                 typeof(GenerateAndAttachPlugin).Assembly.GetName().Version?.ToString() ?? "0.0.0.0",
-                stageRecorder: null,
-                budget: new RenderBudget(
+                renderBudget: new RenderBudget(
                     TemplateRenderLimits.TimeBudget,
                     () => stopwatch.Elapsed));
 
@@ -184,13 +183,13 @@ namespace SolneTor.Plugins.CustomApis
 
             WriteUsageRow(
                 systemService,
-                verb: "vdocs_GenerateAndAttach",
-                timeMs: stopwatch.ElapsedMilliseconds,
-                bytesIn: templateBytes.Length,
-                bytesOut: rendered.Content.Length,
+                apiName: "vdocs_GenerateAndAttach",
+                durationMs: stopwatch.ElapsedMilliseconds,
+                inputBytes: templateBytes.Length,
+                outputBytes: rendered.Content.Length,
                 edition: licenseResult.Entitlements.Edition,
-                userId: context.UserId,
-                occurredAtUtc: nowUtc);
+                callerUserId: context.UserId,
+                nowUtc: nowUtc);
         }
 
         /// <summary>

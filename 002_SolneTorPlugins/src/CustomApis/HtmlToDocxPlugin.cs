@@ -40,13 +40,11 @@ namespace SolneTor.Plugins.CustomApis
             // through garbled.
             var html = Encoding.UTF8.GetString(fileInput.Content);
 
-            // allowedTags null leaves the tag list to the sanitizer; style and class stay on so
+            // AllowedTags null leaves the tag list to the sanitizer; style and class stay on so
             // the converter keeps the formatting.
             var sanitizeOptions = new HtmlSanitizeOptions(
-                allowedTags: null,
-                allowedAttributes: HtmlSanitizeOperation.DefaultAllowedAttributes.Concat(ExtraAllowedAttributes).ToArray(),
-                allowStyleAttribute: true,
-                allowClassAttribute: true);
+                AllowedTags: null,
+                AllowedAttributes: HtmlSanitizeOperation.DefaultAllowedAttributes.Concat(ExtraAllowedAttributes).ToArray());
             var sanitized = HtmlSanitizeOperation.Execute(html, sanitizeOptions);
 
             // Only the sanitized HTML reaches the converter.

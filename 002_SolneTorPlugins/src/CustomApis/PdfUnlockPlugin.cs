@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Xrm.Sdk;
 using SolneTor.Core.Pdf;
-using SolneTor.Plugins.Contracts;
 
 namespace SolneTor.Plugins.CustomApis;
 

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text.Json;
 using Microsoft.Xrm.Sdk;
 using SolneTor.Core.Diagnostics;
-using SolneTor.Plugins.Contracts;
 
 namespace SolneTor.Plugins.CustomApis;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using Microsoft.Xrm.Sdk;
 using SolneTor.Core.Licensing;
 using SolneTor.Core.TextUtils;
-using SolneTor.Plugins.Contracts;
 
 namespace SolneTor.Plugins.CustomApis;
 

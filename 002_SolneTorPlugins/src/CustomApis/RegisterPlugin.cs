@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Xrm.Sdk;
 using SolneTor.Core.Telemetry;
-using SolneTor.Plugins.Contracts;
 using SolneTor.Plugins.Dataverse;
 using SolneTor.Plugins.Telemetry;
 

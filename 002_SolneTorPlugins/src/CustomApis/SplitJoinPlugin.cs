@@ -104,7 +104,10 @@ namespace SolneTor.Plugins.CustomApis
                 inputBytes, outputBytes, entitlements.Entitlements.Edition, context.UserId, nowUtc);
         }
 
-        /// <summary>Probes only the Options.Mode selector before full deserialization.</summary>
-        private sealed record ModeProbe(string Mode = "split");
+        /// <summary>
+        /// Probes the Options.Mode selector before full deserialization; it also names the split
+        /// and join keys so the strict unknown-key check lets the real options through.
+        /// </summary>
+        private sealed record ModeProbe(string Mode = "split", string? Delimiter = null, int? MaxSplits = null, bool RemoveEmptyEntries = false);
     }
 }

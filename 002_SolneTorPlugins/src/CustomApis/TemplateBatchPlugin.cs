@@ -66,7 +66,7 @@ namespace SolneTor.Plugins.CustomApis
             TemplateRow template = TemplateRowPipeline.ResolveActiveTemplate(userService, templateId);
             // No override is passed here; Options.fetchXml only selects rows and never replaces
             // the template's own per-row query.
-            string? effectiveFetchXml = TemplateRowPipeline.ResolveEffectiveFetchXml(template, fetchXmlOverride: null);
+            string? effectiveFetchXml = TemplateRowPipeline.ResolveEffectiveFetchXml(template, optionsFetchXml: null);
 
             // Explicit RowIds win over Options.fetchXml when both are supplied.
             IReadOnlyList<Guid> rowIds = ResolveRowIds(userService, template, rowIdsRaw, options.FetchXml);
@@ -113,7 +113,7 @@ namespace SolneTor.Plugins.CustomApis
                     // see fails that row's render.
                     var dataContext = TemplateRowPipeline.ResolveRowDataContext(
                         userService, template, rowId,
-                        fetchXmlOverride: effectiveFetchXml,
+                        effectiveFetchXml: effectiveFetchXml,
                         asOfLocal: asOfLocal,
                         userName: userName,
                         userEmail: userEmail,
@@ -136,19 +136,19 @@ namespace SolneTor.Plugins.CustomApis
                         options.IncludeProvenance,
                         licenseKey,
                         licenseContext,
-                        initiatingUserId: context.InitiatingUserId,
+                        generatedByUserId: context.InitiatingUserId,
                         nowUtc: nowUtc,
-                        assemblyVersion: assemblyVersion,
-                        budget: null,
-                        requestedFileNameBase: fileNameField);
+                        generatingAssemblyVersion: assemblyVersion,
+                        renderBudget: null,
+                        fileNameOverride: fileNameField);
                     return new TemplateBatchDocument(rendered.FileName, rendered.Content, rendered.ContentType);
                 },
-                elapsedSource: () => stopwatch.Elapsed,
+                elapsedSince: () => stopwatch.Elapsed,
                 timeBudget: TemplateBatchLimits.TimeBudget,
                 25,
                 batchOutput: options.BatchOutput ?? "zip",
                 templateName: template.Name,
-                pdfProvenanceStamper: provenanceStamper);
+                stampMergedPdf: provenanceStamper);
 
             // Validated after rendering, only to label Meta and the usage row with the resolved
             // edition.

@@ -91,13 +91,13 @@ namespace SolneTor.Plugins.CustomApis
             // we actually hand back to the caller.
             WriteUsageRow(
                 service,
-                operationName: "vdocs_TemplatePptx",
-                elapsedMs: stopwatch.ElapsedMilliseconds,
+                apiName: "vdocs_TemplatePptx",
+                durationMs: stopwatch.ElapsedMilliseconds,
                 inputBytes: input.Content.Length,
                 outputBytes: watermarked.Length,
-                editionLabel: licensed.Entitlements.Edition,
-                userId: context.UserId,
-                now: now);
+                edition: licensed.Entitlements.Edition,
+                callerUserId: context.UserId,
+                nowUtc: now);
         }
     }
 }

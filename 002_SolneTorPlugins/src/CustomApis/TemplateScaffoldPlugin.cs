@@ -108,13 +108,13 @@ namespace SolneTor.Plugins.CustomApis
 
             WriteUsageRow(
                 service,
-                operationName: "vdocs_TemplateScaffold",
-                elapsedMs: stopwatch.ElapsedMilliseconds,
+                apiName: "vdocs_TemplateScaffold",
+                durationMs: stopwatch.ElapsedMilliseconds,
                 inputBytes: 0,
                 outputBytes: watermarkedDocx.Length,
-                editionLabel: licensed.Entitlements.Edition,
-                userId: context.UserId,
-                now: now);
+                edition: licensed.Entitlements.Edition,
+                callerUserId: context.UserId,
+                nowUtc: now);
         }
 
         /// <summary>

@@ -73,13 +73,13 @@ namespace SolneTor.Plugins.CustomApis
 
             WriteUsageRow(
                 service,
-                operationName: "vdocs_TemplateXlsx",
-                elapsedMs: stopwatch.ElapsedMilliseconds,
+                apiName: "vdocs_TemplateXlsx",
+                durationMs: stopwatch.ElapsedMilliseconds,
                 inputBytes: input.Content.Length,
                 outputBytes: watermarked.Length,
-                editionLabel: licensed.Entitlements.Edition,
-                userId: context.UserId,
-                now: now);
+                edition: licensed.Entitlements.Edition,
+                callerUserId: context.UserId,
+                nowUtc: now);
         }
     }
 }

@@ -46,13 +46,13 @@ namespace SolneTor.Plugins.CustomApis
 
             WriteUsageRow(
                 service,
-                operationName: "vdocs_Trim",
-                elapsedMs: stopwatch.ElapsedMilliseconds,
+                apiName: "vdocs_Trim",
+                durationMs: stopwatch.ElapsedMilliseconds,
                 inputBytes: Encoding.UTF8.GetByteCount(text),
                 outputBytes: Encoding.UTF8.GetByteCount(output),
-                editionLabel: licensed.Entitlements.Edition,
-                userId: context.UserId,
-                now: now);
+                edition: licensed.Entitlements.Edition,
+                callerUserId: context.UserId,
+                nowUtc: now);
         }
     }
 }

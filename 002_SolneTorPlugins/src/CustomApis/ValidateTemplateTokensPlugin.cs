@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolneTor.Core.Licensing;
 using SolneTor.Core.Templating.TokenValidation;
-using SolneTor.Plugins.Common;
 
 namespace SolneTor.Plugins.CustomApis;
 

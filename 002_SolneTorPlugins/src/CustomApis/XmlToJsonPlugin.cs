@@ -1,7 +1,6 @@
 using System.Text;
 using SolneTor.Core.DataShaping;
 using SolneTor.Core.Licensing;
-using SolneTor.Plugins.Common;
 
 namespace SolneTor.Plugins.CustomApis;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using SolneTor.Core.Licensing;
 using SolneTor.Core.ZipUtil;
-using SolneTor.Plugins.Common;
 
 namespace SolneTor.Plugins.CustomApis;
 

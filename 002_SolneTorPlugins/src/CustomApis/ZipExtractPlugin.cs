@@ -2,7 +2,6 @@ using System.Linq;
 using SolneTor.Core.Envelope;
 using SolneTor.Core.Licensing;
 using SolneTor.Core.ZipUtil;
-using SolneTor.Plugins.Common;
 
 namespace SolneTor.Plugins.CustomApis;
 

@@ -43,7 +43,7 @@ namespace SolneTor.Plugins.Dataverse
             };
 
             // Any service failure, including permission errors, is rethrown as
-            // DataverseUnavailable with the service message appended.
+            // AnnotationCreateFailed with the service message appended.
             try
             {
                 return userService.Create(annotation);
@@ -51,7 +51,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.DataverseUnavailable,
+                    ErrorCodes.AnnotationCreateFailed,
                     "Could not save the generated PDF as a Note. " + ex.Message,
                     ex);
             }

@@ -23,7 +23,7 @@ namespace SolneTor.Plugins.Dataverse
         {
             if (string.IsNullOrWhiteSpace(fetchXml))
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "Provide either EntityId or FetchXml for Batch Selection of Rows.");
 
             XElement root;
@@ -34,26 +34,26 @@ namespace SolneTor.Plugins.Dataverse
             catch (XmlException ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "FetchXml for Batch Selection of Rows is not valid. " + ex.Message,
                     ex);
             }
 
             var entityElement = root.Element("entity")
                 ?? throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "FetchXml for Batch Selection of Rows must include an entity element.");
 
             var entityName = (string?)entityElement.Attribute("name")
                 ?? throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "FetchXml entity element must include a name attribute.");
 
             // The query must target the trigger's table, compared case-insensitively, so ids never
             // belong to another table.
             if (!string.Equals(entityName, boundTable, StringComparison.OrdinalIgnoreCase))
                 throw new SolneTorException(
-                    SolneTorErrorCodes.BindingMismatch,
+                    ErrorCodes.BoundTableMismatch,
                     $"Trigger table '{boundTable}' does not match FetchXml entity '{entityName}'.");
 
             // count overrides any caller limit; top and page are removed so the cap is the only
@@ -70,7 +70,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "FetchXml for Batch Selection of Rows could not be executed. " + ex.Message,
                     ex);
             }

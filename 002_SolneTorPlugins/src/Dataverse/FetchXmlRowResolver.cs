@@ -43,17 +43,17 @@ namespace SolneTor.Plugins.Dataverse
             var root = ParseFetchXml(fetchXml);
             var entityElement = root.Element("entity")
                 ?? throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "FetchXml must include an entity element.");
 
             var entityName = (string?)entityElement.Attribute("name")
                 ?? throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "FetchXml entity element must include a name attribute.");
 
             if (!string.Equals(entityName, boundTable, StringComparison.OrdinalIgnoreCase))
                 throw new SolneTorException(
-                    SolneTorErrorCodes.BindingMismatch,
+                    ErrorCodes.BoundTableMismatch,
                     $"Trigger table '{boundTable}' does not match FetchXml entity '{entityName}'.");
 
             var columnSet = BuildColumnSet(entityElement);
@@ -66,7 +66,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.RowResolutionFailed,
+                    ErrorCodes.RowNotFound,
                     string.Format("Could not retrieve row {0} from table '{1}'.", rowId, entityName),
                     ex);
             }
@@ -90,7 +90,7 @@ namespace SolneTor.Plugins.Dataverse
         {
             if (string.IsNullOrWhiteSpace(fetchXml))
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "Configure FetchXml or turn off Use FetchXml to use the legacy direct row lookup.");
 
             try
@@ -100,7 +100,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (XmlException ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     "Configured FetchXml is not valid. " + ex.Message,
                     ex);
             }
@@ -128,15 +128,15 @@ namespace SolneTor.Plugins.Dataverse
             {
                 var linkedEntity = (string?)link.Attribute("name")
                     ?? throw new SolneTorException(
-                        SolneTorErrorCodes.FetchXmlInvalid,
+                        ErrorCodes.FetchXmlInvalid,
                         "FetchXml link-entity must include a name attribute.");
                 var childKey = (string?)link.Attribute("from")
                     ?? throw new SolneTorException(
-                        SolneTorErrorCodes.FetchXmlInvalid,
+                        ErrorCodes.FetchXmlInvalid,
                         $"FetchXml link-entity '{linkedEntity}' must include a from attribute.");
                 var parentKey = (string?)link.Attribute("to")
                     ?? throw new SolneTorException(
-                        SolneTorErrorCodes.FetchXmlInvalid,
+                        ErrorCodes.FetchXmlInvalid,
                         $"FetchXml link-entity '{linkedEntity}' must include a to attribute.");
                 var aliasKey = (string?)link.Attribute("alias") ?? linkedEntity;
 
@@ -217,7 +217,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.MetadataUnavailable,
+                    ErrorCodes.MetadataUnavailable,
                     "Could not load entity metadata for '" + entityLogicalName + "'.",
                     ex);
             }
@@ -284,7 +284,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FetchXmlInvalid,
+                    ErrorCodes.FetchXmlInvalid,
                     $"Could not query related rows on '{entityName}'. " + ex.Message,
                     ex);
             }

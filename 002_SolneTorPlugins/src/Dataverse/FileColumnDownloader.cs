@@ -37,7 +37,7 @@ namespace SolneTor.Plugins.Dataverse
             catch (Exception ex)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FileDownloadFailed,
+                    ErrorCodes.FileDownloadFailed,
                     $"Could not start download of '{fileColumnLogicalName}'. {ex.Message}",
                     ex);
             }
@@ -72,7 +72,7 @@ namespace SolneTor.Plugins.Dataverse
             // empty array.
             if (output.Length == 0)
                 throw new SolneTorException(
-                    SolneTorErrorCodes.FileDownloadFailed,
+                    ErrorCodes.FileDownloadFailed,
                     $"File column '{fileColumnLogicalName}' had no content.");
 
             return output.ToArray();

@@ -52,7 +52,7 @@ internal static class TemplateRowPipeline
         if (!template.IsActive)
         {
             throw new SolneTorException(
-                ErrorCodes.TEMPLATE_DISABLED,
+                ErrorCodes.TemplateInactive,
                 $"Template '{template.Name}' ({templateId}) is disabled. " +
                 $"Enable it in SolneTor to use this action.");
         }
@@ -76,7 +76,7 @@ internal static class TemplateRowPipeline
         if (string.IsNullOrWhiteSpace(fetchXml))
         {
             throw new SolneTorException(
-                ErrorCodes.INVALID_ARGUMENT,
+                ErrorCodes.InvalidInput,
                 $"Template '{template.Name}' has no bound row-lookup FetchXML (vdocs_bindingmanifest " +
                 $"is empty); row-driven merge cannot resolve a data context. Re-extract the template " +
                 $"against a row, or pass an explicit rowFetchXml with the call.");
@@ -134,10 +134,10 @@ internal static class TemplateRowPipeline
     {
         // PDF output is checked before rendering, so an xlsx or pptx template fails fast instead
         // of after a full render.
-        if (wantsPdf && template.TemplateType != PluginConstants.TypeDocx)
+        if (wantsPdf && template.TemplateType != SolneTorOoxmlTypes.DocxTemplateType)
         {
             throw new SolneTorException(
-                ErrorCodes.INVALID_ARGUMENT,
+                ErrorCodes.InvalidInput,
                 $"PDF export requires a docx template; template '{template.Name}' is {template.TemplateType}.");
         }
 
@@ -154,10 +154,10 @@ internal static class TemplateRowPipeline
             TemplateId: template.Id.ToString(),
             TemplateName: template.Name,
             TemplateVersion: template.Version,
-            GeneratedBy: generatedByUserId.ToString(),
-            CallerCorrelationId: null,
-            GeneratedAtUtc: nowUtc,
-            AssemblyVersion: generatingAssemblyVersion);
+            GeneratedByUserId: generatedByUserId.ToString(),
+            GeneratedByUserName: null,
+            GeneratedUtc: nowUtc,
+            SolneTorVersion: generatingAssemblyVersion);
 
         byte[] finalBytes;
         string finalContentType;
@@ -194,9 +194,9 @@ internal static class TemplateRowPipeline
                 : rendered;
             finalBytes = template.TemplateType switch
             {
-                PluginConstants.TypeDocx => LicenseGate.ApplyDocxWatermarkPolicy(stamped, licenseKey, licenseContext),
-                PluginConstants.TypeXlsx => LicenseGate.ApplyXlsxWatermarkPolicy(stamped, licenseKey, licenseContext),
-                PluginConstants.TypePptx => LicenseGate.ApplyPptxWatermarkPolicy(stamped, licenseKey, licenseContext),
+                SolneTorOoxmlTypes.DocxTemplateType => LicenseGate.ApplyDocxWatermarkPolicy(stamped, licenseKey, licenseContext),
+                SolneTorOoxmlTypes.XlsxTemplateType => LicenseGate.ApplyXlsxWatermarkPolicy(stamped, licenseKey, licenseContext),
+                SolneTorOoxmlTypes.PptxTemplateType => LicenseGate.ApplyPptxWatermarkPolicy(stamped, licenseKey, licenseContext),
                 _ => stamped
             };
             finalContentType = contentType;
@@ -213,20 +213,18 @@ internal static class TemplateRowPipeline
     {
         return templateType switch
         {
-            PluginConstants.TypeDocx => TemplateDocxOperation.Execute(
+            SolneTorOoxmlTypes.DocxTemplateType => TemplateDocxOperation.Execute(
                 templateFile,
                 dataContext,
                 new TemplateDocxOptions(
                     Culture: culture,
                     OnMissing: onMissing,
-                    ImageSlots: null,
-                    ZipPartName: null,
-                    ChartPartName: null),
+                    Images: null),
                 renderBudget).Content,
-            PluginConstants.TypeXlsx => TemplateXlsxOperation.Execute(templateFile, dataContext, new TemplateXlsxOptions(culture, onMissing)).Content,
-            PluginConstants.TypePptx => TemplatePptxOperation.Execute(templateFile, dataContext, new TemplatePptxOptions(culture, onMissing)).Content,
+            SolneTorOoxmlTypes.XlsxTemplateType => TemplateXlsxOperation.Execute(templateFile, dataContext, new TemplateXlsxOptions(culture, onMissing)).Content,
+            SolneTorOoxmlTypes.PptxTemplateType => TemplatePptxOperation.Execute(templateFile, dataContext, new TemplatePptxOptions(culture, onMissing)).Content,
             _ => throw new SolneTorException(
-                ErrorCodes.INVALID_ARGUMENT,
+                ErrorCodes.InvalidInput,
                 $"Unsupported template type '{templateType}'.")
         };
     }
@@ -238,9 +236,9 @@ internal static class TemplateRowPipeline
     {
         return templateType switch
         {
-            PluginConstants.TypeDocx => "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
-            PluginConstants.TypeXlsx => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
-            PluginConstants.TypePptx => "application/vnd.openxmlformats-officedocument.presentationml.presentation",
+            SolneTorOoxmlTypes.DocxTemplateType => "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
+            SolneTorOoxmlTypes.XlsxTemplateType => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+            SolneTorOoxmlTypes.PptxTemplateType => "application/vnd.openxmlformats-officedocument.presentationml.presentation",
             _ => "application/octet-stream"
         };
     }

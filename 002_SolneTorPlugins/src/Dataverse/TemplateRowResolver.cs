@@ -31,7 +31,7 @@ internal static class TemplateRowResolver
             // Any retrieval failure, such as a missing row or lack of access, is wrapped with the
             // original exception kept as the inner exception.
             throw new SolneTorException(
-                ErrorCodes.PROCESS_PARSE_FAILED,
+                ErrorCodes.TemplateNotFound,
                 $"Template row {templateId} could not be retrieved from Dataverse.",
                 ex);
         }
@@ -40,7 +40,7 @@ internal static class TemplateRowResolver
         if (string.IsNullOrWhiteSpace(name))
         {
             throw new SolneTorException(
-                ErrorCodes.PROCESS_PARSE_FAILED,
+                ErrorCodes.TemplateNotFound,
                 $"Template row {templateId} has no vdocs_name.");
         }
 
@@ -48,17 +48,17 @@ internal static class TemplateRowResolver
         if (string.IsNullOrWhiteSpace(fetchXml))
         {
             throw new SolneTorException(
-                ErrorCodes.INVALID_ARGUMENT,
+                ErrorCodes.InvalidInput,
                 $"Template '{name}' has no binding manifest / FetchXML (vdocs_bindingmanifest is empty); export into a row cannot resolve a data context.");
         }
 
         // The type is normalised, so " DOCX " is accepted as "docx", and a null value becomes an
         // empty string that fails the check below.
         string templateType = (row.GetAttributeValue<string>("vdocs_templatetype") ?? string.Empty).Trim().ToLowerInvariant();
-        if (templateType is not (PluginConstants.TypeDocx or PluginConstants.TypeXlsx or PluginConstants.TypePptx))
+        if (templateType is not (SolneTorOoxmlTypes.DocxTemplateType or SolneTorOoxmlTypes.XlsxTemplateType or SolneTorOoxmlTypes.PptxTemplateType))
         {
             throw new SolneTorException(
-                ErrorCodes.INVALID_ARGUMENT,
+                ErrorCodes.InvalidInput,
                 $"Template '{name}' vdocs_templatetype must be 'docx', 'xlsx', or 'pptx'; got '{templateType}'.");
         }
 
@@ -68,6 +68,6 @@ internal static class TemplateRowResolver
         string? boundTable = row.GetAttributeValue<string>("vdocs_boundtable");
         // statecode 0 means active. A missing statecode also counts as active.
         bool isActive = (row.GetAttributeValue<OptionSetValue>("statecode")?.Value ?? 0) == 0;
-        return new TemplateRow(templateId, name, version, fetchXml, templateType, boundTable, isActive);
+        return new TemplateRow(templateId, name, version, boundTable, templateType, fetchXml, isActive);
     }
 }

@@ -72,7 +72,7 @@ internal static class UsageLogger
         catch (FaultException<OrganizationServiceFault> fault)
         {
             throw new SolneTorException(
-                ErrorCodes.USAGE_WRITE_FAILED,
+                ErrorCodes.UsageLogFailed,
                 "Failed to create usage row: " + (fault.Detail?.Message ?? fault.Message),
                 fault);
         }

@@ -26,7 +26,7 @@ internal static class PdfSigner
         }
         catch (Exception ex)
         {
-            throw new SolneTorException(ErrorCodes.Unexpected, "Unable to read the supplied PKCS#12 signing certificate: " + Sanitize(ex.Message));
+            throw new SolneTorException(ErrorCodes.InternalError, "Unable to read the supplied PKCS#12 signing certificate: " + Sanitize(ex.Message));
         }
 
         using var inputStream = new MemoryStream(pdfBytes);
@@ -45,7 +45,7 @@ internal static class PdfSigner
         {
             if (loadedDocument.Pages.Count == 0)
             {
-                throw new SolneTorException(ErrorCodes.Unexpected, "The supplied PDF has no pages to place a signature on.");
+                throw new SolneTorException(ErrorCodes.InternalError, "The supplied PDF has no pages to place a signature on.");
             }
 
             // The signature is always placed on the first page.

@@ -1,6 +1,7 @@
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using SolneTor.Core.Telemetry;
+using SolneTor.Plugins.Dataverse;
 
 namespace SolneTor.Plugins.Telemetry;
 
@@ -40,9 +41,9 @@ internal static class TelemetryDataverseQueries
         {
             // No filter or paging is applied, so only the first page of usage rows that
             // RetrieveMultiple returns is read.
-            var query = new QueryExpression("vdocs_solneTorUsage")
+            var query = new QueryExpression(UsageLogger.EntityLogicalName)
             {
-                ColumnSet = new ColumnSet("vdocs_operation", "vdocs_createdon")
+                ColumnSet = new ColumnSet("vdocs_action", "createdon")
             };
 
             var result = service.RetrieveMultiple(query);
@@ -50,10 +51,10 @@ internal static class TelemetryDataverseQueries
             
             foreach (var entity in result.Entities)
             {
-                var api = entity.GetAttributeValue<string>("vdocs_operation");
-                var createdOn = entity.GetAttributeValue<DateTime?>("vdocs_createdon");
+                var api = entity.GetAttributeValue<string>("vdocs_action");
+                var createdOn = entity.GetAttributeValue<DateTime?>("createdon");
                 
-                // Rows missing either the operation or the timestamp are skipped rather than
+                // Rows missing either the action or the timestamp are skipped rather than
                 // recorded with defaults.
                 if (!string.IsNullOrEmpty(api) && createdOn.HasValue)
                 {

@@ -46,8 +46,8 @@ internal static class TelemetryHeartbeat
 
             // IsDue compares the persisted last-sent value against now, and nothing in this method
             // writes it back.
-            if (!HeartbeatOperation.IsDue(
-                EnvironmentVariableHelper.GetValue(service, LastSentSchema), nowUtc))
+            var lastSent = EnvironmentVariableHelper.GetValue(service, LastSentSchema);
+            if (!HeartbeatOperation.IsDue(lastSent, nowUtc))
             {
                 return;
             }
@@ -55,7 +55,7 @@ internal static class TelemetryHeartbeat
             var (edition, reason, isLicensed) = ResolveLicense(service, context, nowUtc);
 
             var payload = HeartbeatOperation.Build(
-                companyName: null,
+                lastSentUtcIso: lastSent,
                 orgId: context.OrganizationId.ToString(),
                 tenantId: TenantIdHelper.GetTenantId(service),
                 assemblyVersion: typeof(TelemetryHeartbeat).Assembly.GetName().Version?.ToString() ?? string.Empty,

@@ -84,7 +84,7 @@ namespace SolneTor.Core.DataShaping.Internal
             }
 
             if (inQuotes)
-                throw new SolneTorException(DomainErrorCode.ParseFailed, "Unterminated quoted field in CSV input.");
+                throw new SolneTorException(ErrorCodes.DataCsvMalformed, "Unterminated quoted field in CSV input.");
 
             // A final row without a trailing newline is kept, but the trailing newline itself adds
             // no empty row; a quoted "" on the last line counts as content.

@@ -10,7 +10,7 @@ namespace SolneTor.Core.DocxUtils.Internal
         {
             if (string.IsNullOrEmpty(pattern))
             {
-                throw new SolneTorException(ErrorCode.DocxRegexInvalid, "Pattern must not be empty.");
+                throw new SolneTorException(ErrorCodes.DocxInvalidPattern, "Pattern must not be empty.");
             }
 
             // A timeout of zero or less falls back to 1000 ms, so a match can never run without a
@@ -30,7 +30,7 @@ namespace SolneTor.Core.DocxUtils.Internal
             }
             catch (ArgumentException ex)
             {
-                throw new SolneTorException(ErrorCode.DocxRegexInvalid, "Invalid regex: " + ex.Message, ex);
+                throw new SolneTorException(ErrorCodes.DocxInvalidPattern, "Invalid regex: " + ex.Message, ex);
             }
         }
     }

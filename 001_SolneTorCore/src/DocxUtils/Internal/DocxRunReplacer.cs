@@ -25,9 +25,9 @@ namespace SolneTor.Core.DocxUtils.Internal
             Func<string, IReadOnlyList<MatchSpan>> findMatches)
         {
             MainDocumentPart mainPart = document.MainDocumentPart
-                ?? throw new SolneTorException(ErrorCode.DocxReadFailed, "Missing MainDocumentPart.");
+                ?? throw new SolneTorException(ErrorCodes.DocxInvalidDocument, "Missing MainDocumentPart.");
             Body? body = mainPart.Document?.Body
-                ?? throw new SolneTorException(ErrorCode.DocxReadFailed, "Missing document body.");
+                ?? throw new SolneTorException(ErrorCodes.DocxInvalidDocument, "Missing document body.");
 
             int total = ReplaceInContainer(body, findMatches);
 

@@ -16,7 +16,7 @@ namespace SolneTor.Core.ImageUtils.Internal
         {
             if (content is null || content.Length == 0)
             {
-                throw new SolneTorException(ErrorCodes.BadRequest, "IMAGE_DECODE_EMPTY_INPUT");
+                throw new SolneTorException(ErrorCodes.InvalidInput, "IMAGE_DECODE_EMPTY_INPUT");
             }
 
             try
@@ -25,7 +25,7 @@ namespace SolneTor.Core.ImageUtils.Internal
             }
             catch (Exception ex) when (ex is not SolneTorException)
             {
-                throw new SolneTorException(ErrorCodes.UnsupportedFormat, $"IMAGE_DECODE_ERROR::{ex.Message}", ex);
+                throw new SolneTorException(ErrorCodes.ImageDecodeFailed, $"IMAGE_DECODE_ERROR::{ex.Message}", ex);
             }
         }
 

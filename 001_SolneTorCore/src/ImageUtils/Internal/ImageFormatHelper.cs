@@ -25,7 +25,7 @@ namespace SolneTor.Core.ImageUtils.Internal
                 "gif" => (new GifEncoder(), "image/gif"),
                 "bmp" => (new BmpEncoder(), "image/bmp"),
                 "webp" => (new WebpEncoder { Quality = ClampQuality(quality) }, "image/webp"),
-                _ => throw new SolneTorException(ErrorCodes.BadRequest, "IMAGE_UNSUPPORTED_OUTPUT_FORMAT::" + format + "!")
+                _ => throw new SolneTorException(ErrorCodes.ImageUnsupportedFormat, "IMAGE_UNSUPPORTED_OUTPUT_FORMAT::" + format + "!")
             };
         }
 

@@ -179,6 +179,9 @@ namespace SolneTor.Core.Licensing.Internal
                 case "pro":
                     edition = LicenseEdition.Pro;
                     return true;
+                case "trialpreview":
+                    edition = LicenseEdition.TrialPreview;
+                    return true;
                 default:
                     edition = LicenseEdition.Standard;
                     return false;

@@ -25,16 +25,16 @@ public static class PdfTrialWatermark
 
         var fileInput = new FileInput("trial.pdf", pdfBytes);
 
-        // Only text is stamped, with no image. The three positional values after Color are passed
+        // Only text is stamped, with no image. The three positional values after ColorHex are passed
         // through unchanged, and nowUtc is forwarded to the operation.
         var options = new PdfWatermarkOptions(
             Text: WatermarkText,
-            ImageBytes: null,
+            ImageContent: null,
             Anchor: WatermarkAnchor.Diagonal,
             Opacity: 0.35,
             RotationDegrees: 45.0,
             FontSize: 54.0,
-            Color: "#CC0000",
+            ColorHex: "#CC0000",
             24.0,
             null,
             null,

@@ -18,7 +18,7 @@ namespace SolneTor.Core.Pdf.Internal
         /// Sprint 5 merge/split path: opens with Import mode. Do NOT use this for
         /// edit-in-place ops — use <see cref="OpenForModify"/>.
         /// </summary>
-        public static PdfDocument OpenForImport(byte[] content, string? password)
+        public static PdfDocument OpenForImport(byte[] content, string? password = null)
         {
             return Open(content, password, PdfDocumentOpenMode.Import);
         }
@@ -26,15 +26,16 @@ namespace SolneTor.Core.Pdf.Internal
         /// <summary>
         /// Sprint 6+ edit-in-place path: opens with Modify mode.
         /// </summary>
-        public static PdfDocument OpenForModify(byte[] content, string? password)
+        public static PdfDocument OpenForModify(byte[] content, string? password = null)
         {
             return Open(content, password, PdfDocumentOpenMode.Modify);
         }
 
         /// <summary>
-        /// Empty or null content is rejected before PdfSharp sees it; reader exceptions become
-        /// PdfSharp.OpenFailed and InvalidOperationException becomes SolneTor.Input, while other
-        /// exception types pass through unmapped.
+        /// Empty or null content is rejected before PdfSharp sees it; an encrypted file opened for
+        /// modify without its owner password becomes EncryptedPdfUnsupported, other reader
+        /// exceptions become PdfSharp.OpenFailed and InvalidOperationException becomes
+        /// SolneTor.Input, while other exception types pass through unmapped.
         /// </summary>
         private static PdfDocument Open(byte[] content, string? password, PdfDocumentOpenMode mode)
         {
@@ -50,9 +51,15 @@ namespace SolneTor.Core.Pdf.Internal
                 using var ms = new MemoryStream(content, 0, content.Length, writable: false, publiclyVisible: true);
                 // A null or empty password uses the password-less overload, so "" behaves exactly
                 // like no password.
-                return string.IsNullOrEmpty(password)
-                    ? PdfReader.Open(ms, mode)
-                    : PdfReader.Open(ms, password, mode);
+                // In Modify mode PdfSharp asks for a password when the given one is not the owner
+                // password; aborting there makes Open return null.
+                var document = mode == PdfDocumentOpenMode.Modify
+                    ? PdfReader.Open(ms, string.IsNullOrEmpty(password) ? null : password, mode, args => args.Abort = true)
+                    : string.IsNullOrEmpty(password)
+                        ? PdfReader.Open(ms, mode)
+                        : PdfReader.Open(ms, password, mode);
+                return document ?? throw new SolneTorException(ErrorCodes.EncryptedPdfUnsupported,
+                    "This PDF is encrypted and cannot be modified without its owner password.");
             }
             catch (PdfReaderException ex)
             {

@@ -80,7 +80,7 @@ namespace SolneTor.Core.Pptx.Internal
             {
                 var unclosed = stack.Peek();
                 throw new SolneTorException(
-                    SolneTorErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateUnclosedBlock,
                     $"`{unclosed.OpenToken.RawToken}` has no matching `{ExpectedCloseText(unclosed.OpenKind)}`.");
             }
 
@@ -92,7 +92,7 @@ namespace SolneTor.Core.Pptx.Internal
             if (stack.Count == 0)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateStrayCloseTag,
                     $"`{closeToken.RawToken}` has no matching open block.");
             }
 
@@ -102,7 +102,7 @@ namespace SolneTor.Core.Pptx.Internal
             if (ExpectedClose(frame.OpenKind) != closeToken.Kind)
             {
                 throw new SolneTorException(
-                    SolneTorErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateMismatchedBlock,
                     $"`{closeToken.RawToken}` does not match the open block `{frame.OpenToken.RawToken}`, which expects `{ExpectedCloseText(frame.OpenKind)}`.");
             }
 
@@ -117,7 +117,7 @@ namespace SolneTor.Core.Pptx.Internal
             TemplateTokenKind.EachOpen => TemplateTokenKind.EachClose,
             TemplateTokenKind.IfOpen => TemplateTokenKind.IfClose,
             TemplateTokenKind.UnlessOpen => TemplateTokenKind.UnlessClose,
-            _ => throw new SolneTorException(SolneTorErrorCodes.CoreInternalError, $"`{openKind}` is not a block-open token."),
+            _ => throw new SolneTorException(ErrorCodes.InternalError, $"`{openKind}` is not a block-open token."),
         };
 
         private static string ExpectedCloseText(TemplateTokenKind openKind) => openKind switch

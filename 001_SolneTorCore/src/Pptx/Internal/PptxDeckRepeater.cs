@@ -40,7 +40,7 @@ namespace SolneTor.Core.Pptx.Internal
             if (ordered.Count == 0)
             {
                 throw new SolneTorException(
-                    ErrorCodes.EmptyOutput,
+                    ErrorCodes.PptxNoSlides,
                     "A PowerPoint deck must contain at least one slide.");
             }
 
@@ -118,7 +118,7 @@ namespace SolneTor.Core.Pptx.Internal
             if (slide is null)
             {
                 throw new SolneTorException(
-                    ErrorCodes.EmptyOutput,
+                    ErrorCodes.PptxNoSlides,
                     "The deck contains a slide part with no slide markup.");
             }
 
@@ -151,7 +151,7 @@ namespace SolneTor.Core.Pptx.Internal
                 else if (items.Value.ValueKind != JsonValueKind.Array)
                 {
                     throw new SolneTorException(
-                        ErrorCodes.WrongType,
+                        ErrorCodes.TemplateEachTargetNotArray,
                         $"The '{block.Path}' block expects an array, got {items.Value.ValueKind}.");
                 }
                 else
@@ -253,7 +253,7 @@ namespace SolneTor.Core.Pptx.Internal
             var presentation = presentationPart.Presentation;
             if (presentation is null)
             {
-                throw new SolneTorException(ErrorCodes.EmptyOutput, "Presentation part has no root element.");
+                throw new SolneTorException(ErrorCodes.PptxNoSlides, "Presentation part has no root element.");
             }
 
             var idList = presentation.SlideIdList ?? (presentation.SlideIdList = new SlideIdList());
@@ -376,7 +376,7 @@ namespace SolneTor.Core.Pptx.Internal
                                     if (openStack.Count > 0)
                                     {
                                         throw new SolneTorException(
-                                            ErrorCodes.UnknownBlockType,
+                                            ErrorCodes.TemplateSyntaxError,
                                             $"A block spanning multiple slides cannot enclose another one: '{open.Token.RawToken}' nests inside it.");
                                     }
 

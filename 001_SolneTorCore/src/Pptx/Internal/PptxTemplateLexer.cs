@@ -16,9 +16,9 @@ namespace SolneTor.Core.Pptx.Internal
 
             foreach (Match match in TemplateTokenGrammar.TokenPattern.Matches(map.Flattened))
             {
-                // Group 1 holds the text between the delimiters; trimming means padded and
-                // unpadded tokens classify the same way.
-                var inner = match.Groups[1].Value.Trim();
+                // Group 1 (triple braces) or group 2 (double braces) holds the text between the
+                // delimiters; trimming means padded and unpadded tokens classify the same way.
+                var inner = (match.Groups[1].Success ? match.Groups[1] : match.Groups[2]).Value.Trim();
                 var classified = TemplateTokenGrammar.Classify(match.Value, inner);
                 // Offsets index into the flattened paragraph text rather than any single run; the
                 // end offset is exclusive.

@@ -1,3 +1,5 @@
+using SolneTor.Core.Pdf.Fonts;
+
 namespace SolneTor.Core.Rendering.Internal;
 
 /// <summary>
@@ -25,7 +27,7 @@ internal static class FontFamilyMapper
     {
         "Times New Roman", "Liberation Serif", "Georgia", "Book Antiqua", "Cambria",
         "Playfair Display", "Cormorant", "Cormorant Garamond", "Libre Baskerville",
-        "Alegreya", "EB Garamond",
+        "Alegreya", "EB Garamond", "Garamond", "Palatino", "Baskerville",
     };
 
     private static readonly HashSet<string> MonospaceFamilies = new(StringComparer.OrdinalIgnoreCase)
@@ -94,9 +96,9 @@ internal static class FontFamilyMapper
     public static string ToPdfSharpFamilyName(FontClass fontClass) =>
         fontClass switch
         {
-            FontClass.Serif => BundledFontResolver.SerifFamily,
-            FontClass.Monospace => BundledFontResolver.MonospaceFamily,
-            _ => BundledFontResolver.SansFamily,
+            FontClass.Serif => SolneTorFontResolver.SerifFamilyName,
+            FontClass.Monospace => SolneTorFontResolver.MonoFamilyName,
+            _ => SolneTorFontResolver.SansFamilyName,
         };
 
     /// <summary>

@@ -1,6 +1,7 @@
 using DocumentFormat.OpenXml.Vml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PdfSharp.Drawing;
+using SolneTor.Core.Pdf.Fonts;
 using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 
 namespace SolneTor.Core.Rendering.Internal;
@@ -12,8 +13,10 @@ namespace SolneTor.Core.Rendering.Internal;
 internal static class HeaderFooterRenderer
 {
     /// <summary>
-    /// Draws the paragraphs into a band whose top edge is <paramref name="bandTopY"/>; returns
-    /// nothing (the band height is whatever the paragraphs lay out to).
+    /// Draws the paragraphs into a band whose top edge is <paramref name="bandTopY"/>, or, with
+    /// <paramref name="alignBottom"/>, whose bottom edge is there (a footer ends at the footer
+    /// distance above the page bottom); returns nothing (the band height is whatever the
+    /// paragraphs lay out to).
     /// </summary>
     public static void Draw(
         XGraphics gfx,
@@ -22,11 +25,12 @@ internal static class HeaderFooterRenderer
         StyleContext styleContext,
         double bandTopY,
         FontCache fonts,
-        RenderWarnings warnings)
+        RenderWarnings warnings,
+        bool alignBottom = false)
     {
-        // Each paragraph starts where the previous one ended, so the band grows downward from
-        // bandTopY with no height limit.
-        var cursorY = bandTopY;
+        // Everything is laid out before drawing, so a bottom-aligned band can be lifted by its
+        // whole height.
+        var laidOutParagraphs = new List<LaidOutParagraph>();
         foreach (var paragraph in paragraphs)
         {
             // Watermarks in Word live in a VML <v:textpath> inside a <w:pict>, not in
@@ -54,7 +58,14 @@ internal static class HeaderFooterRenderer
             var marker = paragraphStyle.Numbering is not null
                 ? styleContext.ResolveListMarker(paragraphStyle.Numbering, baseRunStyle)
                 : null;
-            var laidOut = ParagraphLayout.Compute(content, paragraphStyle, geometry.ContentWidth, gfx, fonts, marker);
+            laidOutParagraphs.Add(ParagraphLayout.Compute(content, paragraphStyle, geometry.ContentWidth, gfx, fonts, marker));
+        }
+
+        // Each paragraph starts where the previous one ended, so the band grows downward from its
+        // top with no height limit.
+        var cursorY = alignBottom ? bandTopY - laidOutParagraphs.Sum(p => p.HeightPt) : bandTopY;
+        foreach (var laidOut in laidOutParagraphs)
+        {
             ParagraphLayout.Draw(gfx, laidOut, geometry.ContentLeft, cursorY, geometry.ContentWidth, fonts);
             cursorY += laidOut.HeightPt;
         }
@@ -85,7 +96,7 @@ internal static class HeaderFooterRenderer
     /// </summary>
     private static void DrawDiagonalWatermark(XGraphics gfx, PageGeometry geometry, string text)
     {
-        var font = new XFont(BundledFontResolver.SansFamily, 54, XFontStyleEx.Bold);
+        var font = new XFont(SolneTorFontResolver.SansFamilyName, 54, XFontStyleEx.Bold);
         // Alpha 90 of 255 makes the gray about 35% opaque, so page text stays readable underneath.
         var brush = new XSolidBrush(XColor.FromArgb(90, 128, 128, 128));
         var measured = gfx.MeasureString(text, font);

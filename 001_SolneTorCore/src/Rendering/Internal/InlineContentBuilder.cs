@@ -58,7 +58,7 @@ namespace SolneTor.Core.Rendering.Internal
             if (FontFamilyMapper.IsUnmappedFamily(style.RequestedFamily))
             {
                 // AddOnce keeps a font used by many runs from repeating the warning.
-                warnings.AddOnce("Font \"" + style.RequestedFamily + "\" not mapped; using Lora.");
+                warnings.AddOnce("Font \"" + style.RequestedFamily + "\" not mapped; using DejaVu Sans.");
             }
 
             foreach (var child in run.ChildElements)

@@ -2,7 +2,7 @@ namespace SolneTor.Core.Rendering.Internal;
 
 /// <summary>
 /// Paragraf akışındaki satır-içi (inline) bir öğe.
-/// Alt tipler: <see cref="TextItem"/> (text + stil), <see cref="TabItem"/>, <see cref="LineBreakItem"/>.
+/// Alt tipler: <see cref="TextItem"/> (text + stil), <see cref="TabItem"/>, <see cref="LineBreakItem"/>, <see cref="ImageItem"/>.
 /// </summary>
 internal abstract record InlineItem(RunStyle Style);
 
@@ -14,3 +14,6 @@ internal sealed record TabItem(RunStyle Style) : InlineItem(Style);
 
 /// <summary>Satır içi kırma (<c>w:br</c>).</summary>
 internal sealed record LineBreakItem(RunStyle Style) : InlineItem(Style);
+
+/// <summary>Satır içi görsel (<c>w:drawing</c>): PDFsharp'ın çözebildiği baytlar ve nokta cinsinden boyut.</summary>
+internal sealed record ImageItem(RunStyle Style, byte[] ImageBytes, double WidthPt, double HeightPt) : InlineItem(Style);

@@ -70,7 +70,7 @@ namespace SolneTor.Core.Rendering.Internal
                 if (footerParagraphs.Count > 0)
                 {
                     HeaderFooterRenderer.Draw(gfx, footerParagraphs, geometry, styleContext,
-                        geometry.PageHeightPt - geometry.FooterDistancePt, fonts, warnings);
+                        geometry.PageHeightPt - geometry.FooterDistancePt, fonts, warnings, alignBottom: true);
                 }
             }
 

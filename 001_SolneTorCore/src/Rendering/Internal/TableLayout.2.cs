@@ -244,7 +244,7 @@ internal static class TableLayout
         }
 
         var combined = segments.SelectMany(s => s).ToList();
-        return ParagraphLayout.Compute(combined, pStyle, maxWidth: cellWidth, gfx, fonts, firstLineIndentOverride: null);
+        return ParagraphLayout.Compute(combined, pStyle, cellWidth, gfx, fonts, null);
     }
 
     private static IReadOnlyList<double> ResolveColumnWidths(

@@ -57,7 +57,7 @@ namespace SolneTor.Core.Templating.Internal
             {
                 // Once a known prefix is seen, a missing path is an error rather than a
                 // fall-through.
-                throw new SolneTorException(ErrorCodes.InvalidToken, "Aggregate '" + inner + "' has no path.");
+                throw new SolneTorException(ErrorCodes.TemplateSyntaxError, "Aggregate '" + inner + "' has no path.");
             }
 
             // Only the first colon after the path splits off the format; the format itself may
@@ -94,7 +94,7 @@ namespace SolneTor.Core.Templating.Internal
                 if (arrayToken != null && arrayToken.Value.ValueKind != JsonValueKind.Array)
                 {
                     throw new SolneTorException(
-                        ErrorCodes.ValueTypeMismatch,
+                        ErrorCodes.TemplateEachTargetNotArray,
                         $"Aggregate '{Name(kind)}' expected an array at '{path}', but '{arrayPath}' is {arrayToken.Value.ValueKind}.");
                 }
                 return 0;
@@ -121,7 +121,7 @@ namespace SolneTor.Core.Templating.Internal
                 case AggregateKind.Min: return values.Min();
                 case AggregateKind.Max: return values.Max();
                 default:
-                    throw new SolneTorException(ErrorCodes.InvalidToken, "Unsupported aggregate kind.");
+                    throw new SolneTorException(ErrorCodes.TemplateSyntaxError, "Unsupported aggregate kind.");
             }
         }
 
@@ -138,7 +138,7 @@ namespace SolneTor.Core.Templating.Internal
             if (lastDot <= 0 || lastDot == path.Length - 1)
             {
                 throw new SolneTorException(
-                    ErrorCodes.InvalidToken,
+                    ErrorCodes.TemplateSyntaxError,
                     $"Aggregate '{Name(kind)}' got '{path}', but expects a numeric field on each element (e.g. '{Name(kind)}:items.price').");
             }
 
@@ -191,7 +191,7 @@ namespace SolneTor.Core.Templating.Internal
             }
 
             throw new SolneTorException(
-                ErrorCodes.ValueTypeMismatch,
+                ErrorCodes.TemplateInvalidFormat,
                 $"Aggregate '{Name(kind)}' could not coerce a value in '{wholePath}' to a number: {Describe(field.Value)}.");
         }
 

@@ -46,7 +46,7 @@ namespace SolneTor.Core.Templating.Internal
                 if (first < 0 || last < 0 || last < first)
                 {
                     throw new SolneTorException(
-                        ErrorCodes.TemplateMalformed,
+                        ErrorCodes.TemplateSyntaxError,
                         $"The '{openToken.RawToken}' and '{closeToken.RawToken}' tokens open in rows of a table that cannot be matched as a row range.");
                 }
 
@@ -62,7 +62,7 @@ namespace SolneTor.Core.Templating.Internal
             {
                 var paraParent = openPara!.Parent ??
                     throw new SolneTorException(
-                        ErrorCodes.TemplateMalformed,
+                        ErrorCodes.TemplateSyntaxError,
                         $"Paragraph containing '{openToken.RawToken}' has no parent part.");
                 return new ScopeUnit(paraParent, new List<OpenXmlElement> { openPara });
             }
@@ -103,7 +103,7 @@ namespace SolneTor.Core.Templating.Internal
             if (shared is null)
             {
                 throw new SolneTorException(
-                    ErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateSyntaxError,
                     $"The '{openToken.RawToken}' and '{closeToken.RawToken}' tokens open in different containers without a shared ancestor; each/if regions must not cross table/section boundaries.");
             }
 
@@ -119,7 +119,7 @@ namespace SolneTor.Core.Templating.Internal
             if (first < 0 || last < 0 || last < first)
             {
                 throw new SolneTorException(
-                    ErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateSyntaxError,
                     $"The '{openToken.RawToken}' and '{closeToken.RawToken}' tokens have malformed ordering inside their shared container.");
             }
 

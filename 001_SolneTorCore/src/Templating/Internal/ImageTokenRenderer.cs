@@ -53,7 +53,7 @@ namespace SolneTor.Core.Templating.Internal
             if (info is null || fmt is null)
             {
                 throw new SolneTorException(
-                    ErrorCodes.ImageCorrupt,
+                    ErrorCodes.ImageDecodeFailed,
                     "Image '" + nameExpr + "' could not be decoded to determine its format.");
             }
 
@@ -137,7 +137,7 @@ namespace SolneTor.Core.Templating.Internal
             if (w is null && h is null)
             {
                 throw new SolneTorException(
-                    ErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateSyntaxError,
                     $"Token '{token.RawToken}' has neither a width nor a height, should be unreachable, the parser substitutes defaults.");
             }
 
@@ -180,7 +180,7 @@ namespace SolneTor.Core.Templating.Internal
             if (!raw.EndsWith("mm", StringComparison.OrdinalIgnoreCase))
             {
                 throw new SolneTorException(
-                    ErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateSyntaxError,
                     $"Token '{token.RawToken}': unit '{raw}' is not a valid length, only millimetres 'mm' is supported.");
             }
 
@@ -190,7 +190,7 @@ namespace SolneTor.Core.Templating.Internal
             if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || v <= 0)
             {
                 throw new SolneTorException(
-                    ErrorCodes.TemplateMalformed,
+                    ErrorCodes.TemplateSyntaxError,
                     $"Token '{token.RawToken}': '{raw}' is not a positive number followed by 'mm'.");
             }
 
@@ -210,7 +210,7 @@ namespace SolneTor.Core.Templating.Internal
                 "BMP" => ImagePartType.Bmp,
                 "TIFF" => ImagePartType.Tiff,
                 _ => throw new SolneTorException(
-                    ErrorCodes.ImageCorrupt,
+                    ErrorCodes.ImageDecodeFailed,
                     "Image '" + imageName + "' decodes with format '" + formatName + "', which is not embeddable."),
             };
         }

@@ -27,7 +27,7 @@ internal static class PathExpression
         // cannot tell a malformed tag from missing data by code alone.
         if (string.IsNullOrWhiteSpace(rawPath))
             throw new SolneTorException(
-                ErrorCode.TemplateVariableNotFound, "Empty field path.");
+                ErrorCodes.TemplateFieldMissing, "Empty field path.");
 
         // A leading, trailing or doubled dot yields an empty part, which the segment pattern
         // rejects, so "a..b" and ".a" are errors.
@@ -38,7 +38,7 @@ internal static class PathExpression
             var match = SegmentPattern.Match(part);
             if (!match.Success)
                 throw new SolneTorException(
-                    ErrorCode.TemplateVariableNotFound,
+                    ErrorCodes.TemplateFieldMissing,
                     "Path '" + rawPath + "' contains an invalid segment '" + part + "'.");
 
             var indices = new List<int>();
@@ -89,7 +89,7 @@ internal static class PathExpression
         // falsy.
         if (onMissingBlank) return null;
         throw new SolneTorException(
-            ErrorCode.TemplateVariableNotFound,
+            ErrorCodes.TemplateFieldMissing,
             "Path '" + rawPath + "' could not be resolved against the context for rendering.");
     }
 }

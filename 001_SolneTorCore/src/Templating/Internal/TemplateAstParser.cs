@@ -6,8 +6,9 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.Templating.Internal;
 
 // Parses the body's ordered tokens into a node tree, validating block
-// balance as it goes: a close tag of the wrong kind or with nothing open,
-// and an end of input with blocks still open, are TEMPLATE_SYNTAX_ERROR. A
+// balance as it goes: a close tag of the wrong kind is TEMPLATE_MISMATCHED_BLOCK,
+// one with nothing open TEMPLATE_STRAY_CLOSE_TAG, and an end of input with
+// blocks still open TEMPLATE_UNCLOSED_BLOCK. A
 // block at the top level of the parsed tree is recorded as a BlockNode;
 // field tokens inside blocks are anonymous here (their scope resolution
 // happens during rendering).
@@ -77,7 +78,7 @@ internal static class TemplateAstParser
             // Only the innermost unclosed block is reported; outer unclosed blocks go unmentioned.
             var open = stack.Peek();
             throw new SolneTorException(
-                ErrorCode.TemplateSyntaxError,
+                ErrorCodes.TemplateUnclosedBlock,
                 "{" + open.OpenToken.RawToken + "} has no matching "
                     + ExpectedCloseText(open.OpenKind) + ".");
         }
@@ -100,7 +101,7 @@ internal static class TemplateAstParser
     {
         if (stack.Count == 0)
             throw new SolneTorException(
-                ErrorCode.TemplateSyntaxError,
+                ErrorCodes.TemplateStrayCloseTag,
                 "{" + closeToken.RawToken + "} has no matching {#if}, {#unless}, or {#each}.");
 
         var open = stack.Pop();
@@ -108,7 +109,7 @@ internal static class TemplateAstParser
         // this point never matters.
         if (ExpectedClose(open.OpenKind) != closeToken.Kind)
             throw new SolneTorException(
-                ErrorCode.TemplateSyntaxError,
+                ErrorCodes.TemplateMismatchedBlock,
                 "{" + closeToken.RawToken + "} does not match the open tag {" + open.OpenToken.RawToken
                     + "}, which needs " + ExpectedCloseText(open.OpenKind) + ".");
 
@@ -128,7 +129,7 @@ internal static class TemplateAstParser
                 return TemplateTokenKind.UnlessClose;
             default:
                 throw new SolneTorException(
-                    ErrorCode.TemplateSyntaxError,
+                    ErrorCodes.TemplateSyntaxError,
                     "Internal error: " + openKind + " is not an open-block token kind.");
         }
     }

@@ -28,7 +28,7 @@ internal sealed class TemplateContext
             OnMissingBlank = false;
         else
             throw new SolneTorException(
-                ErrorCode.InvalidArgument,
+                ErrorCodes.InvalidInput,
                 "OnMissing must be \"blank\" or \"error\"; got \"" + options.OnMissing + "\".");
     }
 
@@ -38,7 +38,7 @@ internal sealed class TemplateContext
     // Generator always wires it in for the documented main-body pass.
     public RenderBudget? Budget { get; }
 
-    // Throws SolneTorException(REQUEST_TIMEOUT) when a wired budget has
+    // Throws SolneTorException(TEMPLATE_RENDER_ABORTED) when a wired budget has
     // elapsed; a null budget never throws. rowsRendered is reported verbatim
     // in the error message — the caller owns the count semantics.
     public void ThrowIfOutOfTime(int rowsRendered)
@@ -47,7 +47,7 @@ internal sealed class TemplateContext
         // the next check fires.
         if (Budget is null || Budget.ElapsedSince() < Budget.Limit) return;
         throw new SolneTorException(
-            ErrorCode.RequestTimeout,
+            ErrorCodes.TemplateRenderAborted,
             string.Format("Rendering exceeded the timeout after rendering {0} rows", rowsRendered) + ".");
     }
 
@@ -60,13 +60,13 @@ internal sealed class TemplateContext
         try
         {
             // GetCultureInfo returns a cached read-only instance; an unknown name throws
-            // CultureNotFoundException, mapped here to INVALID_ARGUMENT.
+            // CultureNotFoundException, mapped here to INVALID_INPUT.
             return CultureInfo.GetCultureInfo(name);
         }
         catch (CultureNotFoundException ex)
         {
             throw new SolneTorException(
-                ErrorCode.InvalidArgument,
+                ErrorCodes.InvalidInput,
                 "Culture \"" + name + "\" is not a valid culture identifier.", ex);
         }
     }

@@ -23,7 +23,7 @@ internal static class TemplateLexer
         foreach (System.Text.RegularExpressions.Match match
             in TemplateTokenGrammar.TokenPattern.Matches(flattened))
         {
-            string trimmed = match.Groups[1].Value.Trim();
+            string trimmed = (match.Groups[1].Success ? match.Groups[1] : match.Groups[2]).Value.Trim();
             // The raw match and the trimmed inner text are both passed, so spaces inside braces
             // such as "{ name }" do not change the classification.
             ParsedToken parsed = TemplateTokenGrammar.Classify(match.Value, trimmed);

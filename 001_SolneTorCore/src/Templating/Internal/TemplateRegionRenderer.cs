@@ -221,7 +221,7 @@ internal static class TemplateRegionRenderer
         {
             if (resolved.Value.ValueKind != JsonValueKind.Array)
                 throw new SolneTorException(
-                    ErrorCode.TemplateTypeMismatch,
+                    ErrorCodes.TemplateEachTargetNotArray,
                     "{#each " + block.OpenToken.Path + "} expects an array, but '" + block.OpenToken.Path
                         + "' resolved to a " + resolved.Value.ValueKind + ".");
             items = resolved.Value.EnumerateArray().ToList();

@@ -13,17 +13,18 @@ internal static class TemplateTokenGrammar
     /// </summary>
     public static readonly Regex TokenPattern = new Regex(@"\{\{\s*(.+?)\s*\}\}\}|\{\{\s*(.+?)\s*\}\}", RegexOptions.Compiled);
     private static readonly Regex ImageAttrPattern = new Regex(@"(\w+)=(?:""([^""]*)""|'([^']*)')", RegexOptions.Compiled);
+    private const string DefaultImageWidth = "50mm";
 
     /// <summary>
-    /// Checks run in a fixed order. Keywords and "image " come before the colon split, so "each
+    /// Checks run in a fixed order. Keywords and "image " come before the colon split, so "#each
     /// items" never becomes a field, and aggregates are tried before a colon could cut them apart.
     /// </summary>
     public static ParsedToken Classify(string raw, string inner)
     {
         // try block keywords first — they have priority since path may also be present
-        if (StartsWithKeyword(inner, "each"))
+        if (StartsWithKeyword(inner, "#each"))
         {
-            return new ParsedToken(TemplateTokenKind.EachOpen, raw, RequirePathArg(inner, "each"), null, null, null, null);
+            return new ParsedToken(TemplateTokenKind.EachOpen, raw, RequirePathArg(inner, "#each"), null, null, null, null);
         }
 
         if (inner == "/each")
@@ -31,9 +32,9 @@ internal static class TemplateTokenGrammar
             return new ParsedToken(TemplateTokenKind.EachClose, raw, null, null, null, null, null);
         }
 
-        if (StartsWithKeyword(inner, "if"))
+        if (StartsWithKeyword(inner, "#if"))
         {
-            return new ParsedToken(TemplateTokenKind.IfOpen, raw, RequirePathArg(inner, "if"), null, null, null, null);
+            return new ParsedToken(TemplateTokenKind.IfOpen, raw, RequirePathArg(inner, "#if"), null, null, null, null);
         }
 
         if (inner == "/if")
@@ -41,9 +42,9 @@ internal static class TemplateTokenGrammar
             return new ParsedToken(TemplateTokenKind.IfClose, raw, null, null, null, null, null);
         }
 
-        if (StartsWithKeyword(inner, "unless"))
+        if (StartsWithKeyword(inner, "#unless"))
         {
-            return new ParsedToken(TemplateTokenKind.UnlessOpen, raw, RequirePathArg(inner, "unless"), null, null, null, null);
+            return new ParsedToken(TemplateTokenKind.UnlessOpen, raw, RequirePathArg(inner, "#unless"), null, null, null, null);
         }
 
         if (inner == "/unless")
@@ -54,7 +55,7 @@ internal static class TemplateTokenGrammar
         // A bare "else" token is rejected here instead of being read as a field path.
         if (string.Equals(inner, "else", StringComparison.OrdinalIgnoreCase))
         {
-            throw new SolneTorException(ErrorCodes.TemplateUnbalanced, Messages.TemplateElseDeferred);
+            throw new SolneTorException(ErrorCodes.TemplateSyntaxError, Messages.TemplateElseDeferred);
         }
 
         if (inner.StartsWith("image ", StringComparison.Ordinal))
@@ -75,14 +76,14 @@ internal static class TemplateTokenGrammar
 
         if (string.IsNullOrWhiteSpace(pathPart))
         {
-            throw new SolneTorException(ErrorCodes.TemplateUnbalanced, $"Unrecognized template token `{{{{ {inner} }}}}`.");
+            throw new SolneTorException(ErrorCodes.TemplateSyntaxError, $"Unrecognized template token `{{{{ {inner} }}}}`.");
         }
 
         return new ParsedToken(TemplateTokenKind.Field, raw, pathPart.Trim(), formatPart, null, null, null);
     }
 
     /// <summary>
-    /// A trailing space is required so that a path like "iffy" or "eachItem" is not taken as a
+    /// A trailing space is required so that a path like "#iffy" or "#eachItem" is not taken as a
     /// keyword.
     /// </summary>
     private static bool StartsWithKeyword(string inner, string keyword)
@@ -93,7 +94,7 @@ internal static class TemplateTokenGrammar
         var path = inner.Length > keyword.Length ? inner.Substring(keyword.Length).Trim() : string.Empty;
         if (path.Length == 0)
         {
-            throw new SolneTorException(ErrorCodes.TemplateUnbalanced, $"Template `{{{{ {inner} }}}}` is missing a path argument after `{keyword}`.");
+            throw new SolneTorException(ErrorCodes.TemplateSyntaxError, $"Template `{{{{ {inner} }}}}` is missing a path argument after `{keyword}`.");
         }
 
         return path;
@@ -110,15 +111,22 @@ internal static class TemplateTokenGrammar
 
         if (path.Length == 0)
         {
-            throw new SolneTorException(ErrorCodes.TemplateUnbalanced, $"Template `{{{{ {inner} }}}}` is missing an image path.");
+            throw new SolneTorException(ErrorCodes.TemplateSyntaxError, $"Template `{{{{ {inner} }}}}` is missing an image path.");
         }
 
         var attrs = new Dictionary<string, string>();
         foreach (Match match in ImageAttrPattern.Matches(attrText))
         {
-            // The value comes from the double-quoted group only, so a single-quoted value is
-            // stored as an empty string. If a key repeats, the last one wins.
-            attrs[match.Groups[1].Value] = match.Groups[2].Value;
+            // The value comes from whichever quoted group matched. If a key repeats, the last one
+            // wins.
+            attrs[match.Groups[1].Value] = (match.Groups[2].Success ? match.Groups[2] : match.Groups[3]).Value;
+        }
+
+        // With neither size given, the default width applies and the height follows the image's
+        // aspect ratio (ImageTokenRenderer.ComputeExtents).
+        if (!attrs.ContainsKey("width") && !attrs.ContainsKey("height"))
+        {
+            attrs["width"] = DefaultImageWidth;
         }
 
         return new ParsedToken(TemplateTokenKind.Image, raw, null, null, path, attrs, null);

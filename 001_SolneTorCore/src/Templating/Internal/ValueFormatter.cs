@@ -54,10 +54,10 @@ internal static class ValueFormatter
                     return decimalValue.ToString(format, culture);
                 }
 
-                throw new SolneTorException(ErrorCodes.TemplateFormatError, $"Cannot apply format `{format}` to value \"{raw}\".");
+                throw new SolneTorException(ErrorCodes.TemplateInvalidFormat, $"Cannot apply format `{format}` to value \"{raw}\".");
 
             default:
-                throw new SolneTorException(ErrorCodes.TemplateFormatError, $"Cannot apply format `{format}` to a {DescribeKind(element.ValueKind)} value.");
+                throw new SolneTorException(ErrorCodes.TemplateInvalidFormat, $"Cannot apply format `{format}` to a {DescribeKind(element.ValueKind)} value.");
         }
     }
 

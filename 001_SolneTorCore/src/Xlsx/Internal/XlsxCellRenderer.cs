@@ -10,7 +10,7 @@ namespace SolneTor.Core.Xlsx.Internal
     /// <summary>
     /// Renders `{{path}}` / `{{path:format}}` tokens inside a plain `.xlsx` cell, reusing the
     /// same path grammar, formatter grammar and missing-value policy as DOCX rendering
-    /// (<see cref="SolneTorMissingValue" />).
+    /// (<see cref="OnMissingPolicy" />).
     ///
     /// <para>
     /// A cell that holds the token as its only content becomes a <b>native</b> value - a JSON
@@ -82,7 +82,7 @@ namespace SolneTor.Core.Xlsx.Internal
                 if (string.IsNullOrWhiteSpace(path))
                 {
                     throw new SolneTorException(
-                        SolneTorErrorType.UnmappedPlaceholder,
+                        ErrorCodes.TemplateSyntaxError,
                         SolneTorMessages.TemplateEmptyPlaceholder + inner + SolneTorMessages.TemplatePlaceholderSuffix);
                 }
 

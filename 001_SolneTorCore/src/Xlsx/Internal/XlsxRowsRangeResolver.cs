@@ -17,13 +17,19 @@ namespace SolneTor.Core.Xlsx.Internal
         public const string RowsRangeName = "rows";
 
         /// <summary>
+        /// Top-level data key holding the array the <see cref="RowsRangeName" /> row is repeated
+        /// over; one segment, named like the range.
+        /// </summary>
+        public const string RowsKey = RowsRangeName;
+
+        /// <summary>
         /// Returns the single `rows` Range (as defined by the template, whether sheet- or
         /// workbook-scoped) or <c>null</c> when no such Range exists - in which case there is
         /// no row marker and the caller should skip row rendering entirely (plain-cell tokens
         /// still render).
         /// </summary>
         /// <exception cref="SolneTorException">
-        /// Thrown (<see cref="SolneTorErrorType.TemplateRowRangeMalformed" />) when more than
+        /// Thrown (<see cref="ErrorCodes.XlsxInvalidRowsRange" />) when more than
         /// one `rows` Name Manager range exists anywhere in the workbook (workbook-level counts
         /// as one candidate plus one per worksheet), when the single definition is not exactly
         /// one Excel Range (e.g. a union like `A6:B6,D6:E6`), or when that Range spans more
@@ -57,7 +63,7 @@ namespace SolneTor.Core.Xlsx.Internal
             if (candidates.Count > 1)
             {
                 throw new SolneTorException(
-                    SolneTorErrorType.TemplateRowRangeMalformed,
+                    ErrorCodes.XlsxInvalidRowsRange,
                     string.Format(SolneTorMessages.TemplateXlsxRowRangeAmbiguousFormat, candidates.Count, RowsRangeName));
             }
 
@@ -66,7 +72,7 @@ namespace SolneTor.Core.Xlsx.Internal
             if (ranges.Count != 1)
             {
                 throw new SolneTorException(
-                    SolneTorErrorType.TemplateRowRangeMalformed,
+                    ErrorCodes.XlsxInvalidRowsRange,
                     string.Format(SolneTorMessages.TemplateXlsxRowRangeNotOneRangeFormat, RowsRangeName, ranges.Count));
             }
 
@@ -74,7 +80,7 @@ namespace SolneTor.Core.Xlsx.Internal
             if (resolved.RowCount() != 1)
             {
                 throw new SolneTorException(
-                    SolneTorErrorType.TemplateRowRangeMalformed,
+                    ErrorCodes.XlsxInvalidRowsRange,
                     string.Format(SolneTorMessages.TemplateXlsxRowRangeNotOneRowFormat, RowsRangeName, resolved.RowCount()));
             }
 

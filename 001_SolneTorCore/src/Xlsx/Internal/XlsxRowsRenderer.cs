@@ -46,7 +46,7 @@ internal static class XlsxRowsRenderer
             // empty array.
             if (hasRowsTarget)
                 throw new SolneTorException(
-                    ErrorCodes.XlsxRowsWithoutBlock,
+                    ErrorCodes.XlsxRowsRangeMissing,
                     "The data provides 'xlsx.rows', but the template has no {{#xlsx.rows}} block to expand it into.");
             return consumed;
         }
@@ -165,14 +165,14 @@ internal static class XlsxRowsRenderer
             var formula = cell.FormulaA1;
             var widened = RangePattern.Replace(formula, match =>
             {
-                var endRow = int.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture);
+                var endRow = int.Parse(match.Groups["r2"].Value, CultureInfo.InvariantCulture);
 
                 // Only a range ending at the template row and starting at or above it is widened.
                 if (endRow != templateRow) return match.Value;
-                var startRow = int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+                var startRow = int.Parse(match.Groups["r1"].Value, CultureInfo.InvariantCulture);
                 if (startRow > templateRow) return match.Value;
 
-                return match.Groups[1].Value + match.Groups[2].Value + "$" + match.Groups[3].Value
+                return match.Value.Substring(0, match.Groups["r2"].Index - match.Index)
                     + lastBlockRow.ToString(CultureInfo.InvariantCulture);
             });
 
@@ -191,7 +191,7 @@ internal static class XlsxRowsRenderer
         if (resolved is null) return new List<JsonElement>();
         if (resolved.Value.ValueKind != JsonValueKind.Array)
             throw new SolneTorException(
-                ErrorCodes.XlsxRowsNotAnArray,
+                ErrorCodes.TemplateEachTargetNotArray,
                 $"'{XlsxRowsRangeResolver.RowsKey}' must be an array of row objects, got {resolved.Value.ValueKind}.");
 
         return resolved.Value.EnumerateArray().ToList();
