@@ -11,7 +11,6 @@ using Microsoft.Xrm.Sdk;
 using SolneTor.Core.Envelope;
 using SolneTor.Core.Pdf;
 using SolneTor.Core.Rendering;
-using SolneTor.DataverseHost;
 using SolneTor.Plugins.CustomApis;
 using SolneTor.Plugins.Signing;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
@@ -21,21 +20,9 @@ namespace SolneTor.Tests;
 
 public class ConversionTests
 {
-    // Runs a plug-in the way Dataverse does, over the in-memory host.
-    private static ParameterCollection Run(IPlugin plugin, params (string Name, string Value)[] inputs)
-    {
-        var service = new InMemoryOrganizationService();
-        Seed.Load(service, null);
-        var context = HostPluginExecutionContext.For(service.Settings, "vdocs_" + plugin.GetType().Name.Replace("Plugin", ""));
-        foreach (var (name, value) in inputs)
-            context.InputParameters[name] = value;
-        plugin.Execute(new HostServiceProvider(context, service));
-        return context.OutputParameters;
-    }
-
     private static JsonElement Envelope(IPlugin plugin, params (string Name, string Value)[] inputs)
     {
-        var ex = Assert.Throws<InvalidPluginExecutionException>(() => Run(plugin, inputs));
+        var ex = Assert.Throws<InvalidPluginExecutionException>(() => PluginRun.Run(plugin, inputs));
         var root = JsonDocument.Parse(ex.Message).RootElement;
         Assert.False(string.IsNullOrEmpty(root.GetProperty("message").GetString()));
         return root;
@@ -94,7 +81,7 @@ public class ConversionTests
                 new TableRow(new TableCell(Para("Region")), new TableCell(Para("Revenue")))));
         });
 
-        var output = Run(new ConvertToPdfPlugin(), File("report.docx", docx));
+        var output = PluginRun.Run(new ConvertToPdfPlugin(), File("report.docx", docx));
 
         Assert.Equal("report.pdf", output["OutFileName"]);
         Assert.Equal("SolneTorRender", JsonDocument.Parse((string)output["Meta"]).RootElement.GetProperty("engine").GetString());
@@ -114,7 +101,7 @@ public class ConversionTests
         var html = "<h1>Overview</h1><p>Plain <b>text</b></p><ul><li>Apples</li><li>Pears</li></ul>"
                    + "<table><tr><td>Region</td><td>Revenue</td></tr></table>";
 
-        var output = Run(new HtmlToDocxPlugin(), File("page.html", Encoding.UTF8.GetBytes(html)));
+        var output = PluginRun.Run(new HtmlToDocxPlugin(), File("page.html", Encoding.UTF8.GetBytes(html)));
 
         Assert.Equal("page.docx", output["OutFileName"]);
         using var doc = WordprocessingDocument.Open(new MemoryStream(Convert.FromBase64String((string)output["OutFileContent"])), false);

@@ -1,4 +1,6 @@
 using System.Text;
+using System.Text.Json;
+using Microsoft.Xrm.Sdk;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SolneTor.Core.Barcodes;
@@ -6,6 +8,7 @@ using SolneTor.Core.EmailMarkup;
 using SolneTor.Core.Envelope;
 using SolneTor.Core.ImageUtils;
 using SolneTor.Core.ZipUtil;
+using SolneTor.Plugins.CustomApis;
 
 namespace SolneTor.Tests;
 
@@ -41,6 +44,33 @@ public class ImageZipBarcodeEmailTests
         var svg = BarcodeGenerateOperation.Execute("SOLNE-42", new BarcodeGenerateOptions(Format: "svg"));
         Assert.Equal("image/svg+xml", svg.ContentType);
         Assert.Contains("<svg", Encoding.UTF8.GetString(svg.Content));
+    }
+
+    [Fact]
+    public void Barcode_plugins_run_unlicensed_and_round_trip()
+    {
+        var made = PluginRun.Run(new BarcodeGeneratePlugin(), ("Data", "{\"payload\":\"INV-7\"}"), ("options", "{\"type\":\"code_128\",\"width\":400}"));
+        Assert.Equal(("barcode.png", "image/png"), ((string)made["OutFileName"], (string)made["OutContentType"]));
+
+        var read = PluginRun.Run(new BarcodeReadPlugin(), ("fileName", "barcode.png"), ("fileContentBase64", (string)made["OutFileContent"]));
+        var result = JsonDocument.Parse((string)read["Result"]).RootElement;
+        Assert.Equal(("INV-7", "CODE_128"), (result.GetProperty("text").GetString(), result.GetProperty("format").GetString()));
+    }
+
+    [Fact]
+    public void Gated_plugins_refuse_without_a_licence()
+    {
+        var png = Convert.ToBase64String(Png().Content);
+        IPlugin[] gated =
+        {
+            new ImageResizePlugin(), new ImageCropPlugin(), new ImageRotateFlipPlugin(), new ImageGrayscalePlugin(),
+            new ImageInfoPlugin(), new ImageConvertFormatPlugin(), new ImageCompressPlugin(), new ImageWatermarkPlugin(),
+            new ZipCreatePlugin(), new ZipExtractPlugin(), new EmlParsePlugin(),
+        };
+        foreach (var plugin in gated)
+        {
+            Assert.Equal(ErrorCodes.UtilityLicenseRequired, PluginRun.ErrorCode(plugin, ("fileName", "a.png"), ("fileContentBase64", png)));
+        }
     }
 
     [Fact]
