@@ -44,6 +44,9 @@ public class ImageZipBarcodeEmailTests
         var svg = BarcodeGenerateOperation.Execute("SOLNE-42", new BarcodeGenerateOptions(Format: "svg"));
         Assert.Equal("image/svg+xml", svg.ContentType);
         Assert.Contains("<svg", Encoding.UTF8.GetString(svg.Content));
+
+        // An image without a code stops at the hidden "not found" code and message.
+        Assert.Throws<NotSupportedException>(() => BarcodeReadOperation.Execute(Png()));
     }
 
     [Fact]
@@ -97,7 +100,7 @@ public class ImageZipBarcodeEmailTests
         Assert.Equal(new[] { "notes.txt", "dir/data.bin" }, outputs.Select(o => o.FileName));
         Assert.Equal("hello", Encoding.UTF8.GetString(outputs[0].Content));
         Assert.Equal(new byte[] { 1, 2, 3 }, outputs[1].Content);
-        Assert.Equal("application/octet-stream", outputs[1].ContentType);
+        Assert.Equal(new[] { "text/plain", "application/octet-stream" }, outputs.Select(o => o.ContentType));
 
         Assert.Equal(ErrorCodes.InvalidInput, Code(() => ZipCreateOperation.Execute(Array.Empty<FileInput>())));
         Assert.Equal(ErrorCodes.ZipInvalidArchive, Code(() => ZipExtractOperation.Execute(new FileInput("x.zip", new byte[] { 1, 2, 3 }))));

@@ -19,22 +19,9 @@ namespace SolneTor.Tests;
 
 public class PdfTests
 {
-    private static ParameterCollection Run(IPlugin plugin, params (string Name, string Value)[] inputs)
-    {
-        var service = new InMemoryOrganizationService();
-        Seed.Load(service, null);
-        var context = HostPluginExecutionContext.For(service.Settings, "vdocs_" + plugin.GetType().Name.Replace("Plugin", ""));
-        foreach (var (name, value) in inputs)
-            context.InputParameters[name] = value;
-        plugin.Execute(new HostServiceProvider(context, service));
-        return context.OutputParameters;
-    }
+    private static ParameterCollection Run(IPlugin plugin, params (string Name, string Value)[] inputs) => PluginRun.Run(plugin, inputs);
 
-    private static string ErrorCode(IPlugin plugin, params (string Name, string Value)[] inputs)
-    {
-        var ex = Assert.Throws<InvalidPluginExecutionException>(() => Run(plugin, inputs));
-        return JsonDocument.Parse(ex.Message).RootElement.GetProperty("code").GetString()!;
-    }
+    private static string ErrorCode(IPlugin plugin, params (string Name, string Value)[] inputs) => PluginRun.ErrorCode(plugin, inputs);
 
     private static (string, string)[] In(byte[] pdf, object? options = null, string name = "in.pdf")
         => new[] { ("fileName", name), ("fileContentBase64", Convert.ToBase64String(pdf)), ("options", JsonSerializer.Serialize(options ?? new { })) };

@@ -84,14 +84,10 @@ public class RowJobsTests
         File.WriteAllText(seed, SeedJson());
         try { Seed.Load(service, seed); }
         finally { File.Delete(seed); }
-        var context = HostPluginExecutionContext.For(service.Settings, "vdocs_" + plugin.GetType().Name.Replace("Plugin", ""));
-        foreach (var (name, value) in inputs) context.InputParameters[name] = value;
-        plugin.Execute(new HostServiceProvider(context, service));
-        return (context.OutputParameters, service);
+        return (PluginRun.Run(plugin, service, inputs), service);
     }
 
-    private static string EnvelopeCode(Action act)
-        => JsonDocument.Parse(Assert.Throws<InvalidPluginExecutionException>(act).Message).RootElement.GetProperty("code").GetString()!;
+    private static string EnvelopeCode(Action act) => PluginRun.ErrorCode(act);
 
     private static byte[] Out(ParameterCollection outputs) => Convert.FromBase64String((string)outputs["OutFileContent"]);
 

@@ -54,19 +54,9 @@ public class TemplatingTests
 
     private static FileInput File(string name, byte[] content) => new(name, content);
 
-    /// <summary>Runs a plug-in the way Dataverse does; returns its outputs or throws its envelope.</summary>
-    private static ParameterCollection Run(IPlugin plugin, params (string Name, string Value)[] inputs)
-    {
-        var service = new InMemoryOrganizationService();
-        Seed.Load(service, null);
-        var context = HostPluginExecutionContext.For(service.Settings, "vdocs_" + plugin.GetType().Name.Replace("Plugin", ""));
-        foreach (var (name, value) in inputs) context.InputParameters[name] = value;
-        plugin.Execute(new HostServiceProvider(context, service));
-        return context.OutputParameters;
-    }
+    private static ParameterCollection Run(IPlugin plugin, params (string Name, string Value)[] inputs) => PluginRun.Run(plugin, inputs);
 
-    private static string EnvelopeCode(Action act)
-        => JsonDocument.Parse(Assert.Throws<InvalidPluginExecutionException>(act).Message).RootElement.GetProperty("code").GetString()!;
+    private static string EnvelopeCode(Action act) => PluginRun.ErrorCode(act);
 
     private static byte[] Out(ParameterCollection outputs) => Convert.FromBase64String((string)outputs["OutFileContent"]);
 

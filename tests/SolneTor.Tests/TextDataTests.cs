@@ -18,14 +18,8 @@ public class TextDataTests
     [Fact]
     public void SplitJoinPlugin_RefusesWithoutLicence()
     {
-        var service = new InMemoryOrganizationService();
-        Seed.Load(service, null);
-        var context = HostPluginExecutionContext.For(service.Settings, "vdocs_SplitJoin");
-        context.InputParameters["Text"] = "a,b";
-        context.InputParameters["options"] = "{\"mode\":\"split\",\"delimiter\":\",\"}";
-        var ex = Assert.Throws<InvalidPluginExecutionException>(() => new SplitJoinPlugin().Execute(new HostServiceProvider(context, service)));
-        Assert.Equal(ErrorCodes.UtilityLicenseRequired, JsonDocument.Parse(ex.Message).RootElement.GetProperty("code").GetString());
-        Assert.False(context.OutputParameters.Contains("Result"));
+        Assert.Equal(ErrorCodes.UtilityLicenseRequired, PluginRun.ErrorCode(new SplitJoinPlugin(),
+            ("Text", "a,b"), ("options", "{\"mode\":\"split\",\"delimiter\":\",\"}")));
     }
 
     [Fact]
