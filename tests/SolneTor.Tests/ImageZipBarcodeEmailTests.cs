@@ -80,6 +80,7 @@ public class ImageZipBarcodeEmailTests
     public void Barcode_generate_maps_zxing_refusals_to_its_codes()
     {
         Assert.Equal(ErrorCodes.BarcodeInvalidPayload, Code(() => BarcodeGenerateOperation.Execute("12ab", new BarcodeGenerateOptions(Type: "ean_13"))));
+        Assert.Equal(ErrorCodes.BarcodeInvalidPayload, Code(() => BarcodeGenerateOperation.Execute(new string('x', 5000), new BarcodeGenerateOptions())));
         Assert.Equal(ErrorCodes.BarcodeUnsupportedType, Code(() => BarcodeGenerateOperation.Execute("x", new BarcodeGenerateOptions(Type: "maxicode"))));
         Assert.Equal(ErrorCodes.BarcodeUnsupportedType, Code(() => BarcodeGenerateOperation.Execute("x", new BarcodeGenerateOptions(Type: "qr"))));
         Assert.Equal(ErrorCodes.BarcodeUnsupportedFormat, Code(() => BarcodeGenerateOperation.Execute("x", new BarcodeGenerateOptions(Format: "gif"))));

@@ -59,6 +59,11 @@ namespace SolneTor.Core.Barcodes
                     : ErrorCodes.BarcodeUnsupportedType;
                 throw new SolneTorException(code, ex.Message, ex);
             }
+            catch (WriterException ex)
+            {
+                // Contents too long for the symbology's capacity.
+                throw new SolneTorException(ErrorCodes.BarcodeInvalidPayload, ex.Message, ex);
+            }
         }
     }
 }
