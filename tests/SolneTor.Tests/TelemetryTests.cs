@@ -26,7 +26,7 @@ public sealed class TelemetryServerFixture : IDisposable
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "SolneTor.sln"))) root = Path.GetDirectoryName(root)!;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in new[] { "run", "--project", Path.Combine(root, "stubs", "TelemetryServer"), "--", port.ToString(), _log })
+        foreach (var arg in new[] { "run", "--no-build", "--project", Path.Combine(root, "stubs", "TelemetryServer"), "--", port.ToString(), _log })
             start.ArgumentList.Add(arg);
         var ready = new ManualResetEventSlim();
         _server = Process.Start(start)!;
