@@ -73,8 +73,7 @@ internal static class ExportPdfDocumentRung
                 [Csa.NativeDataverseMessageExecutor.ExportPdfResourcesMimeTypeParameter] = 0,
                 [Csa.NativeDataverseMessageExecutor.ExportPdfSourceParameter] =
                     new EntityReference(Csa.NativeDataverseMessageExecutor.DocumentTemplateLogicalName, stagedId.Value),
-                [Csa.NativeDataverseMessageExecutor.ExportPdfTemplateNamesParameter] =
-                    new EntityReferenceCollection(),
+                [Csa.NativeDataverseMessageExecutor.ExportPdfTemplateNamesParameter] = "[]",
             };
             // Any exception from Create or Execute is turned into a Failed outcome below rather
             // than rethrown, so the caller can move on to another rung.
