@@ -26,7 +26,7 @@ public class HostTests
     public void A_job_writes_one_usage_row_under_its_short_action_name()
     {
         var service = PluginRun.NewService();
-        var pdf = LicensingTests.Pdf("one");
+        var pdf = PdfTests.Pdf(1);
         var files = JsonSerializer.Serialize(new[] { new { name = "a.pdf", content = Convert.ToBase64String(pdf) }, new { name = "b.pdf", content = Convert.ToBase64String(pdf) } });
 
         PluginRun.Run(new PdfMergePlugin(), service, ("files", files));

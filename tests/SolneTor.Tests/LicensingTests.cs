@@ -80,7 +80,7 @@ public class LicensingTests
             Assert.Contains("SOLNETOR TRIAL", deck.PresentationPart!.SlideParts.Single().Slide!.InnerText);
         }
 
-        var pdf = Pdf();
+        var pdf = PdfTests.Pdf(1);
         var markedPdf = LicenseGate.ApplyPdfWatermarkPolicy(pdf, null, Context);
         Assert.NotEqual(pdf, markedPdf);
         using var read = UglyToad.PdfPig.PdfDocument.Open(markedPdf);
@@ -119,23 +119,6 @@ public class LicensingTests
             part.Presentation.SlideIdList = new P.SlideIdList(new P.SlideId { Id = 256U, RelationshipId = part.GetIdOfPart(slide) });
         }
 
-        return ms.ToArray();
-    }
-
-    internal static byte[] Pdf(params string[] pages)
-    {
-        SolneTor.Core.Pdf.Fonts.SolneTorFontResolver.EnsureRegistered();
-        using var doc = new PdfSharp.Pdf.PdfDocument();
-        foreach (var text in pages.Length == 0 ? new[] { "Hello" } : pages)
-        {
-            var page = doc.AddPage();
-            using var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
-            gfx.DrawString(text, new PdfSharp.Drawing.XFont(SolneTor.Core.Pdf.Fonts.SolneTorFontResolver.FamilyName, 12),
-                PdfSharp.Drawing.XBrushes.Black, 72, 72);
-        }
-
-        var ms = new MemoryStream();
-        doc.Save(ms);
         return ms.ToArray();
     }
 }

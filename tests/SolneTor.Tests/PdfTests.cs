@@ -31,7 +31,7 @@ public class PdfTests
     private static JsonElement Result(ParameterCollection output) => JsonDocument.Parse((string)output["Result"]).RootElement;
 
     // Page n is (200 + n) pt wide and reads "Page n", so widths show the page order.
-    private static byte[] Pdf(int pages, Action<PdfDocument>? more = null)
+    internal static byte[] Pdf(int pages, Action<PdfDocument>? more = null)
     {
         SolneTorFontResolver.EnsureRegistered();
         var doc = new PdfDocument();
