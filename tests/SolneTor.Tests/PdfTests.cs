@@ -218,19 +218,31 @@ public class PdfTests
     }
 
     [Fact]
-    public void PdfExtractImages_returns_the_embedded_image_and_refuses_a_wrong_password()
+    public void PdfExtractImages_returns_every_embedded_image_and_refuses_a_wrong_password()
     {
         using var png = new MemoryStream();
+        using var grey = new MemoryStream();
+        using var jpeg = new MemoryStream();
         using (var image = new Image<Rgba32>(8, 6, new Rgba32(255, 0, 0)))
             image.SaveAsPng(png);
+        using (var image = new Image<L8>(8, 6, new L8(90)))
+            image.SaveAsPng(grey);
+        using (var image = new Image<Rgba32>(16, 16))
+        {
+            image[3, 5] = new Rgba32(0, 0, 255);
+            image.SaveAsJpeg(jpeg);
+        }
         var pdf = Pdf(1, doc =>
         {
             using var gfx = XGraphics.FromPdfPage(doc.Pages[0]);
             gfx.DrawImage(XImage.FromStream(new MemoryStream(png.ToArray())), 20, 60, 80, 60);
+            gfx.DrawImage(XImage.FromStream(new MemoryStream(grey.ToArray())), 20, 130, 80, 60);
+            gfx.DrawImage(XImage.FromStream(new MemoryStream(jpeg.ToArray())), 20, 200, 60, 60);
         });
 
-        var image1 = Assert.Single(PdfExtractImagesOperation.Execute(new FileInput("in.pdf", pdf)).Images);
-        Assert.StartsWith("page-1-image-1.", image1.FileName);
+        var images = PdfExtractImagesOperation.Execute(new FileInput("in.pdf", pdf)).Images;
+        Assert.Equal(3, images.Count);
+        Assert.Equal(jpeg.ToArray(), images.Single(i => i.ContentType == "application/octet-stream").Content);
 
         var ex = Assert.Throws<SolneTorException>(() =>
             PdfExtractImagesOperation.Execute(new FileInput("in.pdf", Secured(pdf, "own", "usr")), "bad"));

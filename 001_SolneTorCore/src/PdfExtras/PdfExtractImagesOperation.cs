@@ -48,8 +48,6 @@ namespace SolneTor.Core.PdfExtras
                     int imageIndex = 0;
                     foreach (var img in page.GetImages())
                     {
-                        // The index advances even when no bytes are written, so the numbers in
-                        // file names can skip.
                         imageIndex++;
                         // Prefer PNG; fall back to the raw bytes when PdfPig
                         // cannot produce a PNG for the image.
@@ -62,12 +60,12 @@ namespace SolneTor.Core.PdfExtras
                                 Content: pngBytes!,
                                 ContentType: "image/png"));
                         }
-                        else if (img.TryGetBytesAsMemory(out var rawBytes))
+                        else
                         {
                             // The raw bytes are copied into a new array for the output.
                             outputs.Add(new FileOutput(
                                 FileName: $"page-{page.Number}-image-{imageIndex}.bin",
-                                Content: rawBytes.ToArray(),
+                                Content: img.RawMemory.ToArray(),
                                 ContentType: "application/octet-stream"));
                         }
                     }
