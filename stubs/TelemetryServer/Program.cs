@@ -3,7 +3,8 @@
 // vdocs_TelemetryEndpoint at that URL). Each request's signature headers are checked with the
 // plug-ins' scheme (HMAC-SHA256 of timestamp + "." + body, lower-case hex) when a key is
 // configured; the body and that verdict are appended to a log file and printed. The answer is
-// 200 {"ok":true} for a JSON body and {"ok":false} otherwise; the verdict does not change it.
+// 200 {"ok":true} for a JSON body whose signature is valid (or unchecked), and {"ok":false}
+// otherwise, so the plug-ins see a badly signed request rejected.
 //
 //   dotnet run --project stubs/TelemetryServer -- [port] [logFile]
 //   port:    argument, else TELEMETRY_SERVER_PORT, else 5099
@@ -50,7 +51,8 @@ while (true)
 
     ctx.Response.StatusCode = isPost ? 200 : 405;
     ctx.Response.ContentType = "application/json";
-    var reply = Encoding.UTF8.GetBytes(isJson ? "{\"ok\":true}" : "{\"ok\":false}");
+    bool accepted = isJson && verdict is "valid" or "unchecked";
+    var reply = Encoding.UTF8.GetBytes(accepted ? "{\"ok\":true}" : "{\"ok\":false}");
     ctx.Response.OutputStream.Write(reply);
     ctx.Response.Close();
 }

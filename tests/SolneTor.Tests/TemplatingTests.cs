@@ -67,6 +67,7 @@ public class TemplatingTests
         ("fileName", "offer.docx"),
         ("fileContentBase64", Convert.ToBase64String(Docx(
             "Hello {{na|me}}",
+            "Triple {{{ name }}}",
             "{{#each items}}",
             "- {{title}}",
             "{{/each}}",
@@ -84,7 +85,7 @@ public class TemplatingTests
 
         var docx = Out(outputs);
         Assert.Equal("offer.docx", outputs["OutFileName"]);
-        Assert.Equal("Hello Ada\n- A\n- B\nVIP customer\nTotal: 1,234.50", string.Join("\n",
+        Assert.Equal("Hello Ada\nTriple Ada\n- A\n- B\nVIP customer\nTotal: 1,234.50", string.Join("\n",
             DocxText(docx).Split('\n').Where(l => l.Length > 0)));
 
         using var doc = WordprocessingDocument.Open(new MemoryStream(docx), false);

@@ -11,7 +11,7 @@ internal static class TemplateTokenGrammar
     /// The triple-brace alternative comes first so that a "{{{ x }}}" token takes all three closing
     /// braces; the lazy group stops at the first closing pair it can.
     /// </summary>
-    public static readonly Regex TokenPattern = new Regex(@"\{\{\s*(.+?)\s*\}\}\}|\{\{\s*(.+?)\s*\}\}", RegexOptions.Compiled);
+    public static readonly Regex TokenPattern = new Regex(@"\{\{\{\s*(.+?)\s*\}\}\}|\{\{\s*(.+?)\s*\}\}", RegexOptions.Compiled);
     private static readonly Regex ImageAttrPattern = new Regex(@"(\w+)=(?:""([^""]*)""|'([^']*)')", RegexOptions.Compiled);
     private const string DefaultImageWidth = "50mm";
 
