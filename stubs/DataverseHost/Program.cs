@@ -3,13 +3,14 @@
 //
 // Usage:
 //   dotnet run --project stubs/DataverseHost -- <PluginClass> [Name=value ...] [Name=@file ...]
-//       [--seed seed.json] [--save Name=file ...]
+//       [Name=<file ...] [--seed seed.json] [--save Name=file ...]
 //
 //   <PluginClass>   short class name of an IPlugin in SolneTor.Plugins (e.g. PingPlugin).
 //   Name=value      input parameter Name as the string value (names are case-sensitive).
 //   Name=@file      input parameter Name as the file's bytes in base64.
+//   Name=<file      input parameter Name as the file's text (for values too long for one argument).
 //   --seed file     loads the seed below into the in-memory Dataverse.
-//   --save N=file   writes output parameter N, decoded from base64, to file.
+//   --save N=file   writes output parameter N, decoded from base64 (as text when it is not), to file.
 //
 // It prints every output parameter as "Name: value" (long base64 shortened), or, when the plug-in
 // throws InvalidPluginExecutionException, its Message (the plug-ins' {"code","message"} JSON
@@ -77,7 +78,7 @@ public static class HostProgram
                 var arg = args[i];
                 if (arg is "--help" or "-h")
                 {
-                    Console.WriteLine("usage: DataverseHost <PluginClass> [Name=value ...] [Name=@file ...] [--seed seed.json] [--save Name=file ...]");
+                    Console.WriteLine("usage: DataverseHost <PluginClass> [Name=value ...] [Name=@file ...] [Name=<file ...] [--seed seed.json] [--save Name=file ...]");
                     return 0;
                 }
 
@@ -101,7 +102,8 @@ public static class HostProgram
                 else
                 {
                     var (name, value) = Split(arg);
-                    inputs.Add((name, value.StartsWith('@') ? Convert.ToBase64String(File.ReadAllBytes(value[1..])) : value));
+                    inputs.Add((name, value.StartsWith('@') ? Convert.ToBase64String(File.ReadAllBytes(value[1..]))
+                        : value.StartsWith('<') ? File.ReadAllText(value[1..]) : value));
                 }
             }
 
@@ -120,8 +122,8 @@ public static class HostProgram
             Seed.Load(service, seedPath);
             pluginType = FindPlugin(pluginName);
         }
-        catch (Exception ex) when (ex is UsageException or IOException or FormatException or InvalidOperationException
-                                       or System.Text.Json.JsonException or KeyNotFoundException)
+        catch (Exception ex) when (ex is UsageException or IOException or UnauthorizedAccessException or FormatException
+                                       or InvalidOperationException or System.Text.Json.JsonException or KeyNotFoundException)
         {
             Console.Error.WriteLine(ex.Message);
             return 2;
@@ -160,15 +162,34 @@ public static class HostProgram
         {
             foreach (var (name, path) in saves)
             {
-                if (!context.OutputParameters.TryGetValue(name, out var value) || value is not string base64)
+                if (!context.OutputParameters.TryGetValue(name, out var value) || value is not string text)
                 {
                     Console.Error.WriteLine($"--save: output parameter '{name}' is not a string output of this call.");
                     exitCode = 2;
                     continue;
                 }
 
-                var bytes = Convert.FromBase64String(base64);
-                File.WriteAllBytes(path, bytes);
+                byte[] bytes;
+                try
+                {
+                    bytes = Convert.FromBase64String(text);
+                }
+                catch (FormatException)
+                {
+                    bytes = System.Text.Encoding.UTF8.GetBytes(text);
+                }
+
+                try
+                {
+                    File.WriteAllBytes(path, bytes);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    Console.Error.WriteLine($"--save: cannot write {name} to {path}: {ex.Message}");
+                    exitCode = 2;
+                    continue;
+                }
+
                 Console.Error.WriteLine($"Saved {name} to {path} ({bytes.Length} bytes).");
             }
         }
