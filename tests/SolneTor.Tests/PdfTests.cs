@@ -242,6 +242,7 @@ public class PdfTests
 
         var images = PdfExtractImagesOperation.Execute(new FileInput("in.pdf", pdf)).Images;
         Assert.Equal(3, images.Count);
+        Assert.StartsWith("page-1-image-1.", images[0].FileName);
         Assert.Equal(jpeg.ToArray(), images.Single(i => i.ContentType == "application/octet-stream").Content);
 
         var ex = Assert.Throws<SolneTorException>(() =>
