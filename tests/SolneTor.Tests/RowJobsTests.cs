@@ -23,6 +23,7 @@ public class RowJobsTests
     private const string InactiveTemplateId = "11111111-0000-4000-8000-000000000002";
     private const string Contoso = "22222222-0000-4000-8000-000000000001";
     private const string Fabrikam = "22222222-0000-4000-8000-000000000002";
+    private const string Ada = "33333333-0000-4000-8000-000000000001";
 
     private const string Manifest = "<fetch><entity name='account'><attribute name='name'/>"
         + "<link-entity name='contact' from='parentcustomerid' to='accountid' alias='contacts'>"
@@ -52,9 +53,9 @@ public class RowJobsTests
         vdocs_boundtable = "account", statecode = new { option = state }, vdocs_bindingmanifest = Manifest,
     };
 
-    private static object Contact(string name, string account) => new
+    private static object Contact(string name, string account, string? id = null) => new
     {
-        fullname = name, parentcustomerid = new { @ref = "account", id = account },
+        id = id ?? Guid.NewGuid().ToString(), fullname = name, parentcustomerid = new { @ref = "account", id = account },
     };
 
     private static string SeedJson()
@@ -66,8 +67,8 @@ public class RowJobsTests
             rows = new Dictionary<string, object[]>
             {
                 ["vdocs_template"] = new[] { Template(TemplateId, 0), Template(InactiveTemplateId, 1) },
-                ["account"] = new object[] { new { id = Contoso, name = "Contoso" }, new { id = Fabrikam, name = "Fabrikam" } },
-                ["contact"] = new[] { Contact("Ada Lovelace", Contoso), Contact("Charles Babbage", Contoso), Contact("Grace Hopper", Fabrikam) },
+                ["account"] = new object[] { new { id = Contoso, name = "Contoso", primarycontactid = new { @ref = "contact", id = Ada } }, new { id = Fabrikam, name = "Fabrikam" } },
+                ["contact"] = new[] { Contact("Ada Lovelace", Contoso, Ada), Contact("Charles Babbage", Contoso), Contact("Grace Hopper", Fabrikam) },
             },
             files = new[] { TemplateId, InactiveTemplateId }.Select(id => new
             {
@@ -161,6 +162,15 @@ public class RowJobsTests
         Assert.Equal(ErrorCodes.BoundTableMismatch, EnvelopeCode(() => RunJob(new TemplateFromRowPlugin(),
             ("TemplateId", TemplateId), ("RowId", Contoso),
             ("options", """{"fetchXml":"<fetch><entity name='contact'/></fetch>"}"""))));
+    }
+
+    [Fact]
+    public void A_link_through_a_lookup_column_the_fetchXml_does_not_list_is_still_followed()
+    {
+        var (outputs, _) = RunJob(new TemplateFromRowPlugin(), ("TemplateId", TemplateId), ("RowId", Contoso),
+            ("options", """{"fetchXml":"<fetch><entity name='account'><attribute name='name'/><link-entity name='contact' from='contactid' to='primarycontactid' alias='contacts'><attribute name='fullname'/></link-entity></entity></fetch>"}"""));
+
+        Assert.Equal("Account: Contoso\n- Ada Lovelace", DocxText(Out(outputs)));
     }
 
     [Fact]

@@ -81,11 +81,12 @@ public sealed class PdfSignPlugin : PluginBase
             using var doc = JsonDocument.Parse(dataParam);
             var root = doc.RootElement;
             // GetString throws InvalidOperationException, not JsonException, if "pfx" or
-            // "password" is not a JSON string, so that case escapes the catch below.
+            // "password" is not a JSON string, and TryGetProperty does on a root that is not an
+            // object; the catch below takes both.
             pfxBase64 = root.TryGetProperty("pfx", out var pfxCert) ? pfxCert.GetString() : null;
             password = root.TryGetProperty("password", out var pwCert) ? pwCert.GetString() : null;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             // The parser's message is dropped, so the caller never sees an echo of the credential
             // content.

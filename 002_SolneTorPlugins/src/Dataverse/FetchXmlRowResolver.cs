@@ -148,9 +148,10 @@ namespace SolneTor.Plugins.Dataverse
                     children = QueryRelated(service, linkedEntity, childKey, parent.Id, link);
                 }
                 else if (parent.Attributes.TryGetValue(parentKey, out var raw)
-                    && raw is EntityReference er)
+                    && raw is EntityReference or Guid)
                 {
-                    children = QueryRelated(service, linkedEntity, childKey, er.Id, link);
+                    // A Guid is a key column by another name than entity name plus "id".
+                    children = QueryRelated(service, linkedEntity, childKey, raw is EntityReference er ? er.Id : (Guid)raw, link);
                 }
                 else
                 {
@@ -244,6 +245,14 @@ namespace SolneTor.Plugins.Dataverse
                 hasAttributeChildren = true;
             }
 
+            // Listed columns also take the ones nested links join through.
+            if (hasAttributeChildren)
+            {
+                var listed = linkElement.Elements("attribute").Select(a => (string?)a.Attribute("name"));
+                foreach (var joinColumn in LinkJoinColumns(linkElement).Except(listed))
+                    entityElement.Add(new XElement("attribute", new XAttribute("name", joinColumn)));
+            }
+
             if (linkElement.Element("all-attributes") != null)
             {
                 entityElement.Add(new XElement("all-attributes"));
@@ -301,9 +310,17 @@ namespace SolneTor.Plugins.Dataverse
                 .Select(n => n!)
                 .ToArray();
 
-            // Neither all-attributes nor any named column means all columns.
-            return names.Length == 0 ? new ColumnSet(allColumns: true) : new ColumnSet(names);
+            // Neither all-attributes nor any named column means all columns. Listed columns also
+            // take the ones links join through, so those links can follow them.
+            return names.Length == 0 ? new ColumnSet(allColumns: true) : new ColumnSet(names.Concat(LinkJoinColumns(entityElement)).Distinct().ToArray());
         }
+
+        /// <summary>The parent columns (<c>to</c>) that an element's links join through.</summary>
+        private static IEnumerable<string> LinkJoinColumns(XElement element) =>
+            element.Elements("link-entity")
+                .Select(l => (string?)l.Attribute("to"))
+                .Where(n => !string.IsNullOrWhiteSpace(n))
+                .Select(n => n!);
 
         /// <summary>
         /// Materialises the typed attribute collection as JSON-friendly primitives
