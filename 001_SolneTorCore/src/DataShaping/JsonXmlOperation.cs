@@ -34,17 +34,26 @@ namespace SolneTor.Core.DataShaping
                 var arrayItemName = string.IsNullOrEmpty(options.ArrayItemElementName) ? "item" : options.ArrayItemElementName;
 
                 XElement root;
-                // A top-level array has no name of its own, so it gets a wrapper root element with
-                // one array-item element per entry.
-                if (document.RootElement.ValueKind == JsonValueKind.Array)
+                // A key that is no XML name, such as one with a space or a leading digit, fails the
+                // conversion as invalid input.
+                try
                 {
-                    root = new XElement(rootName);
-                    foreach (var item in document.RootElement.EnumerateArray())
-                        root.Add(BuildElement(arrayItemName, item, arrayItemName));
+                    // A top-level array has no name of its own, so it gets a wrapper root element with
+                    // one array-item element per entry.
+                    if (document.RootElement.ValueKind == JsonValueKind.Array)
+                    {
+                        root = new XElement(rootName);
+                        foreach (var item in document.RootElement.EnumerateArray())
+                            root.Add(BuildElement(arrayItemName, item, arrayItemName));
+                    }
+                    else
+                    {
+                        root = BuildElement(rootName, document.RootElement, arrayItemName);
+                    }
                 }
-                else
+                catch (XmlException ex)
                 {
-                    root = BuildElement(rootName, document.RootElement, arrayItemName);
+                    throw new SolneTorException(ErrorCodes.DataJsonInvalid, "The JSON payload cannot be written as XML. " + ex.Message, ex);
                 }
 
                 var xmlDocument = new XDocument(

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.CustomProperties;
@@ -99,7 +100,7 @@ namespace SolneTor.Core.Provenance
             // Written as UTC with a literal Z; this assumes GeneratedUtc already holds a UTC time,
             // since no conversion is done.
             AddStringProperty(customPart.Properties, ref propertyId, SolneTorProvenanceKeys.Ooxml.GeneratedUtc,
-                info.GeneratedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                info.GeneratedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
             AddStringProperty(customPart.Properties, ref propertyId, SolneTorProvenanceKeys.Ooxml.SolneTorVersion, info.SolneTorVersion);
 
             customPart.Properties.Save();

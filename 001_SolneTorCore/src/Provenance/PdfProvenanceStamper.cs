@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using PdfSharp.Pdf;
 using SolneTor.Core.Envelope;
@@ -66,7 +67,7 @@ namespace SolneTor.Core.Provenance
             target.Elements.SetString(SolneTorProvenanceKeys.Pdf.GeneratedByUserId, createdByUser);
             // Same UTC text format as the OOXML stamp, so both output kinds read alike.
             target.Elements.SetString(SolneTorProvenanceKeys.Pdf.GeneratedUtc,
-                info.GeneratedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                info.GeneratedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
             target.Elements.SetString(SolneTorProvenanceKeys.Pdf.SolneTorVersion, info.SolneTorVersion);
         }
     }

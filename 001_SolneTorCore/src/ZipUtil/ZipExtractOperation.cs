@@ -69,11 +69,20 @@ namespace SolneTor.Core.ZipUtil
                             continue;
                         }
 
-                        using (Stream entryStream = entry.Open())
-                        using (MemoryStream bytes = new MemoryStream())
+                        // Entry data that is corrupt or packed with an unsupported method is an
+                        // invalid archive too.
+                        try
                         {
-                            entryStream.CopyTo(bytes);
-                            outputs.Add(new FileOutput(entry.FullName, bytes.ToArray(), ContentTypeFor(entry.FullName)));
+                            using (Stream entryStream = entry.Open())
+                            using (MemoryStream bytes = new MemoryStream())
+                            {
+                                entryStream.CopyTo(bytes);
+                                outputs.Add(new FileOutput(entry.FullName, bytes.ToArray(), ContentTypeFor(entry.FullName)));
+                            }
+                        }
+                        catch (Exception ex) when (ex is InvalidDataException or NotSupportedException)
+                        {
+                            throw new SolneTorException(ErrorCodes.ZipInvalidArchive, SolneTorMessages.ZipInvalid, ex);
                         }
                     }
                 }

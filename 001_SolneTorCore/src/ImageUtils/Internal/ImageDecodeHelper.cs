@@ -31,8 +31,17 @@ namespace SolneTor.Core.ImageUtils.Internal
 
         public static void SaveAs(Image image, Stream stream, IImageFormat format)
         {
-            // Quality is passed as null, so JPEG and WebP re-encode at the default of 75.
-            var (encoder, _) = ImageFormatHelper.Resolve(format.Name, null);
+            // Quality is passed as null, so JPEG and WebP re-encode at the default of 75. A decoded
+            // format with no output name here (TIFF, TGA, PBM) is written with its own encoder.
+            IImageEncoder encoder;
+            try
+            {
+                encoder = ImageFormatHelper.Resolve(format.Name, null).Encoder;
+            }
+            catch (SolneTorException)
+            {
+                encoder = Configuration.Default.ImageFormatsManager.FindEncoder(format);
+            }
             image.Save(stream, encoder);
         }
     }

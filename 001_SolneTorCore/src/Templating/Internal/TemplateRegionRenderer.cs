@@ -124,9 +124,11 @@ internal static class TemplateRegionRenderer
                         // The aggregate goes through a JSON number so it formats like any numeric
                         // field; "R" round-trips the double exactly, so no digits are lost before
                         // formatting.
-                        string text = ValueFormatter.Render(JsonDocument.Parse(
-                            aggregate.ToString("R", CultureInfo.InvariantCulture)).RootElement,
-                            token.Format, context.Culture);
+                        string text;
+                        using (var aggregateJson = JsonDocument.Parse(aggregate.ToString("R", CultureInfo.InvariantCulture)))
+                        {
+                            text = ValueFormatter.Render(aggregateJson.RootElement, token.Format, context.Culture);
+                        }
                         ParagraphMutator.Consume(map, token, text, touchedRuns);
                         break;
 

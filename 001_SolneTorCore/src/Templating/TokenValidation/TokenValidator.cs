@@ -193,7 +193,8 @@ namespace SolneTor.Core.Templating.TokenValidation
             string Qualify(string path)
             {
                 var normalized = Normalize(path);
-                if (normalized.Length == 0 || scope.Count == 0)
+                // An each with no usable path pushes an empty scope, which adds nothing.
+                if (normalized.Length == 0 || scope.Count == 0 || scope.Peek().Length == 0)
                 {
                     return normalized;
                 }
