@@ -13,6 +13,9 @@ using SolneTor.Core.Pdf;
 using SolneTor.Core.Rendering;
 using SolneTor.Plugins.CustomApis;
 using SolneTor.Plugins.Signing;
+using A = DocumentFormat.OpenXml.Drawing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
 using SharpDocument = PdfSharp.Pdf.PdfDocument;
 
@@ -175,6 +178,43 @@ public class ConversionTests
         var footerWords = pdf.GetPage(1).GetWords().Where(w => w.Text.StartsWith("Footer")).ToList();
         Assert.Equal(3, footerWords.Count);
         Assert.All(footerWords, w => Assert.True(w.BoundingBox.Bottom > 30, w.Text + " at " + w.BoundingBox.Bottom));
+    }
+
+    [Fact]
+    public void Renderer_wraps_text_after_a_leading_image_in_the_margins_and_skips_an_unresolved_image()
+    {
+        // An inline 30x15pt picture whose blip points at the given relationship id.
+        static Run Picture(string relationshipId) => new(new Drawing(new DW.Inline(
+            new DW.Extent { Cx = 381000, Cy = 190500 }, new DW.DocProperties { Id = 1U, Name = "p" },
+            new A.Graphic(new A.GraphicData(new PIC.Picture(
+                new PIC.NonVisualPictureProperties(new PIC.NonVisualDrawingProperties { Id = 0U, Name = "p.png" }, new PIC.NonVisualPictureDrawingProperties()),
+                new PIC.BlipFill(new A.Blip { Embed = relationshipId }, new A.Stretch(new A.FillRectangle())),
+                new PIC.ShapeProperties())) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))));
+        var words = string.Join(" ", Enumerable.Repeat("lorem ipsum dolor", 40));
+        var docx = Docx((main, body) =>
+        {
+            var image = main.AddImagePart(ImagePartType.Png);
+            using (var png = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(40, 20))
+            using (var ms = new MemoryStream())
+            {
+                SixLabors.ImageSharp.ImageExtensions.SaveAsPng(png, ms);
+                ms.Position = 0;
+                image.FeedData(ms);
+            }
+            body.Append(new Paragraph(new ParagraphProperties(new Indentation { Left = "2880", Hanging = "2880" }),
+                Picture(main.GetIdOfPart(image)), new Run(new Text(words))));
+            body.Append(new Paragraph(Picture("rIdMissing"), new Run(new Text("after"))));
+        });
+
+        var result = DocxToPdfRenderer.Render(docx);
+
+        Assert.Contains(result.Warnings, w => w.Contains("'rIdMissing'"));
+        using var pdf = Pdf(result.Content);
+        var page = pdf.GetPage(1);
+        var text = page.GetWords().Where(w => w.Text is "lorem" or "ipsum" or "dolor" or "after").ToList();
+        Assert.Contains(text, w => w.Text == "after");
+        // US Letter with 1in margins: no line runs past 540pt.
+        Assert.All(text, w => Assert.True(w.BoundingBox.Right <= 540.5, w.Text + " ends at " + w.BoundingBox.Right));
     }
 
     [Fact]

@@ -9,6 +9,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SolneTor.Core.DocxUtils;
 using SolneTor.Core.Envelope;
+using SolneTor.Core.Pptx;
 using SolneTor.Core.Templating;
 using SolneTor.DataverseHost;
 using SolneTor.Plugins.CustomApis;
@@ -107,6 +108,29 @@ public class TemplatingTests
     }
 
     [Fact]
+    public void TemplateDocx_reads_builtins_beside_caller_fields_numeric_strings_and_text_boxes()
+    {
+        var data = BuiltInTokens.Merge(JsonDocument.Parse("""{"date":"mine","rate":"1.5","name":"Ada"}""").RootElement,
+            new BuiltInTokenContext(new DateTime(2026, 5, 4, 10, 0, 0)));
+        Assert.Equal("2026-05-04 mine 1.50", DocxText(TemplateDocxOperation.Execute(File("t.docx", Docx("{{_date}} {{date}} {{rate:N2}}")), data).Content));
+
+        // A text box inside a paragraph keeps its own tokens apart from the paragraph's.
+        byte[] template;
+        using (var ms = new MemoryStream())
+        {
+            using (var doc = WordprocessingDocument.Create(ms, WordprocessingDocumentType.Document))
+            {
+                var box = new W.Run(new W.Picture(new DocumentFormat.OpenXml.Vml.Shape(new DocumentFormat.OpenXml.Vml.TextBox(
+                    new W.TextBoxContent(new W.Paragraph(new W.Run(new W.Text("Box {{name}}"))))))));
+                doc.AddMainDocumentPart().Document = new Document(new Body(new W.Paragraph(
+                    new W.Run(new W.Text("Outer {{na") { Space = SpaceProcessingModeValues.Preserve }), box, new W.Run(new W.Text("me}}")))));
+            }
+            template = ms.ToArray();
+        }
+        Assert.Equal("Outer AdaBox Ada", DocxText(TemplateDocxOperation.Execute(File("t.docx", template), data).Content));
+    }
+
+    [Fact]
     public void Template_blocks_report_unclosed_stray_and_mismatched_tags()
     {
         string Code(params string[] paragraphs) => Assert.Throws<SolneTorException>(() => TemplateDocxOperation.Execute(
@@ -166,29 +190,7 @@ public class TemplatingTests
     [Fact]
     public void TemplatePptx_fills_a_slide_and_carries_the_trial_mark()
     {
-        byte[] template;
-        using (var ms = new MemoryStream())
-        {
-            using (var deck = PresentationDocument.Create(ms, PresentationDocumentType.Presentation))
-            {
-                var part = deck.AddPresentationPart();
-                var slide = part.AddNewPart<SlidePart>();
-                slide.Slide = new Slide(new CommonSlideData(new ShapeTree(
-                    new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },
-                        new P.NonVisualGroupShapeDrawingProperties(), new ApplicationNonVisualDrawingProperties()),
-                    new GroupShapeProperties(),
-                    new P.Shape(
-                        new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Title" },
-                            new P.NonVisualShapeDrawingProperties(), new ApplicationNonVisualDrawingProperties()),
-                        new P.ShapeProperties(),
-                        new P.TextBody(new A.BodyProperties(), new A.Paragraph(
-                            new A.Run(new A.Text("Hello {{na")), new A.Run(new A.Text("me}}!"))))))));
-                part.Presentation = new Presentation(
-                    new SlideIdList(new SlideId { Id = 256, RelationshipId = part.GetIdOfPart(slide) }),
-                    new SlideSize { Cx = 9144000, Cy = 6858000 }, new NotesSize { Cx = 6858000, Cy = 9144000 });
-            }
-            template = ms.ToArray();
-        }
+        var template = Deck(_ => { }, new[] { "Hello {{na|me}}!" });
 
         var outputs = Run(new TemplatePptxPlugin(),
             ("fileName", "d.pptx"), ("fileContentBase64", Convert.ToBase64String(template)),
@@ -199,6 +201,68 @@ public class TemplatingTests
         Assert.Contains("Hello Ada!", texts);
         Assert.Contains(texts, t => t.Contains("SOLNETOR TRIAL"));
         Assert.Equal(1, JsonDocument.Parse((string)outputs["Meta"]).RootElement.GetProperty("slideCount").GetInt32());
+    }
+
+    private static P.ShapeTree Tree(params OpenXmlElement[] shapes) => new(new OpenXmlElement[]
+    {
+        new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },
+            new P.NonVisualGroupShapeDrawingProperties(), new ApplicationNonVisualDrawingProperties()),
+        new GroupShapeProperties(),
+    }.Concat(shapes));
+
+    /// <summary>A deck of one text shape a slide, a paragraph for each string ('|' splits runs).</summary>
+    private static byte[] Deck(Action<SlidePart[]> extra, params string[][] slides)
+    {
+        using var ms = new MemoryStream();
+        using (var deck = PresentationDocument.Create(ms, PresentationDocumentType.Presentation))
+        {
+            var part = deck.AddPresentationPart();
+            var parts = slides.Select(paragraphs =>
+            {
+                var slide = part.AddNewPart<SlidePart>();
+                slide.Slide = new Slide(new CommonSlideData(Tree(new P.Shape(
+                    new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Title" },
+                        new P.NonVisualShapeDrawingProperties(), new ApplicationNonVisualDrawingProperties()),
+                    new P.ShapeProperties(),
+                    new P.TextBody(new OpenXmlElement[] { new A.BodyProperties() }.Concat(paragraphs.Select(p =>
+                        new A.Paragraph(p.Split('|').Select(t => new A.Run(new A.Text(t)))))))))));
+                return slide;
+            }).ToArray();
+            extra(parts);
+            part.Presentation = new Presentation(
+                new SlideIdList(parts.Select((slide, i) => new SlideId { Id = (uint)(256 + i), RelationshipId = part.GetIdOfPart(slide) })),
+                new SlideSize { Cx = 9144000, Cy = 6858000 }, new NotesSize { Cx = 6858000, Cy = 9144000 });
+        }
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void TemplatePptx_repeats_a_slide_range_with_its_own_notes_and_links_and_refuses_blocks_sharing_a_slide()
+    {
+        var template = Deck(slides =>
+        {
+            var notes = slides[0].AddNewPart<NotesSlidePart>();
+            notes.NotesSlide = new NotesSlide(new CommonSlideData(Tree()));
+            notes.AddPart(slides[0]);
+            var link = slides[0].AddHyperlinkRelationship(new Uri("https://example.com/"), true);
+            slides[0].Slide!.Descendants<A.Run>().Last().InsertAt(new A.RunProperties(new A.HyperlinkOnClick { Id = link.Id }), 0);
+        }, new[] { "{{#each items}}", "Item {{x}}" }, new[] { "end", "{{/each}}" });
+        var data = JsonDocument.Parse("""{"items":[{"x":"p"},{"x":"q"}]}""").RootElement;
+
+        using var deck = PresentationDocument.Open(new MemoryStream(TemplatePptxOperation.Execute(File("d.pptx", template), data).Content), false);
+        var slides = deck.PresentationPart!.Presentation!.SlideIdList!.Elements<SlideId>()
+            .Select(id => (SlidePart)deck.PresentationPart.GetPartById(id.RelationshipId!.Value!)).ToList();
+        Assert.Equal(new[] { "Item p", "end", "Item q", "end" }, slides.Select(s => s.Slide!.InnerText));
+        foreach (var slide in new[] { slides[0], slides[2] })
+        {
+            Assert.Same(slide, slide.NotesSlidePart!.GetPartsOfType<SlidePart>().Single());
+            var linkId = slide.Slide!.Descendants<A.HyperlinkOnClick>().Single().Id!.Value!;
+            Assert.Equal("https://example.com/", slide.HyperlinkRelationships.Single(r => r.Id == linkId).Uri.ToString());
+        }
+
+        var shared = Deck(_ => { }, new[] { "{{#each a}}" }, new[] { "{{/each}}", "{{#each b}}" }, new[] { "{{/each}}" });
+        Assert.Equal(ErrorCodes.TemplateSyntaxError, Assert.Throws<SolneTorException>(() => TemplatePptxOperation.Execute(
+            File("s.pptx", shared), JsonDocument.Parse("""{"a":[1],"b":[2]}""").RootElement)).Code);
     }
 
     // ---- ValidateTemplateTokens ----
@@ -260,6 +324,33 @@ public class TemplatingTests
         var body = doc.MainDocumentPart!.Document!.Body!;
         Assert.Equal("first\n\nsecond", DocxText(merged));
         Assert.Single(body.Descendants<Break>(), b => b.Type?.Value == BreakValues.Page);
+    }
+
+    [Fact]
+    public void DocxMerge_keeps_list_definitions_ahead_of_list_instances()
+    {
+        static byte[] Listed(string text)
+        {
+            using var ms = new MemoryStream();
+            using (var doc = WordprocessingDocument.Create(ms, WordprocessingDocumentType.Document))
+            {
+                var main = doc.AddMainDocumentPart();
+                main.AddNewPart<NumberingDefinitionsPart>().Numbering = new Numbering(
+                    new AbstractNum(new Level(new NumberingFormat { Val = NumberFormatValues.Bullet }) { LevelIndex = 0 }) { AbstractNumberId = 0 },
+                    new NumberingInstance(new AbstractNumId { Val = 0 }) { NumberID = 1 });
+                main.Document = new Document(new Body(new W.Paragraph(
+                    new ParagraphProperties(new NumberingProperties(new NumberingLevelReference { Val = 0 }, new NumberingId { Val = 1 })),
+                    new W.Run(new W.Text(text)))));
+            }
+            return ms.ToArray();
+        }
+
+        var merged = DocxMergeOperation.Execute(new[] { File("a.docx", Listed("a")), File("b.docx", Listed("b")) }).Content;
+
+        using var doc = WordprocessingDocument.Open(new MemoryStream(merged), false);
+        var numbering = doc.MainDocumentPart!.NumberingDefinitionsPart!.Numbering!;
+        Assert.Equal(new[] { "abstractNum", "abstractNum", "num", "num" }, numbering.ChildElements.Select(e => e.LocalName));
+        Assert.Equal(new[] { 1, 2 }, doc.MainDocumentPart.Document!.Body!.Descendants<NumberingId>().Select(n => n.Val!.Value));
     }
 
     [Fact]

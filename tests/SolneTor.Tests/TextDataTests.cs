@@ -237,6 +237,8 @@ public class TextDataTests
         Assert.Contains("Hello world", text);
         Assert.Contains("Bye", text);
         Assert.DoesNotContain("<", text);
+        // Inline text before a nested block ends its own line.
+        Assert.Equal("Hello\nWorld", HtmlToTextOperation.Execute("<div>Hello<p>World</p></div>").Text);
     }
 
     [Fact]
@@ -244,5 +246,7 @@ public class TextDataTests
     {
         var html = HtmlSanitizeOperation.Execute("<p onclick=\"x()\">hi<script>evil()</script><a href=\"java&#09;script:x\">l</a><a href=\"https://e.x\">ok</a></p>").Html;
         Assert.Equal("<p>hi<a>l</a><a href=\"https://e.x\">ok</a></p>", html);
+        // Numeric references without a semicolon or with many leading zeros decode as a browser reads them.
+        Assert.Equal("<a>l</a><a>m</a>", HtmlSanitizeOperation.Execute("<a href=\"&#106avascript:x\">l</a><a href=\"&#x0000006A;avascript:x\">m</a>").Html);
     }
 }

@@ -59,7 +59,7 @@ namespace SolneTor.Core.DocxUtils
                     // Numbering, styles and images must be merged before cloning, because the
                     // clones are remapped with the id maps these calls return.
                     var numIdMap = MergeNumbering(baseMainPart, srcMainPart);
-                    MergeStyles(baseMainPart, srcMainPart);
+                    MergeStyles(baseMainPart, srcMainPart, numIdMap);
                     var relIdMap = MergeImages(baseMainPart, srcMainPart);
 
                     // Taken fresh on each pass because earlier passes only insert before it; with
@@ -192,7 +192,16 @@ namespace SolneTor.Core.DocxUtils
 
                 var clone = (AbstractNum)srcAbs.CloneNode(true);
                 clone.AbstractNumberId = newAbsId;
-                baseNumbering.Append(clone);
+                // The schema puts every abstract definition before the first numbering instance.
+                var firstInstance = baseNumbering.GetFirstChild<NumberingInstance>();
+                if (firstInstance != null)
+                {
+                    baseNumbering.InsertBefore(clone, firstInstance);
+                }
+                else
+                {
+                    baseNumbering.Append(clone);
+                }
             }
 
             foreach (var srcNum in srcNumberingPart.Numbering.Elements<NumberingInstance>())
@@ -246,7 +255,7 @@ namespace SolneTor.Core.DocxUtils
         // Styles merge — append unknown styles
         // -------------------------------------------------------------
         private static void MergeStyles(
-            MainDocumentPart basePart, MainDocumentPart srcPart)
+            MainDocumentPart basePart, MainDocumentPart srcPart, Dictionary<int, int> numIdMap)
         {
             var srcStylesPart = srcPart.StyleDefinitionsPart;
             if (srcStylesPart?.Styles == null)
@@ -276,7 +285,10 @@ namespace SolneTor.Core.DocxUtils
                 {
                     continue;
                 }
-                baseStyles.Append((Style)srcStyle.CloneNode(true));
+                // A style's own list reference follows its list to the new id.
+                var clone = (Style)srcStyle.CloneNode(true);
+                RemapNumbering(clone, numIdMap);
+                baseStyles.Append(clone);
             }
             baseStyles.Save();
         }

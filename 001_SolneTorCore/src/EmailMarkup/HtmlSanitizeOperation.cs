@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using SolneTor.Core.Envelope;
 
@@ -42,6 +44,10 @@ public static class HtmlSanitizeOperation
     {
         "javascript", "vbscript",
     };
+
+    // Numeric character references as browsers read them: the semicolon is optional and any
+    // number of leading zeros is allowed.
+    private static readonly Regex NumericReference = new(@"&#(?:[xX]([0-9a-fA-F]+)|([0-9]+));?", RegexOptions.Compiled);
 
     public static HtmlSanitizeResult Execute(string html, HtmlSanitizeOptions options = null)
     {
@@ -184,7 +190,7 @@ public static class HtmlSanitizeOperation
 
     private static string NormalizeUri(string value)
     {
-        var decoded = HtmlEntity.DeEntitize(value) ?? value;
+        var decoded = HtmlEntity.DeEntitize(NumericReference.Replace(value, DecodeNumericReference)) ?? value;
         var builder = new StringBuilder(decoded.Length);
         foreach (var c in decoded)
         {
@@ -197,6 +203,17 @@ public static class HtmlSanitizeOperation
         }
 
         return builder.ToString();
+    }
+
+    private static string DecodeNumericReference(Match match)
+    {
+        var isHex = match.Groups[1].Success;
+        var digits = (isHex ? match.Groups[1].Value : match.Groups[2].Value).TrimStart('0');
+        // A value past the last code point reads as U+FFFD, as it does in a browser.
+        return digits.Length <= 8 && int.TryParse(digits.Length == 0 ? "0" : digits, isHex ? NumberStyles.HexNumber : NumberStyles.None, CultureInfo.InvariantCulture, out var code)
+            && code > 0 && code <= 0x10FFFF && (code < 0xD800 || code > 0xDFFF)
+            ? char.ConvertFromUtf32(code)
+            : "\uFFFD";
     }
 
     private static bool HasScheme(string value, string scheme)

@@ -17,10 +17,10 @@ namespace SolneTor.Core.Templating;
 /// </summary>
 public static class BuiltInTokens
 {
-    internal const string DateKey = "date";
-    internal const string TodayKey = "today";
-    internal const string NowKey = "now";
-    internal const string UserKey = "user";
+    internal const string DateKey = "_date";
+    internal const string TodayKey = "_today";
+    internal const string NowKey = "_now";
+    internal const string UserKey = "_user";
 
     /// <summary>
     /// Returns a new JSON document where built-in tokens have been filled in for any key that was not

@@ -75,12 +75,26 @@ namespace SolneTor.Core.EmailMarkup.Internal
                 sb.Append('\n');
                 return;
             }
+            // A block also starts its own line, so inline text before it in the same container
+            // is not run into the block's first word.
+            if (BlockTags.Contains(name) && !CurrentLineIsBlank(sb))
+                sb.Append('\n');
             foreach (var child in node.ChildNodes)
                 Walk(child, sb);
             // The newline goes after the children, so block content ends its own line; nested
             // blocks emit several newlines that the line pass later folds.
             if (BlockTags.Contains(name))
                 sb.Append('\n');
+        }
+
+        private static bool CurrentLineIsBlank(StringBuilder sb)
+        {
+            for (var i = sb.Length - 1; i >= 0 && sb[i] != '\n'; i--)
+            {
+                if (!char.IsWhiteSpace(sb[i]))
+                    return false;
+            }
+            return true;
         }
 
         private static string CollapseWhitespace(string s)

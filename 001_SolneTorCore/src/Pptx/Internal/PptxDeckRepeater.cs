@@ -230,14 +230,37 @@ namespace SolneTor.Core.Pptx.Internal
             // every relationship is added again under the same ID.
             foreach (var relationship in source.Parts)
             {
-                // The same target part is shared rather than copied, so layouts, images and notes
-                // are referenced by both source and clone.
+                // A notes slide belongs to one slide and points back at it, so each clone gets its
+                // own copy pointing at the clone.
+                if (relationship.OpenXmlPart is NotesSlidePart notes)
+                {
+                    var notesClone = clone.AddNewPart<NotesSlidePart>(relationship.RelationshipId);
+                    using (var notesStream = notes.GetStream(FileMode.Open, FileAccess.Read))
+                    {
+                        notesClone.FeedData(notesStream);
+                    }
+
+                    foreach (var notesRelationship in notes.Parts)
+                    {
+                        notesClone.AddPart(notesRelationship.OpenXmlPart is SlidePart ? clone : notesRelationship.OpenXmlPart, notesRelationship.RelationshipId);
+                    }
+
+                    continue;
+                }
+
+                // The same target part is shared rather than copied, so layouts and images are
+                // referenced by both source and clone.
                 clone.AddPart(relationship.OpenXmlPart, relationship.RelationshipId);
             }
 
             foreach (var relationship in source.ExternalRelationships)
             {
                 clone.AddExternalRelationship(relationship.RelationshipType, relationship.Uri, relationship.Id);
+            }
+
+            foreach (var relationship in source.HyperlinkRelationships)
+            {
+                clone.AddHyperlinkRelationship(relationship.Uri, relationship.IsExternal, relationship.Id);
             }
 
             return clone;
@@ -378,6 +401,14 @@ namespace SolneTor.Core.Pptx.Internal
                                         throw new SolneTorException(
                                             ErrorCodes.TemplateSyntaxError,
                                             $"A block spanning multiple slides cannot enclose another one: '{open.Token.RawToken}' nests inside it.");
+                                    }
+
+                                    // Two spanning blocks cannot share a slide: each would replace it.
+                                    if (crossSlideBlocks.Count > 0 && crossSlideBlocks[crossSlideBlocks.Count - 1].LastSlideIndex >= open.Slide)
+                                    {
+                                        throw new SolneTorException(
+                                            ErrorCodes.TemplateSyntaxError,
+                                            $"A block spanning multiple slides cannot open on the slide where the previous one closes: '{open.Token.RawToken}'.");
                                     }
 
                                     crossSlideBlocks.Add(new CrossSlideBlock(

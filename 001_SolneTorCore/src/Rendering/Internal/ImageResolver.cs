@@ -35,7 +35,7 @@ internal static class ImageResolver
         // The relationship id is resolved against the part that owns this run, such as the body, a
         // header or a footer. Resolving against the main part alone would miss images in headers.
         var part = run.Ancestors<DocumentFormat.OpenXml.OpenXmlPartRootElement>().FirstOrDefault()?.OpenXmlPart;
-        if (part?.GetPartById(relationshipId) is not ImagePart imagePart)
+        if (part is null || !part.TryGetPartById(relationshipId, out var target) || target is not ImagePart imagePart)
         {
             warnings.AddOnce("Image relationship '" + relationshipId + "' did not resolve to an image part; image skipped.");
             return null;

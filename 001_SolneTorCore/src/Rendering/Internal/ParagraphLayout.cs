@@ -72,6 +72,9 @@ internal static class ParagraphLayout
             if (item is ImageItem image)
             {
                 FlushText(false);
+                // The image takes the first line, as Draw places it, so text after it wraps at
+                // the body width even when no text came before the image.
+                isFirstTextBlockOverall = false;
 
                 // Fit the image to the body width, keeping its aspect ratio.
                 var fittedW = System.Math.Min(image.WidthPt, bodyWidth);

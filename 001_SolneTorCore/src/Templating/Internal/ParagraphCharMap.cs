@@ -36,9 +36,15 @@ namespace SolneTor.Core.Templating.Internal
             var flat = new StringBuilder();
 
             // Descendants includes runs nested inside hyperlinks and other containers. Each
-            // character still maps back to its own run.
+            // character still maps back to its own run. Runs of a paragraph nested in a text box
+            // belong to that paragraph, which gets its own map.
             foreach (var run in paragraph.Descendants<Run>())
             {
+                if (run.Ancestors<Paragraph>().First() != paragraph)
+                {
+                    continue;
+                }
+
                 foreach (var text in run.Elements<Text>())
                 {
                     // A null text value adds no characters, the same as an empty one.

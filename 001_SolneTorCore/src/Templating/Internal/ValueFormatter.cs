@@ -41,8 +41,10 @@ internal static class ValueFormatter
             case JsonValueKind.String:
                 var raw = element.GetString() ?? string.Empty;
                 // Date parsing is tried before number parsing, so a string the culture reads as a
-                // date is formatted as a date even if it also looks numeric.
-                if (DateTime.TryParse(raw, culture, DateTimeStyles.None, out var date))
+                // date is formatted as a date; a plain number such as "1.5", which some cultures
+                // also read as a day and month, stays a number.
+                if (!decimal.TryParse(raw, NumberStyles.Float, culture, out _)
+                    && DateTime.TryParse(raw, culture, DateTimeStyles.None, out var date))
                 {
                     return date.ToString(format, culture);
                 }
