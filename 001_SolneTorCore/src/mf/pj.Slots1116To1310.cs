@@ -2,25 +2,13 @@ namespace mf
 {
 	internal partial class pj
 	{
-		/// <summary>
-		/// Each accessor here follows one pattern: it reads slot baz[n] and returns it when it is
-		/// non-null. Only when the slot is null does it call bba with the same index n, a start
-		/// offset and a length. The slot index rises by one per accessor, from 1116 here to 1310 in
-		/// mF.
-		/// </summary>
 		public static string kM()
 		{
-			// The first argument to bba must equal the slot index read on the left of ??. If a
-			// slot is copied to a new accessor and only one of the two numbers is changed, the
-			// read and the fallback refer to different entries.
 			return pj.baz[1116] ?? bba(1116, 26878, 22);
 		}
 
 		public static string km()
 		{
-			// The ranges are packed back to back. Each start offset equals the previous start plus
-			// the previous length. For example, 26878 + 22 = 26900 here, and 26900 + 7 = 26907 in
-			// the next accessor. Changing one length therefore shifts every later start offset.
 			return pj.baz[1117] ?? bba(1117, 26900, 7);
 		}
 
@@ -41,15 +29,11 @@ namespace mf
 
 		public static string ko()
 		{
-			// The ?? operator checks only for null. A slot that already holds any non-null string
-			// is returned as stored, and bba is not called for it.
 			return pj.baz[1121] ?? bba(1121, 26951, 21);
 		}
 
 		public static string kP()
 		{
-			// The slot read and the bba call are two separate steps with no lock. If two threads
-			// reach a null slot at the same time, both may call bba for the same index.
 			return pj.baz[1122] ?? bba(1122, 26972, 39);
 		}
 
@@ -60,8 +44,6 @@ namespace mf
 
 		public static string kQ()
 		{
-			// Every accessor passes literal constants. No caller input reaches the offsets or
-			// lengths, so a range can only go wrong through an edit to these numbers.
 			return pj.baz[1124] ?? bba(1124, 27031, 50);
 		}
 
@@ -242,8 +224,6 @@ namespace mf
 
 		public static string LI()
 		{
-			// This is the longest range in the first half of the table, 156 units. It still
-			// follows the packing rule: 27937 + 156 = 28093, the start used by Li.
 			return pj.baz[1160] ?? bba(1160, 27937, 156);
 		}
 
@@ -489,8 +469,6 @@ namespace mf
 
 		public static string lg()
 		{
-			// A length of 1 is valid here. The range still occupies one unit, so the next accessor
-			// starts at 29143 + 1 = 29144.
 			return pj.baz[1209] ?? bba(1209, 29143, 1);
 		}
 
@@ -631,7 +609,6 @@ namespace mf
 
 		public static string lu()
 		{
-			// Short lengths such as 2 still take part in the packing: 29702 + 2 = 29704 for lV.
 			return pj.baz[1237] ?? bba(1237, 29702, 2);
 		}
 
@@ -677,8 +654,6 @@ namespace mf
 
 		public static string lZ()
 		{
-			// This is the longest range in the file, 182 units. The next start is 30009 + 182 =
-			// 30191, used by lz.
 			return pj.baz[1246] ?? bba(1246, 30009, 182);
 		}
 
@@ -944,7 +919,6 @@ namespace mf
 
 		public static string Mz()
 		{
-			// This is another single-unit range. mA starts at 31139 + 1 = 31140.
 			return pj.baz[1299] ?? bba(1299, 31139, 1);
 		}
 
@@ -980,8 +954,6 @@ namespace mf
 
 		public static string mD()
 		{
-			// This range and the next two are adjacent long entries. 31241 + 111 = 31352 for md,
-			// and 31352 + 113 = 31465 for mE.
 			return pj.baz[1306] ?? bba(1306, 31241, 111);
 		}
 
@@ -1002,8 +974,6 @@ namespace mf
 
 		public static string mF()
 		{
-			// This is the last slot in this file. Its range ends at 31482 + 11 = 31493, so any
-			// entry appended after it would start there with index 1311.
 			return pj.baz[1310] ?? bba(1310, 31482, 11);
 		}
 	}
