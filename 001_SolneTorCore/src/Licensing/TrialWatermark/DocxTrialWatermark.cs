@@ -8,7 +8,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 namespace SolneTor.Core.Licensing.TrialWatermark;
 
 /// <summary>
-/// UT-5: Word header watermark for unlicensed/trial DOCX output.
+/// Word header watermark for unlicensed/trial DOCX output.
 /// Inserts a watermark paragraph into every header part of the document.
 /// </summary>
 public static class DocxTrialWatermark

@@ -5,7 +5,7 @@ using SolneTor.Core.Pdf;
 namespace SolneTor.Core.Licensing.TrialWatermark;
 
 /// <summary>
-/// UT-5: PDF diagonal stamp watermark for unlicensed/trial output.
+/// PDF diagonal stamp watermark for unlicensed/trial output.
 /// Delegates to the existing PdfWatermarkOperation with diagonal, low-opacity text.
 /// </summary>
 public static class PdfTrialWatermark

@@ -8,7 +8,7 @@ using DocumentFormat.OpenXml.Presentation;
 namespace SolneTor.Core.Licensing.TrialWatermark;
 
 /// <summary>
-/// UT-5: PowerPoint slide watermark for unlicensed/trial PPTX output.
+/// PowerPoint slide watermark for unlicensed/trial PPTX output.
 /// Injects a large diagonal text shape into every slide in the presentation.
 /// </summary>
 public static class PptxTrialWatermark

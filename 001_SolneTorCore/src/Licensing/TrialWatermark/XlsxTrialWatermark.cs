@@ -6,7 +6,7 @@ using ClosedXML.Excel;
 namespace SolneTor.Core.Licensing.TrialWatermark;
 
 /// <summary>
-/// UT-5: Excel banner watermark for unlicensed/trial XLSX output.
+/// Excel banner watermark for unlicensed/trial XLSX output.
 /// Inserts a prominent watermark banner row at the top of every worksheet
 /// and sets a matching header/footer so print output is also watermarked.
 /// </summary>
