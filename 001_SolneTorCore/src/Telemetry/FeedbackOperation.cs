@@ -29,7 +29,7 @@ public static class FeedbackOperation
         if (string.IsNullOrWhiteSpace(message))
         {
             throw new Envelope.SolneTorException(
-                "TELEMETRY_FEEDBACK_MESSAGE_REQUIRED",
+                Envelope.ErrorCodes.TelemetryFeedbackMessageRequired,
                 "'Message' is required.");
         }
 

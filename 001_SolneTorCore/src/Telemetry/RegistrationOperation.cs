@@ -32,12 +32,12 @@ public static class RegistrationOperation
         // reported.
         if (string.IsNullOrWhiteSpace(companyName))
         {
-            throw new SolneTorException("TELEMETRY_COMPANY_NAME_REQUIRED", "'CompanyName' is required.");
+            throw new SolneTorException(ErrorCodes.TelemetryCompanyNameRequired, "'CompanyName' is required.");
         }
 
         if (string.IsNullOrWhiteSpace(contactEmail))
         {
-            throw new SolneTorException("TELEMETRY_CONTACT_EMAIL_REQUIRED", "'ContactEmail' is required.");
+            throw new SolneTorException(ErrorCodes.TelemetryContactEmailRequired, "'ContactEmail' is required.");
         }
 
         // The null-forgiving operator holds because the whitespace check above returned false. The
@@ -46,7 +46,7 @@ public static class RegistrationOperation
         var trimmedEmail = contactEmail!.Trim();
         if (!PlausibleEmail.IsMatch(trimmedEmail))
         {
-            throw new SolneTorException("TELEMETRY_CONTACT_EMAIL_INVALID", "'ContactEmail' is not a valid email address.");
+            throw new SolneTorException(ErrorCodes.TelemetryContactEmailInvalid, "'ContactEmail' is not a valid email address.");
         }
 
         // The ids come from the executing caller, never from user input. Null becomes empty, so
