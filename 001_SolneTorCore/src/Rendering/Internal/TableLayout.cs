@@ -520,11 +520,11 @@ internal static class TableLayout
 
         // Border sizes in OOXML are in eighths of a point. Default to 4 eighths = 0.5pt when unspecified.
         var eighthPoints = border.Size?.Value;
-        double widthPt = (eighthPoints is { } ep && ep > 0) ? Units.EighthPointsToPoints(ep) : 0.5;
+        double widthPt = (eighthPoints is { } ep && ep > 0) ? Units.EighthPointsToPoints(ep) : DefaultBorderWidthPt;
         // Only 6-character color values are accepted; "auto" and anything else fall back to black.
         string colorHex = border.Color?.Value is { } raw && raw.Length == 6 && !string.Equals(raw, "auto", StringComparison.OrdinalIgnoreCase)
             ? "#" + raw
-            : "#000000";
+            : DefaultBorderColor;
         return new CellBorderSpec(widthPt, colorHex);
     }
 
