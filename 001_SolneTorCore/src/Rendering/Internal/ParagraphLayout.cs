@@ -60,7 +60,7 @@ internal static class ParagraphLayout
             // The first text block gets the first-line width, and every line after that wraps at
             // the body width. Text that follows an image always starts at the body width.
             var lines = LineBreaker.Wrap(textBuffer, bodyWidth, width, style, gfx, fonts);
-            blocks.Add(new TextBlock((IReadOnlyList<TextLine>)lines));
+            blocks.Add(new TextBlock(lines));
             textBuffer.Clear();
             // Cleared after the first flush, so only one block in the paragraph ever uses the
             // reduced first-line width.
