@@ -96,8 +96,8 @@ namespace SolneTor.Core.Rendering.Internal
                 OpenXmlElement element = children[idx];
                 if (element is Paragraph paragraph)
                 {
-                    (ParagraphStyle paraStyle, RunStyle docDefRun) = styleContext.ResolveParagraph(paragraph);
-                    List<List<InlineItem>> segments = InlineContentBuilder.BuildSegments(paragraph, docDefRun, styleContext, warnings);
+                    (ParagraphStyle paraStyle, RunStyle paragraphMarkRun) = styleContext.ResolveParagraph(paragraph);
+                    List<List<InlineItem>> segments = InlineContentBuilder.BuildSegments(paragraph, paragraphMarkRun, styleContext, warnings);
 
                     for (int s = 0; s < segments.Count; s++)
                     {
@@ -115,7 +115,7 @@ namespace SolneTor.Core.Rendering.Internal
                         // The list marker goes only on the first segment, so a paragraph split
                         // across pages shows its bullet or number once.
                         ListMarker? marker = s == 0 && paraStyle.Numbering != null
-                            ? styleContext.ResolveListMarker(paraStyle.Numbering, docDefRun)
+                            ? styleContext.ResolveListMarker(paraStyle.Numbering, paragraphMarkRun)
                             : null;
 
                         LaidOutParagraph laidOut = ParagraphLayout.Compute(
@@ -171,8 +171,8 @@ namespace SolneTor.Core.Rendering.Internal
             {
                 return 0;
             }
-            (ParagraphStyle style, RunStyle docDef) = styleContext.ResolveParagraph(next);
-            var segs = InlineContentBuilder.BuildSegments(next, docDef, styleContext, warnings);
+            (ParagraphStyle style, RunStyle paragraphMarkRun) = styleContext.ResolveParagraph(next);
+            var segs = InlineContentBuilder.BuildSegments(next, paragraphMarkRun, styleContext, warnings);
             if (segs.Count == 0)
             {
                 return 0;
