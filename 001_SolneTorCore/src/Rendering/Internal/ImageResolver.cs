@@ -1,7 +1,6 @@
 using DocumentFormat.OpenXml.Packaging;
-using Drawing = DocumentFormat.OpenXml.Wordprocessing;
+using Wordprocessing = DocumentFormat.OpenXml.Wordprocessing;
 using OaBlip = DocumentFormat.OpenXml.Drawing.Blip;
-using PdfSharpImage = PdfSharp.Drawing.XImage;
 using Run = DocumentFormat.OpenXml.Wordprocessing.Run;
 
 namespace SolneTor.Core.Rendering.Internal;
@@ -13,7 +12,7 @@ namespace SolneTor.Core.Rendering.Internal;
 /// </summary>
 internal static class ImageResolver
 {
-    public static ImageItem? TryResolve(Run run, Drawing.Drawing drawing, RunStyle style, RenderWarnings warnings)
+    public static ImageItem? TryResolve(Run run, Wordprocessing.Drawing drawing, RunStyle style, RenderWarnings warnings)
     {
         var inline = drawing.Inline;
         if (inline is null)
