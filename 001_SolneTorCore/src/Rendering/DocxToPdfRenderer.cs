@@ -1,4 +1,5 @@
 using SolneTor.Core.Envelope;
+using SolneTor.Core.Resources;
 using SolneTor.Core.Rendering.Internal;
 
 namespace SolneTor.Core.Rendering;
@@ -14,7 +15,7 @@ public static class DocxToPdfRenderer
         // A null or empty array is rejected here, before the engine is called, so the engine
         // always receives at least one byte.
         if (docx is null || docx.Length == 0)
-            throw new SolneTorException("RENDER_ERROR", "DOCX bytes were empty.");
+            throw new SolneTorException(StableMessages.PdfRenderFailed, "DOCX bytes were empty.");
 
         // Options are accepted but not passed on, so every call renders the same way whatever
         // options are given.
