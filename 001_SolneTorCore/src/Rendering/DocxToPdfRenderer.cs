@@ -5,7 +5,7 @@ using SolneTor.Core.Rendering.Internal;
 namespace SolneTor.Core.Rendering;
 
 /// <summary>
-/// DOCX → PDF renderer. Substitutes commonly-missing fonts with Liberation equivalents
+/// DOCX → PDF renderer. Substitutes commonly-missing fonts with embedded DejaVu equivalents
 /// per an explicit map.
 /// </summary>
 public static class DocxToPdfRenderer
