@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace SolneTor.Core.Rendering;
 
 /// <summary>
-/// Rendering sonucu: üretilmiş PDF içeriği ve (olduğunda) render engine'den gelen uyarılar.
+/// Rendering result: the produced PDF content and, when there are any, the render engine's warnings.
 /// </summary>
-/// <param name="Content">Üretilmiş PDF byte dizisi.</param>
-/// <param name="PageCount">Sonuç PDF'inin sayfa sayısı.</param>
-/// <param name="Warnings">Render engine'den gelen uyarı/bilgi mesajları; yoksa boş.</param>
+/// <param name="Content">The produced PDF bytes.</param>
+/// <param name="PageCount">Page count of the resulting PDF.</param>
+/// <param name="Warnings">Warning and information messages from the render engine; empty when there are none.</param>
 public sealed record DocxToPdfRenderResult(
     byte[] Content,
     int PageCount,

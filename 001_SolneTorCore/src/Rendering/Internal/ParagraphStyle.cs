@@ -23,4 +23,4 @@ internal sealed record ParagraphStyle(
         JustificationValues.Left, 0, 0, LineSpacingMode.Auto, 1.0, false);
 }
 
-internal sealed record NumberingRef(int NumId, int Ilvl); // položka odrážky nebo číslovaného seznamu
+internal sealed record NumberingRef(int NumId, int Ilvl); // item of a bulleted or numbered list
