@@ -1,10 +1,11 @@
 using SolneTor.Core.Envelope;
+using SolneTor.Core.Resources;
 using SolneTor.Core.Rendering.Internal;
 
 namespace SolneTor.Core.Rendering;
 
 /// <summary>
-/// DOCX → PDF renderer. Substitutes commonly-missing fonts with Liberation equivalents
+/// DOCX → PDF renderer. Substitutes commonly-missing fonts with embedded DejaVu equivalents
 /// per an explicit map.
 /// </summary>
 public static class DocxToPdfRenderer
@@ -14,7 +15,7 @@ public static class DocxToPdfRenderer
         // A null or empty array is rejected here, before the engine is called, so the engine
         // always receives at least one byte.
         if (docx is null || docx.Length == 0)
-            throw new SolneTorException("RENDER_ERROR", "DOCX bytes were empty.");
+            throw new SolneTorException(StableMessages.PdfRenderFailed, "DOCX bytes were empty.");
 
         // Options are accepted but not passed on, so every call renders the same way whatever
         // options are given.
