@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace SolneTor.Core.Templating;
 
 /// <summary>
-/// Built-in template tokens for P2-05: <c>{{_date}}</c>, <c>{{_today}}</c>, <c>{{_now}}</c>,
+/// Built-in template tokens: <c>{{_date}}</c>, <c>{{_today}}</c>, <c>{{_now}}</c>,
 /// <c>{{_user.name}}</c>, <c>{{_user.email}}</c>. Resolved per sub-document at JSON-merge
 /// time rather than threading through every format's renderer.
 ///

@@ -7,7 +7,7 @@ namespace SolneTor.Core.Templating.Internal;
 
 // Parses and resolves a path expression like items[0].price or
 // order.customer.name against a JsonElement context. Each segment there is a
-// name followed by zero or more [index] brackets [ref: NFR-061]; name parts
+// name followed by zero or more [index] brackets; name parts
 // are separated by dots, and every name must start with a letter or
 // underscore.
 internal static class PathExpression

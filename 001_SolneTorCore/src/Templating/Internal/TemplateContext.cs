@@ -5,8 +5,7 @@ namespace SolneTor.Core.Templating.Internal;
 
 // Resolution options a rendering pass — the documented main body and
 // headers/footers alike — consults for missing values, number formatting,
-// and the render-time budget ( [ref: NFR-008] ). The budget is wired into
-// the main-body pass; header/footer parts pass no budget.
+// and the render-time budget.
 internal sealed class TemplateContext
 {
     public TemplateContext(TemplateDocxOptions options, RenderBudget? budget = null)

@@ -8,7 +8,7 @@ namespace SolneTor.Core.Templating.Internal;
 // plus a per-character index (ParagraphCharMap), then finds every
 // {<name>}, {<name>:<format>} and {image:...} token in that sequence. A
 // token may span several runs of the same paragraph (Word splits identical
-// spellchecked runs — data-model.md Section 4.3). Each found token knows its
+// spellchecked runs). Each found token knows its
 // containing Run/paragraph for the later in-place replacement/
 // removal. Block tags ({#each}/{#if}/{#unless} and their closing
 // counterparts) lex as their own TemplateToken kinds.

@@ -13,9 +13,9 @@ namespace SolneTor.Core.Templating.Internal;
 // region or a header/footer body — against a resolution scope: walks the
 // parsed node tree, substituting field tokens and images, resolving {#each},
 // {#if}, {#unless} blocks' element scopes against the scope element, and
-// removing unmatched tokens. Each({aggregate}) tokens are substituted too
-// [ref: FR-064], via AggregateHelper. The caller supplies the
-// image-embedding callback (a document part's add_image_part).
+// removing unmatched tokens. Aggregate tokens are substituted too, via
+// AggregateHelper. The caller supplies the image-embedding callback (an
+// AddImagePart for the document part).
 internal static class TemplateRegionRenderer
 {
     public static void RenderRegion(
