@@ -5,9 +5,7 @@ using System.IO.Compression;
 namespace SolneTor.Core.Templating;
 
 /// <summary>
-/// Context the batch runner hands to <see cref="BuiltInTokens.Merge"/> for each per-document iteration.
-/// Kept as a tiny DTO so the Core library does not reference <c>BatchDocumentRunContext</c> which lives
-/// in SolneTor.Web.Api.
+/// Context a caller hands to <see cref="BuiltInTokens.Merge"/> for each document it renders.
 /// </summary>
 public sealed record BuiltInTokenContext(
     DateTime AsOfLocal,

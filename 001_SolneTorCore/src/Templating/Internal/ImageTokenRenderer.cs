@@ -15,7 +15,7 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.Templating.Internal
 {
     /// <summary>
-    /// Inserts an {{image:NAME}} token as an inline drawing.
+    /// Inserts an {{image NAME}} token as an inline drawing.
     /// </summary>
     internal static class ImageTokenRenderer
     {

@@ -3,7 +3,7 @@ using DocumentFormat.OpenXml;
 
 namespace SolneTor.Core.Templating.Internal;
 
-// The body unit an {@each}/{@if}/{@unless} block governs: the siblings from
+// The body unit an {#each}/{#if}/{#unless} block governs: the siblings from
 // the block's open tag to its matching close tag inclusive (a single child
 // element when both are on one element, otherwise a contiguous run under one
 // shared parent), together with that shared parent; paragraphs are one
@@ -20,8 +20,7 @@ internal sealed class ScopeUnit
         Elements = elements;
     }
 
-    // The element whose children contain the unit's elements; the anchor for
-    // re-inserting an {@each} block's clones.
+    // The element whose children contain the unit's elements.
     public OpenXmlElement Parent { get; }
 
     // The elements the block governs in document order: the open tag's

@@ -33,8 +33,7 @@ internal sealed class TemplateContext
 
     public TemplateDocxOptions Options { get; }
 
-    // Nullable for callers that construct a pass directly without a budget;
-    // Generator always wires it in for the documented main-body pass.
+    // Nullable for callers that construct a pass directly without a budget.
     public RenderBudget? Budget { get; }
 
     // Throws SolneTorException(TEMPLATE_RENDER_ABORTED) when a wired budget has

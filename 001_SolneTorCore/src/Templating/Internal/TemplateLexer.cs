@@ -6,10 +6,10 @@ namespace SolneTor.Core.Templating.Internal;
 // Turns one paragraph into the template tokens it carries: maps the
 // paragraph's text-bearing elements to one concatenated character sequence
 // plus a per-character index (ParagraphCharMap), then finds every
-// {<name>}, {<name>:<format>} and {image:...} token in that sequence. A
+// {<name>}, {<name>:<format>} and {image ...} token in that sequence. A
 // token may span several runs of the same paragraph (Word splits identical
 // spellchecked runs). Each found token knows its
-// containing Run/paragraph for the later in-place replacement/
+// paragraph and flat offsets for the later in-place replacement/
 // removal. Block tags ({#each}/{#if}/{#unless} and their closing
 // counterparts) lex as their own TemplateToken kinds.
 internal static class TemplateLexer

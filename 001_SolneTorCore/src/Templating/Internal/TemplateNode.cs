@@ -1,39 +1,16 @@
 namespace SolneTor.Core.Templating.Internal;
 
-//
-// Summary:
-//     Representa uma variavel/placeholder simples do template, como {campo}.
-//
-// Parameters:
-//   Token:
-//     Token original mantido para preservar o texto bruto do template.
+/// <summary>A field or aggregate token outside any block; Token keeps its raw text and position.</summary>
 internal sealed record FieldLeafNode(TemplateToken Token) : TemplateNode;
 
-//
-// Summary:
-//     Agrupa blocos condicionais ou iterativos, como SE/PARA_CADA.
-//
-// Parameters:
-//   OpenKind:
-//     Tipo do bloco de abertura, usado por exemplo para diferenciar SE, SENAO e PARA_CADA.
-//
-//   OpenToken:
-//     Token de abertura correspondente ao bloco.
-//
-//   CloseToken:
-//     Token de fechamento correspondente ao bloco.
+/// <summary>
+/// An each, if or unless block: OpenKind is the kind of its open token, and OpenToken and CloseToken
+/// are its matching tags.
+/// </summary>
 internal sealed record BlockNode(TemplateTokenKind OpenKind, TemplateToken OpenToken, TemplateToken CloseToken) : TemplateNode;
 
-//
-// Summary:
-//     Representa um placeholder de imagem no template, como {@LogoCliente}.
-//
-// Parameters:
-//   Token:
-//     Token original mantido para preservar o texto bruto do template.
+/// <summary>An image token outside any block, such as <c>{{image logo}}</c>.</summary>
 internal sealed record ImageLeafNode(TemplateToken Token) : TemplateNode;
 
-//
-// Summary:
-//     Classe base para elementos da AST do template do SolneTor.
+/// <summary>Base of the top-level nodes a template region parses into.</summary>
 internal abstract record TemplateNode;

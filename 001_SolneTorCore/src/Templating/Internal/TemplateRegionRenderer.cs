@@ -186,7 +186,7 @@ internal static class TemplateRegionRenderer
         return set;
     }
 
-    // Resolves one {@each}/{@if}/{@unless} block after its inner tokens have
+    // Resolves one {#each}/{#if}/{#unless} block after its inner tokens have
     // been rendered: determines the governed element unit, then either
     // repeats/empties it (each) or keeps/drops it (if/unless).
     private static void ResolveBlock(

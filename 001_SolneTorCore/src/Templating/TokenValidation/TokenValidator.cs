@@ -7,7 +7,7 @@ namespace SolneTor.Core.Templating.TokenValidation
 {
     /// <summary>
     /// Post-scan intelligence layer. Consumes the <see cref="ScannedToken"/>
-    /// list produced by <see cref="TemplateScanner"/> and aggregates it into a
+    /// list produced by <see cref="TemplateTokenScanner"/> and aggregates it into a
     /// <see cref="TokenValidationReport"/> (per-token field checks, unknown-field
     /// detection, and Levenshtein suggestions) with no document I/O.
     /// </summary>
@@ -34,7 +34,7 @@ namespace SolneTor.Core.Templating.TokenValidation
         /// <summary>
         /// Produces a deterministic validation report from the scanner's token stream.
         /// </summary>
-        /// <param name="tokens">Tokens from <see cref="TemplateScanner"/>.</param>
+        /// <param name="tokens">Tokens from <see cref="TemplateTokenScanner"/>.</param>
         /// <param name="knownFields">
         /// Known vocabulary as dotted paths. Null/empty yields an all-unknown
         /// report, still sorted and reproducible.
