@@ -54,17 +54,17 @@ namespace SolneTor.Core.Templating.TokenValidation
             if (inner.StartsWith("image ", StringComparison.Ordinal))
                 return ClassifyImage(raw, inner);
 
-            // Only the first colon splits, so "a:b:c" yields path "a" and default "b:c"; an empty
-            // default after the colon is kept as "".
+            // Only the first colon splits, so "a:b:c" yields path "a" and format "b:c"; an empty
+            // format after the colon is kept as "".
             int colon = inner.IndexOf(':');
             string fieldPath = colon < 0 ? inner : inner.Substring(0, colon);
-            string? defaultValue = colon < 0 ? null : inner.Substring(colon + 1);
+            string? format = colon < 0 ? null : inner.Substring(colon + 1);
             // A blank path such as ":x" or an all-space token is rejected rather than recorded as
             // a field.
             if (string.IsNullOrWhiteSpace(fieldPath))
                 throw new SolneTorException("invalid_value", "Unrecognised template token {{" + inner + "}}");
 
-            return new ScannedToken(raw, ScannedTokenKind.Field, fieldPath.Trim(), defaultValue, null);
+            return new ScannedToken(raw, ScannedTokenKind.Field, fieldPath.Trim(), format, null);
         }
 
         private static bool StartsWithKeyword(string inner, string keyword)
