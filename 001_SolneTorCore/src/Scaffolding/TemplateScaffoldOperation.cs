@@ -66,12 +66,11 @@ lineItemsFields = new[] { boundTable + pj.EB() }.Concat(childNames).ToArray();
 else
 {
 // Unreachable while NormalizeStyle accepts exactly the four styles handled above.
-var diagnostic = new InvalidOperationException(pj.Eb());
-throw diagnostic;
+throw new InvalidOperationException(pj.Eb());
 }
 
-var label = style + pj.EC();
-return new TemplateScaffoldResult (html, label, lineItemsFields);
+var fileName = style + pj.EC();
+return new TemplateScaffoldResult (html, fileName, lineItemsFields);
 }
 
 private static string NormalizeStyle (string style)
