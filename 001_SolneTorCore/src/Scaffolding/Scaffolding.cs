@@ -4,26 +4,19 @@ using System.Linq;
 namespace SolneTor.Core.Scaffolding;
 
 /// <summary>
-/// Captured form schema consumed by the scaffold generator.  Frontends
-/// flatten their native form representation (Forms engine fields,
-/// Microform JSON, Verse Canvas items) into a list of these records
-/// before calling <see cref="TemplateScaffold.Generate"/>.  Keeping the
-/// scaffolder decoupled from any specific form-data shape lets this
-/// extension ship in both binaries without dragging Forms-deprecated
-/// types into the deployable.
+/// One column of a table, as consumed by the scaffold generator.  Callers
+/// build a list of these from the table's metadata before calling
+/// <see cref="TemplateScaffoldOperation.Execute"/>.
 /// </summary>
 /// <param name="LogicalName">
-/// Internal name / GUID without braces.  Used to build the
-/// <c>{{ Form[&lt;name&gt;] }}</c> token and the <c>id="FRM_&lt;name&gt;"</c>
-/// HTML attribute.
+/// Column logical name.  Used to build the field token bound to the table.
 /// </param>
 /// <param name="DisplayLabel">
-/// Human label.  Used for the table-row first cell, the
-/// <c>data-vd-prompt</c> attribute, and the section heading.
+/// Human label.  Used for field-line labels and for matching line-item hints.
 /// </param>
 /// <param name="IsPrimaryName">
-/// True when this field is the canonical "customer / employee <em>name</em>"
-/// column.  Drives the front-page title when scaffolding picks a Title block.
+/// True when this field is the table's primary name column, which the
+/// scaffolder places first.
 /// </param>
 public sealed record ScaffoldField(
     string LogicalName,
@@ -32,9 +25,8 @@ public sealed record ScaffoldField(
 
 /// <summary>
 /// Lightweight options for the scaffolder.  Style controls the broad
-/// document flavour (letter / report / invoice); the per-style layout
-/// lives in the scaffolder's style branch.  Title is used for the
-/// <c>&lt;title&gt;</c> element and (for the report style) the H1.
+/// document flavour (blank / letter / invoice / quote); the per-style layout
+/// lives in the scaffolder's style branch.  Title is used for the heading.
 /// </summary>
 public sealed record TemplateScaffoldOptions(
     string Style,
@@ -42,11 +34,10 @@ public sealed record TemplateScaffoldOptions(
 
 /// <summary>
 /// Output of the scaffolder.  Html is the starter document; FileName is
-/// the suggested save location; LineItemsKnownTokenPaths is the closed list of
-/// field-token paths the scaffolder wrote that are NOT line-item paths,
-/// so the caller can pass it to
-/// <see cref="TemplateUsageVerifier.Analyze"/> to filter "custom-looking"
-/// paths that are in fact baked into the starter.
+/// the suggested file name; LineItemsKnownTokenPaths is the closed list of
+/// line-item paths the scaffolder wrote (the relationship path, then the
+/// child column names), so the caller can count them as known when it
+/// checks the starter's tokens.
 /// </summary>
 /// <remarks>
 /// LineItemsKnownTokenPaths is an IReadOnlyList rather than IImmutableList

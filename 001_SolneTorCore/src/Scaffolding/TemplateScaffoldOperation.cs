@@ -13,14 +13,14 @@ namespace SolneTor.Core.Scaffolding
 public static class TemplateScaffoldOperation
 {
 /// <summary>
-/// Build a scaffold from a connection's fields and scaffold options.
+/// Build a scaffold from the bound table's fields and scaffold options.
 /// </summary>
 /// <param name="boundTable">Bound-table alias emitted on each field token.</param>
 /// <param name="options">Scaffold options (style, title).</param>
-/// <param name="fields">Connection field schema (logical names + display labels).</param>
+/// <param name="fields">Bound-table field schema (logical names + display labels).</param>
 /// <param name="lineItemsChildFields">
 /// Optional resolved LineItems child-table field schema. When null, scaffolding falls back to a static line-items
-/// table for Invoice / Quote styles. When supplied, <see cref="TemplateScaffoldResult.LineItemsFields"/> carries
+/// table for Invoice / Quote styles. When supplied, <see cref="TemplateScaffoldResult.LineItemsKnownTokenPaths"/> carries
 /// the matching column names back to the caller.
 /// </param>
 public static TemplateScaffoldResult Execute (string boundTable, TemplateScaffoldOptions options, System.Collections.Generic.IReadOnlyList<ScaffoldField> fields, System.Collections.Generic.IReadOnlyList<ScaffoldField> lineItemsChildFields = null)
