@@ -13,9 +13,9 @@ namespace SolneTor.Core.Templating.Internal;
 // region or a header/footer body — against a resolution scope: walks the
 // parsed node tree, substituting field tokens and images, resolving {#each},
 // {#if}, {#unless} blocks' element scopes against the scope element, and
-// removing unmatched tokens. Each({aggregate}) tokens are substituted too
-// [ref: FR-064], via AggregateHelper. The caller supplies the
-// image-embedding callback (a document part's add_image_part).
+// removing unmatched tokens. Aggregate tokens are substituted too, via
+// AggregateHelper. The caller supplies the image-embedding callback (an
+// AddImagePart for the document part).
 internal static class TemplateRegionRenderer
 {
     public static void RenderRegion(
@@ -186,7 +186,7 @@ internal static class TemplateRegionRenderer
         return set;
     }
 
-    // Resolves one {@each}/{@if}/{@unless} block after its inner tokens have
+    // Resolves one {#each}/{#if}/{#unless} block after its inner tokens have
     // been rendered: determines the governed element unit, then either
     // repeats/empties it (each) or keeps/drops it (if/unless).
     private static void ResolveBlock(
