@@ -5,7 +5,7 @@ using SolneTor.Core.Pdf.Internal;
 namespace SolneTor.Core.Pdf
 {
     /// <summary>
-    /// Sprint 5 <c>pdf.unlock</c> (P-UNLOCK): decrypt a password-protected PDF and return an
+    /// <c>pdf.unlock</c>: decrypt a password-protected PDF and return an
     /// unencrypted copy the user can keep. Reuses <see cref="PdfOpenHelper"/> for consistent
     /// error mapping (wrong password, not a PDF, corrupted file all map predictably).
     /// </summary>

@@ -10,7 +10,7 @@ using SolneTor.Core.Pdf.Internal;
 namespace SolneTor.Core.Pdf
 {
     /// <summary>
-    /// Sprint 7 <c>pdf.watermark</c> (P-MARK, text or image): draws one repeated watermark —
+    /// <c>pdf.watermark</c> (text or image): draws one repeated watermark —
     /// either a text string (with <c>{page}</c>/<c>{pageCount}</c>/<c>{date}</c> tokens expanded
     /// per page) or a pre-scaled, opacity-applied image — onto every page of the PDF. The document
     /// is stamped in place, keeping its information and form, and the watermark is drawn on top of

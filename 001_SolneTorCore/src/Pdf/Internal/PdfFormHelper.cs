@@ -5,7 +5,7 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.Pdf.Internal
 {
     /// <summary>
-    /// Sprint 7 helpers for the PdfFormOperation: one-time AcroForm inspection so the
+    /// Helpers for the PDF form operations: one-time AcroForm inspection so the
     /// fill / insert paths fail LOUDLY when the PDF has no usable form (no Catalog
     /// /AcroForm at all, or an /AcroForm that also carries an /XFA entry). PdfSharp's
     /// CreateAcroForm is intentionally NOT used.

@@ -7,15 +7,15 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.Pdf.Internal
 {
     /// <summary>
-    /// Sprint 5 helper: opens PDFs with PdfSharp's reader, translating its various exception
-    /// types into a single SolneTorException with code PdfSharp.OpenFailed. Sprint 5's merge /
-    /// split operations and Sprint 7's shared import path all use this for consistent error
+    /// Opens PDFs with PdfSharp's reader, translating its various exception
+    /// types into a single SolneTorException with code PdfSharp.OpenFailed. The merge /
+    /// split operations and the shared import path all use this for consistent error
     /// mapping; PdfSharp's internals never leak to callers.
     /// </summary>
     internal static class PdfOpenHelper
     {
         /// <summary>
-        /// Sprint 5 merge/split path: opens with Import mode. Do NOT use this for
+        /// Merge/split path: opens with Import mode. Do NOT use this for
         /// edit-in-place ops — use <see cref="OpenForModify"/>.
         /// </summary>
         public static PdfDocument OpenForImport(byte[] content, string? password = null)
@@ -24,7 +24,7 @@ namespace SolneTor.Core.Pdf.Internal
         }
 
         /// <summary>
-        /// Sprint 6+ edit-in-place path: opens with Modify mode.
+        /// Edit-in-place path: opens with Modify mode.
         /// </summary>
         public static PdfDocument OpenForModify(byte[] content, string? password = null)
         {
