@@ -12,7 +12,7 @@ namespace SolneTor.Core.Pdf
     /// <summary>
     /// <c>pdf.watermark</c> (text or image): draws one repeated watermark —
     /// either a text string (with <c>{page}</c>/<c>{pageCount}</c>/<c>{date}</c> tokens expanded
-    /// per page) or a pre-scaled, opacity-applied image — onto every page of the PDF. The document
+    /// per page) or an opacity-applied image — onto every page of the PDF. The document
     /// is stamped in place, keeping its information and form, and the watermark is drawn on top of
     /// each page's original content. Text opacity is carried by the brush colour's alpha; image opacity is applied
     /// to the pixels before the image is handed to <c>XImage</c>.

@@ -17,12 +17,12 @@ internal sealed record PptxTemplateToken(
     IReadOnlyDictionary<string, string>? ImageAttributes = null);
 
 /// <summary>
-/// Shape-aware template node tree for the PPTX renderer. The tree holds field leaves only.
+/// Shape-aware template node tree for the PPTX renderer.
 /// </summary>
 internal abstract record PptxTemplateNode;
 
 /// <summary>
-/// Leaf wrapping one parsed token. The tree holds only these leaves, so each node is a single
-/// placeholder confined to its token's paragraph and character range.
+/// Leaf wrapping one parsed field token: a single placeholder confined to its token's paragraph
+/// and character range.
 /// </summary>
 internal sealed record PptxFieldLeafNode(PptxTemplateToken Token) : PptxTemplateNode;
