@@ -39,7 +39,7 @@ internal static class PptxScopeResolver
             // otherwise an error is reported.
             if (openIndex < 0 || closeIndex < 0 || closeIndex < openIndex)
             {
-                throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.FallbackSiblingThresholdExplanation + openToken.RawToken + " and " + closeToken.RawToken + " spans noncontiguous table rows.");
+                throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.ScopeNotResolvedPrefix + openToken.RawToken + " and " + closeToken.RawToken + " spans noncontiguous table rows.");
             }
 
             // Rows from the open row through the close row inclusive; rows at indexes 2 and 4 give
@@ -52,7 +52,7 @@ internal static class PptxScopeResolver
         // the container.
         if (openParagraph == closeParagraph)
         {
-            return new ScopeUnit(openParagraph.Parent ?? throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.FallbackSiblingThresholdExplanation + openToken.RawToken + " has no parent."), new List<OpenXmlElement> { openParagraph });
+            return new ScopeUnit(openParagraph.Parent ?? throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.ScopeNotResolvedPrefix + openToken.RawToken + " has no parent."), new List<OpenXmlElement> { openParagraph });
         }
 
         return SiblingRangeScope(openToken, closeToken);
@@ -80,7 +80,7 @@ internal static class PptxScopeResolver
 
         if (commonAncestor is null)
         {
-            throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.FallbackSiblingThresholdExplanation + openToken.RawToken + " and " + closeToken.RawToken + " have no common ancestor.");
+            throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.ScopeNotResolvedPrefix + openToken.RawToken + " and " + closeToken.RawToken + " have no common ancestor.");
         }
 
         int closeRepresentativeIndex = closeAncestry.IndexOf(commonAncestor);
@@ -94,7 +94,7 @@ internal static class PptxScopeResolver
         // first.
         if (openIndex < 0 || closeIndex < 0 || closeIndex < openIndex)
         {
-            throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.FallbackSiblingThresholdExplanation + openToken.RawToken + " and " + closeToken.RawToken + " spans noncontiguity.");
+            throw new SolneTorException(TemplateErrorCatalog.UnreachableState, TemplateErrorCatalog.ScopeNotResolvedPrefix + openToken.RawToken + " and " + closeToken.RawToken + " spans noncontiguity.");
         }
 
         List<OpenXmlElement> unit = siblings.GetRange(openIndex, closeIndex - openIndex + 1);

@@ -10,7 +10,7 @@ namespace SolneTor.Core.Pptx.Internal;
 internal static class TemplateErrorCatalog
 {
     public const string UnreachableState = ErrorCodes.InternalError;
-    public const string FallbackSiblingThresholdExplanation = "The block scope could not be resolved from sibling elements: ";
+    public const string ScopeNotResolvedPrefix = "The block scope could not be resolved from sibling elements: ";
     public static readonly Entry EachTargetNotArray = new Entry(
         ErrorCodes.TemplateEachTargetNotArray,
         "{{#each {0}}} expects an array, but '{1}' resolved to a {2}.");
