@@ -97,10 +97,10 @@ public static class PdfPagesOperation
         }
 
         var source = PdfOpenHelper.OpenForImport(input.Content);
-        var work = PageRangeParser.Parse(pages, source.PageCount);
+        var selected = PageRangeParser.Parse(pages, source.PageCount);
 
         var output = new PdfDocument();
-        foreach (var page in work)
+        foreach (var page in selected)
         {
             output.AddPage(source.Pages[page - 1]);
         }

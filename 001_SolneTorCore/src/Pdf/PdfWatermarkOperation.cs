@@ -47,21 +47,21 @@ namespace SolneTor.Core.Pdf
             // Stamped in place, so /Info and /AcroForm survive. Opened without a password: an
             // encrypted PDF, which PdfSharp will not modify that way, is rebuilt from its imported
             // pages instead, and one with a user password fails here and has to be unlocked first.
-            PdfDocument clone;
+            PdfDocument document;
             try
             {
-                clone = PdfOpenHelper.OpenForModify(input.Content, password: null);
+                document = PdfOpenHelper.OpenForModify(input.Content, password: null);
             }
             catch (SolneTorException ex) when (ex.Code == ErrorCodes.EncryptedPdfUnsupported)
             {
                 var source = PdfOpenHelper.OpenForImport(input.Content, password: null);
-                clone = new PdfDocument();
+                document = new PdfDocument();
                 foreach (PdfPage page in source.Pages)
                 {
-                    clone.AddPage(page);
+                    document.AddPage(page);
                 }
             }
-            int pageCount = clone.PageCount;
+            int pageCount = document.PageCount;
 
             // Decoded and re-encoded once for the whole document, not once per page.
             byte[]? preparedImage = hasImage
@@ -72,7 +72,7 @@ namespace SolneTor.Core.Pdf
             // page.
             for (int pageNumber = 1; pageNumber <= pageCount; pageNumber++)
             {
-                PdfPage page = clone.Pages[pageNumber - 1];
+                PdfPage page = document.Pages[pageNumber - 1];
                 using var gfx = XGraphics.FromPdfPage(page);
                 if (hasText)
                 {
@@ -87,7 +87,7 @@ namespace SolneTor.Core.Pdf
             }
 
             using var saved = new System.IO.MemoryStream();
-            clone.Save(saved, closeStream: false);
+            document.Save(saved, closeStream: false);
             return new PdfWatermarkResult(saved.ToArray(), pageCount);
         }
 
