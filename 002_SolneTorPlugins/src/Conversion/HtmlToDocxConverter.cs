@@ -78,7 +78,7 @@ namespace SolneTor.Plugins.Conversion
             }
             catch (Exception ex)
             {
-                // Any other exception becomes SyncfusionConversionFailed, with only the original
+                // Any other exception becomes HtmlToDocxConversionFailed, with only the original
                 // message kept.
                 throw new SolneTorException(
                     ErrorCodes.HtmlToDocxConversionFailed,

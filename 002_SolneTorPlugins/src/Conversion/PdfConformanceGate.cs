@@ -9,7 +9,7 @@ namespace SolneTor.Plugins.Conversion
     // - empty / unspecified -> none. Existing callers are unaffected.
     // - PDF/A or PDF/X requested with watermark_required=false -> resolved level.
     // - PDF/A or PDF/X requested with watermark_required=true
-    //   -> ConversionConformanceUnavailable.
+    //   -> EditionRequired.
     internal static class PdfConformanceGate
     {
         /// <summary>
