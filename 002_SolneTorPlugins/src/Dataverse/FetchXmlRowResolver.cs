@@ -164,7 +164,7 @@ namespace SolneTor.Plugins.Dataverse
                 if (children.Count > 0)
                 {
                     // Metadata is fetched only when rows exist, saving a call for empty links.
-                    var nestedCache = GetKnownAttributeNames(service, linkedEntity, attributeMetadataCache);
+                    var linkedAttributeNames = GetKnownAttributeNames(service, linkedEntity, attributeMetadataCache);
                     foreach (var child in children.Take(MaxRelatedRowsPerLink))
                     {
                         var grandChildren = ResolveLinks(
@@ -175,7 +175,7 @@ namespace SolneTor.Plugins.Dataverse
                             depth + 1,
                             attributeMetadataCache);
 
-                        rows.Add(ToDataverseRow(child, grandChildren, nestedCache));
+                        rows.Add(ToDataverseRow(child, grandChildren, linkedAttributeNames));
                     }
                 }
 
