@@ -38,10 +38,10 @@ internal static class ExportPdfDocumentRung
     {
         var value = EnvironmentVariableHelper.GetValue(
             service,
-            Csa.NativeDataverseMessageExecutor.DorlaroEnableExportPdfDocumentSchemaName);
-        // The variable turns the rung on only when it matches the success value ignoring case or
+            Csa.ExportPdfDocumentNames.DorlaroEnableExportPdfDocumentSchemaName);
+        // The variable turns the rung on only when it matches the enabled value ignoring case or
         // is exactly "1"; an unset value or anything else leaves it off.
-        return string.Equals(value, Csa.NativeDataverseMessageExecutor.ExportPdfSuccessValue, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(value, Csa.ExportPdfDocumentNames.ExportPdfEnabledValue, StringComparison.OrdinalIgnoreCase)
             || value == "1";
     }
 
@@ -54,13 +54,13 @@ internal static class ExportPdfDocumentRung
         {
             // Stage the source as a documenttemplate row. The display name
             // carries a per-call uniquifier.
-            var staged = new Entity(Csa.NativeDataverseMessageExecutor.DocumentTemplateLogicalName)
+            var staged = new Entity(Csa.ExportPdfDocumentNames.DocumentTemplateLogicalName)
             {
-                [Csa.NativeDataverseMessageExecutor.NameAttribute] = string.Format(
-                    Csa.NativeDataverseMessageExecutor.DorlaroExportPdfDocumentStagedDisplayNameFormat,
+                [Csa.ExportPdfDocumentNames.NameAttribute] = string.Format(
+                    Csa.ExportPdfDocumentNames.DorlaroExportPdfDocumentStagedDisplayNameFormat,
                     Guid.NewGuid()),
-                [Csa.NativeDataverseMessageExecutor.DocumentTypeAttribute] = new OptionSetValue(2),
-                [Csa.NativeDataverseMessageExecutor.ContentAttribute] = Convert.ToBase64String(sourceBytes),
+                [Csa.ExportPdfDocumentNames.DocumentTypeAttribute] = new OptionSetValue(2),
+                [Csa.ExportPdfDocumentNames.ContentAttribute] = Convert.ToBase64String(sourceBytes),
             };
             // A Guid in the display name keeps concurrent calls from clashing on the staged row's
             // name.
@@ -68,12 +68,12 @@ internal static class ExportPdfDocumentRung
 
             // Invoke the built-in message through a late-bound
             // OrganizationRequest.
-            var request = new OrganizationRequest(Csa.NativeDataverseMessageExecutor.ExportPdfDocumentMessageName)
+            var request = new OrganizationRequest(Csa.ExportPdfDocumentNames.ExportPdfDocumentMessageName)
             {
-                [Csa.NativeDataverseMessageExecutor.ExportPdfResourcesMimeTypeParameter] = 0,
-                [Csa.NativeDataverseMessageExecutor.ExportPdfSourceParameter] =
-                    new EntityReference(Csa.NativeDataverseMessageExecutor.DocumentTemplateLogicalName, stagedId.Value),
-                [Csa.NativeDataverseMessageExecutor.ExportPdfTemplateNamesParameter] = "[]",
+                [Csa.ExportPdfDocumentNames.ExportPdfEntityTypeCodeParameter] = 0,
+                [Csa.ExportPdfDocumentNames.ExportPdfSourceParameter] =
+                    new EntityReference(Csa.ExportPdfDocumentNames.DocumentTemplateLogicalName, stagedId.Value),
+                [Csa.ExportPdfDocumentNames.ExportPdfSelectedRecordsParameter] = "[]",
             };
             // Any exception from Create or Execute is turned into a Failed outcome below rather
             // than rethrown, so the caller can move on to another rung.
@@ -81,7 +81,7 @@ internal static class ExportPdfDocumentRung
 
             // A missing key, a value that is not a byte array, and an empty array are all treated
             // as failure, so Ok always carries at least one byte.
-            if (response.Results.TryGetValue(Csa.NativeDataverseMessageExecutor.ExportPdfOutputFileContentResponse, out var bytesObj)
+            if (response.Results.TryGetValue(Csa.ExportPdfDocumentNames.ExportPdfOutputFileContentResponse, out var bytesObj)
                 && bytesObj is byte[] bytes
                 && bytes.Length > 0)
             {
@@ -89,11 +89,11 @@ internal static class ExportPdfDocumentRung
             }
 
             return ConversionRungOutcome.Failed(
-                Csa.NativeDataverseMessageExecutor.DorlaroExportPdfDocumentEmptyResultMessage);
+                Csa.ExportPdfDocumentNames.DorlaroExportPdfDocumentEmptyResultMessage);
         }
         catch (System.Exception ex)
         {
-            return ConversionRungOutcome.Failed(Csa.NativeDataverseMessageExecutor.DorlaroExportPdfDocumentFailedMessagePrefix + ex.Message);
+            return ConversionRungOutcome.Failed(Csa.ExportPdfDocumentNames.DorlaroExportPdfDocumentFailedMessagePrefix + ex.Message);
         }
         finally
         {
@@ -103,7 +103,7 @@ internal static class ExportPdfDocumentRung
             {
                 try
                 {
-                    service.Delete(Csa.NativeDataverseMessageExecutor.DocumentTemplateLogicalName, stagedId.Value);
+                    service.Delete(Csa.ExportPdfDocumentNames.DocumentTemplateLogicalName, stagedId.Value);
                 }
                 catch
                 {

@@ -4,13 +4,13 @@ namespace SolneTor.Plugins.CustomApis;
 /// Names for the ExportPdfDocument rung: the environment variable that switches it on, the
 /// documenttemplate row it stages the source in, and the platform message with its parameters.
 /// </summary>
-internal static class NativeDataverseMessageExecutor
+internal static class ExportPdfDocumentNames
 {
     /// <summary>
     /// The rung runs only when this variable is "true" (any case) or "1".
     /// </summary>
     public const string DorlaroEnableExportPdfDocumentSchemaName = "dorlaro_EnableExportPdfDocument";
-    public const string ExportPdfSuccessValue = "true";
+    public const string ExportPdfEnabledValue = "true";
 
     public const string DocumentTemplateLogicalName = "documenttemplate";
     public const string NameAttribute = "name";
@@ -23,9 +23,9 @@ internal static class NativeDataverseMessageExecutor
     public const string DorlaroExportPdfDocumentStagedDisplayNameFormat = "dorlaro ExportPdfDocument staging {0}";
 
     public const string ExportPdfDocumentMessageName = "ExportPdfDocument";
-    public const string ExportPdfResourcesMimeTypeParameter = "EntityTypeCode";
+    public const string ExportPdfEntityTypeCodeParameter = "EntityTypeCode";
     public const string ExportPdfSourceParameter = "SelectedTemplate";
-    public const string ExportPdfTemplateNamesParameter = "SelectedRecords";
+    public const string ExportPdfSelectedRecordsParameter = "SelectedRecords";
     public const string ExportPdfOutputFileContentResponse = "PdfFile";
 
     public const string DorlaroExportPdfDocumentEmptyResultMessage = "ExportPdfDocument returned no PDF bytes.";
