@@ -5,7 +5,7 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.TextUtils;
 
 /// <summary>
-/// P2-12 split + join. Split uses <see cref="string.Split(string[], int, StringSplitOptions)"/>
+/// Split + join. Split uses <see cref="string.Split(string[], int, StringSplitOptions)"/>
 /// directly so RemoveEmptyEntries + MaxSplits both round-trip cleanly.
 /// Join is trivial string.Join.
 /// </summary>

@@ -9,8 +9,8 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.TextUtils;
 
 /// <summary>
-/// P2-12 case conversion. All modes use InvariantCulture for determinism; avoiding culture-dependent
-/// ToUpper/ToLower so CLI + API + MCP produce byte-identical output regardless of the host locale.
+/// Case conversion. All modes use InvariantCulture for determinism; avoiding culture-dependent
+/// ToUpper/ToLower so the output is byte-identical regardless of the host locale.
 /// </summary>
 public static class TextCaseOperation
 {

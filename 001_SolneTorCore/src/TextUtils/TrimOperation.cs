@@ -3,7 +3,7 @@ using SolneTor.Core.Envelope;
 
 namespace SolneTor.Core.TextUtils;
 
-/// <summary>P2-12 trim family. Straight wrappers around string.Trim* with invariant-safe semantics.</summary>
+/// <summary>Trim family. Straight wrappers around string.Trim* with invariant-safe semantics.</summary>
 public static class TrimOperation
 {
     public static TrimResult Execute(string input, TrimOptions options)
