@@ -71,7 +71,7 @@ namespace SolneTor.Core.DataShaping
             }
             catch (JsonException ex)
             {
-                // Parse failures are rethrown as a TransformationError that wraps the original
+                // Parse failures are rethrown as a SolneTorException that wraps the original
                 // exception, so callers get one error type.
                 throw new SolneTorException(ErrorCodes.DataJsonInvalid, "Input is not valid JSON: " + ex.Message, ex);
             }

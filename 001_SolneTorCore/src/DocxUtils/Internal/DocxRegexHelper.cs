@@ -25,7 +25,7 @@ namespace SolneTor.Core.DocxUtils.Internal
             try
             {
                 // A pattern that the Regex constructor rejects raises ArgumentException, which is
-                // turned into DocxRegexInvalid.
+                // turned into DocxInvalidPattern.
                 return new Regex(pattern, options, TimeSpan.FromMilliseconds(effectiveTimeout));
             }
             catch (ArgumentException ex)
