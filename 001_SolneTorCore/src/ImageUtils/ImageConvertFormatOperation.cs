@@ -29,16 +29,16 @@ namespace SolneTor.Core.ImageUtils
             using (var image = ImageDecodeHelper.Load(input.Content, out sourceFormat))
             {
                 var pair = ImageFormatHelper.Resolve(options.Format, options.Quality);
-                // The result reports the name Resolve returns, not the caller's spelling of
+                // The result reports the MIME type Resolve returns, not the caller's spelling of
                 // Format.
-                string normalizedFormat = pair.Item2;
+                string contentType = pair.Item2;
 
                 using (var buffer = new MemoryStream())
                 {
                     image.Save(buffer, pair.Item1);
                     return new ImageConvertFormatResult(
                         buffer.ToArray(),
-                        normalizedFormat);
+                        contentType);
                 }
             }
         }
