@@ -36,7 +36,7 @@ namespace SolneTor.Core.ImageUtils
                 throw new SolneTorException(ErrorCodes.ImageInvalidWatermark, $"IMAGE_WATERMARK_OPACITY_INVALID::{options.Opacity}");
             }
 
-            using var baseImage2 = ImageDecodeHelper.Load(baseImage.Content, out var format);
+            using var decodedBase = ImageDecodeHelper.Load(baseImage.Content, out var format);
 
             Image overlay;
             // Overlay decode errors are reported as corrupted input rather than an unsupported
@@ -63,12 +63,12 @@ namespace SolneTor.Core.ImageUtils
                     }));
                 }
 
-                Point location = ComputeLocation(options.Position, options.Margin, baseImage2.Width, baseImage2.Height, overlay.Width, overlay.Height);
-                baseImage2.Mutate(x => x.DrawImage(overlay, location, options.Opacity));
+                Point location = ComputeLocation(options.Position, options.Margin, decodedBase.Width, decodedBase.Height, overlay.Width, overlay.Height);
+                decodedBase.Mutate(x => x.DrawImage(overlay, location, options.Opacity));
             }
 
             using var output = new System.IO.MemoryStream();
-            ImageDecodeHelper.SaveAs(baseImage2, output, format);
+            ImageDecodeHelper.SaveAs(decodedBase, output, format);
 
             return new ImageWatermarkResult(output.ToArray());
         }

@@ -30,13 +30,13 @@ public static class SplitJoinOperation
         // Null, zero or negative MaxSplits means unlimited. With MaxSplits 2, "a,b,c" gives ["a",
         // "b,c"], because the last part keeps the remaining delimiters.
         int limit = options.MaxSplits is > 0 ? options.MaxSplits.Value : int.MaxValue;
-        StringSplitOptions soptions = options.RemoveEmptyEntries
+        StringSplitOptions splitOptions = options.RemoveEmptyEntries
             ? StringSplitOptions.RemoveEmptyEntries
             : StringSplitOptions.None;
         var parts = source.Split(
             new[] { options.Delimiter },
             limit,
-            soptions);
+            splitOptions);
         return new SplitResult(parts);
     }
 
