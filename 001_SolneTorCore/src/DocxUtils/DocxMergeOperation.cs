@@ -175,18 +175,18 @@ namespace SolneTor.Core.DocxUtils
             // ids 0 and 3 yields 4. Every source abstract definition takes a fresh id, even if an
             // identical one already exists.
             int nextAbstract = baseNumbering.Elements<AbstractNum>()
-                .Select(a => (int?)a.AbstractNumberId?.Value ?? 0)
+                .Select(a => a.AbstractNumberId?.Value ?? 0)
                 .DefaultIfEmpty(-1).Max() + 1;
             // Numbering instance ids start at 1 (0 + 1 on empty); new ids continue after the
             // base's highest, for example 5 becomes 6, 7, and so on.
             int nextNumId = baseNumbering.Elements<NumberingInstance>()
-                .Select(n => (int?)n.NumberID?.Value ?? 0)
+                .Select(n => n.NumberID?.Value ?? 0)
                 .DefaultIfEmpty(0).Max() + 1;
 
             var abstractMap = new Dictionary<int, int>();
             foreach (var srcAbs in srcNumberingPart.Numbering.Elements<AbstractNum>())
             {
-                int oldAbsId = (int)(srcAbs.AbstractNumberId?.Value ?? 0);
+                int oldAbsId = srcAbs.AbstractNumberId?.Value ?? 0;
                 int newAbsId = nextAbstract++;
                 abstractMap[oldAbsId] = newAbsId;
 
@@ -206,7 +206,7 @@ namespace SolneTor.Core.DocxUtils
 
             foreach (var srcNum in srcNumberingPart.Numbering.Elements<NumberingInstance>())
             {
-                int oldNumId = (int)(srcNum.NumberID?.Value ?? 0);
+                int oldNumId = srcNum.NumberID?.Value ?? 0;
                 int refAbs = srcNum.Elements<AbstractNumId>().FirstOrDefault()?.Val?.Value ?? 0;
                 // An instance whose abstract definition was not present in the source is dropped,
                 // and its paragraphs keep their old id unchanged.
@@ -244,7 +244,7 @@ namespace SolneTor.Core.DocxUtils
                 }
                 // Ids not found in the map are left as they are; they then resolve against the
                 // base numbering.
-                if (numIdMap.TryGetValue((int)nid.Val.Value, out int newId))
+                if (numIdMap.TryGetValue(nid.Val.Value, out int newId))
                 {
                     nid.Val = newId;
                 }
