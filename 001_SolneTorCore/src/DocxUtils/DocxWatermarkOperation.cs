@@ -147,8 +147,6 @@ namespace SolneTor.Core.DocxUtils
             // each get one.
             string shapeId = "_x0000_s1025";
 
-            string colorStr = options.ColorHex;
-
             string shapeStyle = string.Concat(
                 "position:absolute;",
                 "width:", options.WidthPt.ToString(CultureInfo.InvariantCulture), "pt;",
@@ -175,7 +173,7 @@ namespace SolneTor.Core.DocxUtils
                 Id = shapeId,
                 Type = "#_x0000_t172",
                 Style = shapeStyle,
-                FillColor = colorStr,
+                FillColor = options.ColorHex,
                 Stroked = false,
                 AllowInCell = false
             };
@@ -204,8 +202,7 @@ namespace SolneTor.Core.DocxUtils
                 picture
             );
 
-            var paragraph = new Paragraph(run);
-            return paragraph;
+            return new Paragraph(run);
         }
     }
 }
