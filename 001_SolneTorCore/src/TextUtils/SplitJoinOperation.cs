@@ -5,7 +5,7 @@ using SolneTor.Core.Envelope;
 namespace SolneTor.Core.TextUtils;
 
 /// <summary>
-/// P2-12 split + join. Split uses <see cref="string.Split(string[], int, StringSplitOptions)"/>
+/// Split + join. Split uses <see cref="string.Split(string[], int, StringSplitOptions)"/>
 /// directly so RemoveEmptyEntries + MaxSplits both round-trip cleanly.
 /// Join is trivial string.Join.
 /// </summary>
@@ -30,13 +30,13 @@ public static class SplitJoinOperation
         // Null, zero or negative MaxSplits means unlimited. With MaxSplits 2, "a,b,c" gives ["a",
         // "b,c"], because the last part keeps the remaining delimiters.
         int limit = options.MaxSplits is > 0 ? options.MaxSplits.Value : int.MaxValue;
-        StringSplitOptions soptions = options.RemoveEmptyEntries
+        StringSplitOptions splitOptions = options.RemoveEmptyEntries
             ? StringSplitOptions.RemoveEmptyEntries
             : StringSplitOptions.None;
         var parts = source.Split(
             new[] { options.Delimiter },
             limit,
-            soptions);
+            splitOptions);
         return new SplitResult(parts);
     }
 
