@@ -9,7 +9,7 @@ using SolneTor.Core.TextUtils;
 namespace SolneTor.Plugins.CustomApis
 {
     /// <summary>
-    /// <c>vdocs_GeneratePassword</c> — Text Pack (Pro lane), shared
+    /// <c>vdocs_GeneratePassword</c> — Text Pack, shared
     /// declarative parameter convention.
     /// </summary>
     public sealed class GeneratePasswordPlugin : PluginBase

@@ -9,7 +9,7 @@ using SolneTor.Core.TextUtils;
 namespace SolneTor.Plugins.CustomApis
 {
     /// <summary>
-    /// <c>vdocs_HashText</c> — Text Pack (Pro lane), shared declarative
+    /// <c>vdocs_HashText</c> — Text Pack, shared declarative
     /// parameter convention.
     /// </summary>
     public sealed class HashTextPlugin : PluginBase

@@ -9,7 +9,7 @@ using SolneTor.Core.Licensing;
 namespace SolneTor.Plugins.CustomApis
 {
     /// <summary>
-    /// <c>vdocs_HtmlSanitize</c> — Text Pack (Pro lane), shared
+    /// <c>vdocs_HtmlSanitize</c> — Text Pack, shared
     /// declarative parameter convention.
     /// </summary>
     public sealed class HtmlSanitizePlugin : PluginBase

@@ -13,7 +13,7 @@ using SolneTor.Plugins.Conversion;
 namespace SolneTor.Plugins.CustomApis
 {
     /// <summary>
-    /// <c>vdocs_HtmlToDocx</c> — Text Pack (Pro lane). Sanitizes an HTML
+    /// <c>vdocs_HtmlToDocx</c> — Text Pack. Sanitizes an HTML
     /// body and converts it to a Word <c>.docx</c>, applying the license's
     /// watermark policy to the result.
     /// </summary>

@@ -9,7 +9,7 @@ using SolneTor.Core.Licensing;
 namespace SolneTor.Plugins.CustomApis
 {
     /// <summary>
-    /// <c>vdocs_HtmlToText</c> — Text Pack (Pro lane), shared
+    /// <c>vdocs_HtmlToText</c> — Text Pack, shared
     /// declarative parameter convention.
     /// </summary>
     public sealed class HtmlToTextPlugin : PluginBase

@@ -10,7 +10,7 @@ using SolneTor.Core.Licensing;
 namespace SolneTor.Plugins.CustomApis
 {
     /// <summary>
-    /// <c>vdocs_ImageConvertFormat</c> — Utility Pack (Starter lane), shared
+    /// <c>vdocs_ImageConvertFormat</c> — Utility Pack, shared
     /// declarative parameter convention.
     /// </summary>
     public sealed class ImageConvertFormatPlugin : PluginBase
