@@ -72,7 +72,7 @@ namespace SolneTor.Plugins.CustomApis
             IReadOnlyList<Guid> rowIds = ResolveRowIds(userService, template, rowIdsRaw, options.FetchXml);
             // The cap of 25 is enforced before the template download, so an oversized batch costs
             // no file transfer.
-            TemplateBatchOrchestrator.ValidateBatchSize(rowIds.Count, 25);
+            TemplateBatchOrchestrator.ValidateBatchSize(rowIds.Count, TemplateBatchLimits.MaxBatchSize);
 
             // Downloaded ONCE, reused for every row.
             byte[] templateFileBytes = FileColumnDownloader.Download(userService, "vdocs_template", templateId, "vdocs_templatefile");
@@ -145,7 +145,7 @@ namespace SolneTor.Plugins.CustomApis
                 },
                 elapsedSince: () => stopwatch.Elapsed,
                 timeBudget: TemplateBatchLimits.TimeBudget,
-                25,
+                TemplateBatchLimits.MaxBatchSize,
                 batchOutput: options.BatchOutput ?? "zip",
                 templateName: template.Name,
                 stampMergedPdf: provenanceStamper);
@@ -227,7 +227,7 @@ namespace SolneTor.Plugins.CustomApis
                 // Asks for 26 rows, one over the cap of 25, so an oversized query result is caught
                 // by ValidateBatchSize rather than silently cut to 25.
                 return FetchXmlBatchRowResolver.ResolveRowIds(
-                    userService, template.BoundTable, fetchXml, 26);
+                    userService, template.BoundTable, fetchXml, TemplateBatchLimits.MaxBatchSize + 1);
             }
 
             throw new SolneTorException("INVALID_INPUT",
