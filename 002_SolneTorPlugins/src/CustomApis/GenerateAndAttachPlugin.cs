@@ -83,7 +83,7 @@ namespace SolneTor.Plugins.CustomApis
             // which query to run for this call.
             var fetchXml = TemplateRowPipeline.ResolveEffectiveFetchXml(template, options.FetchXml);
             var (userFullName, userEmail) = CallingUserInfo.TryResolve(userService, context.InitiatingUserId);
-            var asOfUtcLocal = UserTimeZoneResolver.ResolveLocalAsOf(
+            var asOfLocal = UserTimeZoneResolver.ResolveLocalAsOf(
                 userService,
                 context.InitiatingUserId,
                 nowUtc);
@@ -92,7 +92,7 @@ namespace SolneTor.Plugins.CustomApis
                 template,
                 rowId,
                 fetchXml,
-                asOfUtcLocal,
+                asOfLocal,
                 userFullName,
                 userEmail);
 

@@ -83,8 +83,8 @@ public sealed class PdfSignPlugin : PluginBase
             // GetString throws InvalidOperationException, not JsonException, if "pfx" or
             // "password" is not a JSON string, and TryGetProperty does on a root that is not an
             // object; the catch below takes both.
-            pfxBase64 = root.TryGetProperty("pfx", out var pfxCert) ? pfxCert.GetString() : null;
-            password = root.TryGetProperty("password", out var pwCert) ? pwCert.GetString() : null;
+            pfxBase64 = root.TryGetProperty("pfx", out var pfxElement) ? pfxElement.GetString() : null;
+            password = root.TryGetProperty("password", out var passwordElement) ? passwordElement.GetString() : null;
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {

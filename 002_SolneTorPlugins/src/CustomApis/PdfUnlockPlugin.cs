@@ -32,9 +32,9 @@ public sealed class PdfUnlockPlugin : PluginBase
         var options = ParameterHelpers.GetOptions<PdfUnlockOptions>(context);
         // The unlock result goes through the license watermark policy before it leaves, so an
         // unlicensed edition may get marked output.
-        var placeholder = PdfUnlockOperation.Execute(input, options);
+        var unlocked = PdfUnlockOperation.Execute(input, options);
         var gated = Core.Licensing.LicenseGate.ApplyPdfWatermarkPolicy(
-            placeholder.Content, licenseKey, licenseContext);
+            unlocked.Content, licenseKey, licenseContext);
         var lic = Core.Licensing.LicenseValidator.Validate(licenseKey, licenseContext);
 
         context.OutputParameters["OutFileName"] = input.FileName;

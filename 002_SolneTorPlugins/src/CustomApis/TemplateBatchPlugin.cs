@@ -119,7 +119,7 @@ namespace SolneTor.Plugins.CustomApis
                         userEmail: userEmail,
                         attributeMetadataCache: attributeMetadataCache);
                     // Resolved from the row's data context, which feeds the naming field.
-                    string? fileNameField = TemplateBatchFileNaming.ResolveBaseName(
+                    string? baseName = TemplateBatchFileNaming.ResolveBaseName(
                         dataContext, options.FileNameField, template.Name, index);
                     // No per-row budget is passed; the batch-wide time budget given to the
                     // orchestrator bounds the run instead.
@@ -140,7 +140,7 @@ namespace SolneTor.Plugins.CustomApis
                         nowUtc: nowUtc,
                         generatingAssemblyVersion: assemblyVersion,
                         renderBudget: null,
-                        fileNameOverride: fileNameField);
+                        fileNameOverride: baseName);
                     return new TemplateBatchDocument(rendered.FileName, rendered.Content, rendered.ContentType);
                 },
                 elapsedSince: () => stopwatch.Elapsed,

@@ -30,8 +30,8 @@ public sealed class ZipExtractPlugin : PluginBase
 
         // Every entry becomes a Base64 string inside one JSON array, so the serialized output runs
         // to roughly four thirds of the total extracted size.
-        var outFilesJson = outputs.Select(o => new OutFileDto(o.FileName, System.Convert.ToBase64String(o.Content), o.ContentType)).ToList();
-        context.OutputParameters["OutFiles"] = System.Text.Json.JsonSerializer.Serialize(outFilesJson);
+        var outFiles = outputs.Select(o => new OutFileDto(o.FileName, System.Convert.ToBase64String(o.Content), o.ContentType)).ToList();
+        context.OutputParameters["OutFiles"] = System.Text.Json.JsonSerializer.Serialize(outFiles);
         context.OutputParameters["Meta"] = System.Text.Json.JsonSerializer.Serialize(new {
             extractedCount = outputs.Count,
             elapsedMs = stopwatch.ElapsedMilliseconds,
