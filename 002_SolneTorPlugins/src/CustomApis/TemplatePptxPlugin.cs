@@ -70,9 +70,8 @@ namespace SolneTor.Plugins.CustomApis
             var watermarked = LicenseGate.ApplyPptxWatermarkPolicy(result.Content, licenseKey, licenseContext);
 
             var contentType = "application/vnd.openxmlformats-officedocument.presentationml.presentation";
-            var fileName = input.FileName;
 
-            context.OutputParameters["OutFileName"] = fileName;
+            context.OutputParameters["OutFileName"] = input.FileName;
             context.OutputParameters["OutFileContent"] = Convert.ToBase64String(watermarked);
             context.OutputParameters["OutContentType"] = contentType;
             // Elapsed time is read before the stopwatch stops, so Meta reports a smaller figure

@@ -54,9 +54,8 @@ namespace SolneTor.Plugins.CustomApis
             var watermarked = LicenseGate.ApplyXlsxWatermarkPolicy(result.Content, licenseKey, licenseContext);
 
             var contentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
-            var fileName = input.FileName;
 
-            context.OutputParameters["OutFileName"] = fileName;
+            context.OutputParameters["OutFileName"] = input.FileName;
             context.OutputParameters["OutFileContent"] = Convert.ToBase64String(watermarked);
             context.OutputParameters["OutContentType"] = contentType;
             // sheetCount and conversionWarning are always null here; they are kept so Meta matches
