@@ -31,7 +31,7 @@ public sealed class BarcodeGeneratePlugin : PluginBase
         try
         {
             // Property names match case-insensitively, so "payload" and "Payload" both bind; the
-            // null-forgiving operator is why the explicit null check follows.
+            // null-forgiving operator only quiets the compiler, so the explicit null check follows.
             request = JsonSerializer.Deserialize<BarcodeGenerateRequestData>(data,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
         }

@@ -16,7 +16,7 @@ namespace SolneTor.Plugins.CustomApis
     /// <summary>
     /// <c>vdocs_GenerateAndAttach</c> — the top-level "one shot" verb:
     /// render a Template row against one live row's fetched data (the same
-    /// substrate as <c>vdocs_GenerateFromTemplateRow</c>) and, when
+    /// substrate as <c>vdocs_TemplateFromRow</c>) and, when
     /// requested, attach the rendered file to that row as a standard
     /// Dataverse <c>annotation</c> so it shows on the record's Notes
     /// timeline.
@@ -27,7 +27,7 @@ namespace SolneTor.Plugins.CustomApis
     /// <see cref="TemplateRowPipeline.ResolveRowDataContext"/> for the fetch,
     /// <see cref="FileColumnDownloader.Download"/> for the template file and
     /// <see cref="TemplateRowPipeline.RenderFromDataContext"/> for the render
-    /// itself. Both happen before any annotation is written.
+    /// itself. All three happen before any annotation is written.
     /// </para>
     /// <para>
     /// When <c>Attach</c> is true the rendered file is attached under the

@@ -30,8 +30,8 @@ namespace SolneTor.Plugins.CustomApis
             var result = ImageConvertFormatOperation.Execute(fileInput, options);
 
             var licenseResult = LicenseValidator.Validate(licenseKey, licenseContext);
-            // Mirrors the operation's format choice for the file name: null means "png", and " JPG
-            // " becomes "jpg".
+            // Mirrors the operation's format choice for the file name: null means "png", and
+            // " JPG " becomes "jpg".
             var format = (options.Format ?? "png").Trim().ToLowerInvariant();
 
             // The input file name is dropped; the output is always "converted.<format>".
