@@ -3,8 +3,8 @@ using SolneTor.Core.Pdf.Fonts;
 namespace SolneTor.Core.Rendering.Internal;
 
 /// <summary>
-/// The explicit substitution map: the Liberation family actually used for each requested
-/// DOCX font.
+/// The explicit substitution map: the family actually used for each requested DOCX font (an
+/// embedded DejaVu family for the PDF renderer, a Liberation name for font substitution).
 /// </summary>
 /// <remarks>
 /// Requested names are classified as serif, monospace or sans; anything unknown falls back
